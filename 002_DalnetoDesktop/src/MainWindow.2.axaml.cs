@@ -289,7 +289,7 @@ public partial class MainWindow : Window
                 // A probe that times out or rejects the profile does not abort the switch by
                 // itself. Only a cancellation of the user's action token is rethrown; the
                 // deadline's own cancellation falls through and the switch goes ahead.
-                try { await probe.ConnectAsync(target, false, false, deadline.Token, reportTraffic: false); }
+                try { await probe.ConnectAsync(target, false, false, deadline.Token, systemProxy: false); }
                 catch (Exception exception) when (exception is ProfileException or OperationCanceledException) { action.Token.ThrowIfCancellationRequested(); }
             }
             action.Token.ThrowIfCancellationRequested();

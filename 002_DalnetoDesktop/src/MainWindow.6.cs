@@ -448,7 +448,7 @@ public partial class MainWindow
         // download is not repeated.
         ApplicationUpdateOperation = preparedUpdate?.Version == offer.Manifest.Version
             ? InstallApplicationUpdateAsync()
-            : PrepareOfferedUpdateAsync(offer.SignedJson);
+            : PrepareOfferedUpdateAsync(offer.Source);
         await ApplicationUpdateOperation;
     }
 }

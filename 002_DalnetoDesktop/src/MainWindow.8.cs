@@ -11,8 +11,6 @@ namespace Dalneto.Desktop;
 
 public partial class MainWindow : Window
 {
-    private sealed record PresetItem(string Id, string Name);
-
     private async Task ImportSubscriptionAsync(string input)
     {
         lastImportSucceeded = false;

@@ -216,7 +216,7 @@ public partial class MainWindow
         bool favorite=Selected!=null&&saved.FavoriteIds.Contains(Selected.Id);
         // The icon already shows the star, so the star glyph is trimmed from the visible label;
         // the accessible name keeps it.
-        FavoriteButton.Content=new StackPanel{Orientation=Orientation.Horizontal,Spacing=7,Children={new DalnetoIcon{Kind="star",Width=16,Height=16,Stroke=Brush.Parse("#F5BD32"),Opacity=favorite?1:.75},new TextBlock{Text=L10n.Text(favorite?"★  В избранном":"☆  В избранное").TrimStart('★','☆',' '),VerticalAlignment=VerticalAlignment.Center}}};
+        FavoriteButton.Content=new StackPanel{Orientation=Orientation.Horizontal,Spacing=7,Children={new DalnetoIcon{Kind="star",Width=16,Height=16,Stroke=Avalonia.Media.Brush.Parse("#F5BD32"),Opacity=favorite?1:.75},new TextBlock{Text=L10n.Text(favorite?"★  В избранном":"☆  В избранное").TrimStart('★','☆',' '),VerticalAlignment=VerticalAlignment.Center}}};
         AutomationProperties.SetName(FavoriteButton,L10n.Text(favorite?"★  В избранном":"☆  В избранное"));
     }
     private async void CheckAllServers(object? s, Avalonia.Interactivity.RoutedEventArgs e) {

@@ -1,4 +1,5 @@
 #pragma warning disable IL2026, IL3050, IL2046
+using Avalonia.Controls;
 namespace Dalneto.Desktop;
 
 public partial class MainWindow : global::Avalonia.Controls.Window

@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -730,7 +731,7 @@ namespace CompiledAvaloniaXaml;
         /// The name is matched inside the control's template. If the template has no part of type T
         /// with this name, the style simply has no effect, with no error.
         /// </summary>
-        private static Selector TemplatePart<T>(Selector selector, string name)
+        private static Selector TemplatePart<T>(Selector selector, string name) where T : StyledElement
             => selector.Template().OfType<T>().Name(name);
 
         /// <summary>

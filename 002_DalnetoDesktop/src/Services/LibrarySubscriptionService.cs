@@ -6,18 +6,6 @@ using Dalneto.Core;
 namespace Dalneto.Desktop.Services;
 
 /// <summary>
-/// Equality compares History and FallbackUrls by reference, not by contents.
-/// </summary>
-public sealed record LibrarySubscription(
-    string Id,
-    string Name,
-    SubscriptionSnapshot Snapshot,
-    List<SubscriptionSnapshot> History,
-    List<string> FallbackUrls,
-    int UpdateHours,
-    bool UpdateOnConnect);
-
-/// <summary>
 /// SubscriptionId and ServerId default to null when none is chosen.
 /// </summary>
 public sealed record ConnectionPreset(

@@ -26,4 +26,8 @@ public enum GuardState
     On,
     Partial,
     Unavailable,
+    Armed,
+    Attached,
+    EngineActive,
+    Reconnecting,
 }

@@ -18,7 +18,7 @@ public sealed class ServerStability
     }
     public double Score(ServerMeasurement latest)
     {
-        if (latest.Milliseconds is not double current) return double.PositiveInfinity;
+        if (latest.Milliseconds is not int current) return double.PositiveInfinity;
         if (!history.TryGetValue(latest.Profile.Id, out var values)) return current;
         // Only measurements from the 30 minutes before the latest check count.
         var recent = values.Where(r => r.CheckedAt >= latest.CheckedAt.AddMinutes(-30)).ToArray();

@@ -94,7 +94,7 @@ public static class SubscriptionLibrary {
 
     /// <summary>The new newest snapshot plus up to four older valid versions (five total after an active update).</summary>
     public static List<SubscriptionSnapshot> PushHistory(SavedState state) =>
-        state.Servers.Count == 0 ? [.. state.SubscriptionHistory] : [SubscriptionUpdates.Snapshot(state), .. state.SubscriptionHistory].Take(MaxHistory).ToList();
+        state.Servers.Count == 0 ? [.. state.SubscriptionHistory] : new List<SubscriptionSnapshot>([SubscriptionUpdates.Snapshot(state), .. state.SubscriptionHistory]).Take(MaxHistory).ToList();
 
     /// <summary>Restore a rollback point; the replaced current version becomes the newest history entry.</summary>
     public static SavedState Restore(SavedState state, int index) {

@@ -131,7 +131,7 @@ public static class SubscriptionUpdates
             SubscriptionRetryAt = null, SubscriptionRefreshFailures = 0
         };
         // History receives the state from before the update.
-        updated.SubscriptionHistory = changed ? SubscriptionLibrary.PushHistory(state) : state.SubscriptionHistory;
+        updated = updated with { SubscriptionHistory = changed ? SubscriptionLibrary.PushHistory(state) : state.SubscriptionHistory };
         return updated;
     }
 

@@ -1,4 +1,3 @@
-#if WINDOWS
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -88,4 +87,3 @@ internal static class WindowsTunnelAddress
         if (error != Windows.Win32.Foundation.WIN32_ERROR.NO_ERROR) throw new System.ComponentModel.Win32Exception((int)error);
     }
 }
-#endif

@@ -1,0 +1,6 @@
+namespace Dalneto.Desktop.Services;
+
+public enum TunnelPhase
+{
+    Idle,
+}

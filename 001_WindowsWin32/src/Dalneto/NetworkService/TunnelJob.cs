@@ -1,0 +1,6 @@
+namespace Dalneto.NetworkService;
+
+public class TunnelJob : IDisposable
+{
+    public void Dispose() => throw new NotImplementedException();
+}

@@ -1,0 +1,20 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Net;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Dalneto.Core;
+
+public enum DiagnosticComponent
+{
+    Application,
+    Connectivity,
+    Desktop,
+    General,
+    Lifecycle,
+    SingBox,
+    Update,
+    Updates,
+    Xray,
+}

@@ -1,0 +1,16 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Net;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Dalneto.Core;
+
+public enum DiagnosticLaunch
+{
+    Elevated,
+    Import,
+    Normal,
+    Startup,
+    Updated,
+}

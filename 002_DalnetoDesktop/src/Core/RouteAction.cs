@@ -1,0 +1,13 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Net;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Dalneto.Core;
+
+public enum RouteAction
+{
+    Block,
+    Direct,
+}
