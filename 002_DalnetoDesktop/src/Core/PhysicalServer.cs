@@ -1,12 +1,4 @@
-using System.Diagnostics;
-using System.Globalization;
-using System.Net;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace Dalneto.Core;
 
-public record PhysicalServer
-{
-    public string Endpoint { get; init; }
-}
+/// <summary>One address a profile connects to; an Xray document may name several.</summary>
+public sealed record PhysicalServer(string Endpoint);

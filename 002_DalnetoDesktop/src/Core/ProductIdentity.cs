@@ -1,21 +1,33 @@
-using System.Diagnostics;
-using System.Globalization;
-using System.Net;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace Dalneto.Core;
 
-public class ProductIdentity
+/// <summary>
+/// Who the program presents itself as: the built-in Welvifen identity, or the one a brand file
+/// gives (see Branding.Load). The static names are fixed for every brand.
+/// </summary>
+public sealed record ProductIdentity
 {
-    public static string StorageName => throw new NotImplementedException();
-    public static string TunnelName => throw new NotImplementedException();
-    public static string Protocol => throw new NotImplementedException();
-    public static ProductIdentity Current => throw new NotImplementedException();
-    public string Accent => throw new NotImplementedException();
-    public string AppId => throw new NotImplementedException();
-    public string Name => throw new NotImplementedException();
-    public string? LogoPng => throw new NotImplementedException();
-    public string? ReportUrl => throw new NotImplementedException();
-    public string? SupportUrl => throw new NotImplementedException();
+    public const string BuiltInAppId = "example.client.app";
+
+    /// <summary>The folder name under the user's data folders, and the prefix of per-user names.</summary>
+    public static string StorageName => "Welvifen";
+    /// <summary>The name of the TUN interface.</summary>
+    public static string TunnelName => "Welvifen";
+    /// <summary>The link scheme of browser imports (welvifen://…).</summary>
+    public static string Protocol => "welvifen";
+
+    public static ProductIdentity Current { get; internal set; } = new();
+
+    public string Name { get; init; } = "Welvifen";
+    public string AppId { get; init; } = BuiltInAppId;
+    /// <summary>The accent colour, #RRGGBB.</summary>
+    public string Accent { get; init; } = "#28E9F5";
+    /// <summary>The brand logo as base64 PNG, or null for the built-in mark.</summary>
+    public string? LogoPng { get; init; }
+    public string? SupportUrl { get; init; }
+    /// <summary>Where automatic diagnostic reports go, or null when the brand takes none.</summary>
+    public string? ReportUrl { get; init; }
+    /// <summary>The HTTPS address of the signed release manifest, or null when the brand has no updates.</summary>
+    public string? UpdateUrl { get; init; }
+    /// <summary>The publisher's public key (base64 SubjectPublicKeyInfo, ECDSA P-256) that signs release manifests.</summary>
+    public string PublicKey { get; init; } = "";
 }
