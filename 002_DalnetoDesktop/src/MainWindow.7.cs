@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     /// Every name is recorded in contrastResources, so repeated calls for the same name add it
     /// again.
     /// </summary>
-    private void SetResource(string name, object value) { Resources[name] = value; contrastResources.Add(name); }
+    private void SetContrastResource(string name, object value) { Resources[name] = value; contrastResources.Add(name); }
     internal static IBrush Brush(string color) => new SolidColorBrush(Color.Parse(color));
 
     private void ReportProgress(int n, int total)

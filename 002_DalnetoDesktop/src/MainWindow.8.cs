@@ -11,7 +11,7 @@ namespace Dalneto.Desktop;
 
 public partial class MainWindow : Window
 {
-    private async Task ImportSubscriptionAsync(string input)
+    private async Task ImportAsync(string input)
     {
         lastImportSucceeded = false;
         // Import is refused while another action, a background refresh or a connection transition
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task RefreshSubscriptionAsync()
+    private async Task RefreshSavedSubscriptionAsync()
     {
         var url = saved.SubscriptionUrl;
         if (url == null) return;

@@ -18,7 +18,7 @@ public partial class MainWindow : Window {
     /// Persists the preferred mode first, then asks the elevator to restart with administrator
     /// rights; any failure or refusal restores the preferences that were in effect before the call.
     /// </summary>
-    async Task Elevate(bool connect)
+    async Task RestartElevatedAsync(bool connect)
     {
         // Ignores re-entry while another connection change, window close or elevation is in
         // progress.

@@ -23,22 +23,13 @@ public partial class MainWindow
     private bool CommitPreferences(SavedState next) => throw new NotImplementedException();
     private void AlignHomeNotice() => throw new NotImplementedException();
     private void ApplyPaletteResources() => throw new NotImplementedException();
-    private void SetContrastResource(string key, object value) => throw new NotImplementedException();
     private IBrush ParseColor(string value) => throw new NotImplementedException();
     private void HandleProbeProgress(int done) => throw new NotImplementedException();
-    private Task ImportAsync(string input) => throw new NotImplementedException();
     private void InitializeNetworkMonitoring() => throw new NotImplementedException();
     private void InitializeRouting() => throw new NotImplementedException();
-    private Task InstallApplicationUpdateAsync() => throw new NotImplementedException();
-    private Task PrepareOfferedUpdateAsync(string signedJson) => throw new NotImplementedException();
-    private void RefreshOfferedUpdateButtons() => throw new NotImplementedException();
-    private Task RefreshSavedSubscriptionAsync() => throw new NotImplementedException();
-    private Task RestartElevatedAsync(bool connect) => throw new NotImplementedException();
     private static string ResultLabels(string value) => throw new NotImplementedException();
-    private void SetUpdateBusy(bool value) => throw new NotImplementedException();
     private void UpdateCompactHome() => throw new NotImplementedException();
     private void UpdateConnectionFlag() => throw new NotImplementedException();
-    private void UpdateDeliveryUi() => throw new NotImplementedException();
     private void UpdateWelvifenHome() => throw new NotImplementedException();
     private void ToggleRowFavorite(object? sender, RoutedEventArgs e) => throw new NotImplementedException();
 }
