@@ -722,7 +722,7 @@ namespace CompiledAvaloniaXaml;
         /// captured when the styles were populated.
         /// </summary>
         private static Func<IServiceProvider?, object?> Deferred(Func<IServiceProvider, object> build, IServiceProvider serviceProvider)
-            => _ => build(serviceProvider);
+            => _ => Result(build(serviceProvider));
 
         private static Selector ContentPart(Selector selector)
             => selector.Template().OfType<ContentPresenter>().Name("PART_ContentPresenter");

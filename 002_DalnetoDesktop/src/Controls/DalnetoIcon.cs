@@ -22,6 +22,9 @@ public class DalnetoIcon : Control
         ["download"] = "M12 3V15M6.5 9.5L12 15L17.5 9.5M4 20.5H20",
         ["plus"] = "M12 4V20M4 12H20",
         ["shield"] = "M12 2.5L20 5.5V11.5C20 16.5 16.6 20.2 12 21.5C7.4 20.2 4 16.5 4 11.5V5.5Z",
+        ["system"] = "M3.5 4.5H20.5V15.5H3.5ZM9 20H15M12 15.5V20",
+        ["sun"] = "M12 8A4 4 0 1 1 12 16A4 4 0 1 1 12 8ZM12 2.5V4.5M12 19.5V21.5M2.5 12H4.5M19.5 12H21.5M5.3 5.3L6.7 6.7M17.3 17.3L18.7 18.7M5.3 18.7L6.7 17.3M17.3 6.7L18.7 5.3",
+        ["moon"] = "M20 14.5A8.5 8.5 0 1 1 9.5 4A7 7 0 0 0 20 14.5Z",
     };
 
     static DalnetoIcon() => AffectsRender<DalnetoIcon>(KindProperty, FilledProperty, StrokeProperty);
