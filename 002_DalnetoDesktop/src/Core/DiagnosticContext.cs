@@ -1,11 +1,6 @@
-using System.Diagnostics;
-using System.Globalization;
-using System.Net;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace Dalneto.Core;
 
+/// <summary>The connection settings a report describes: mode and state names, how many servers, and two switches.</summary>
 public sealed record DiagnosticContext(string Mode, string State, int ServerCount, bool AutoRecover, bool AutomaticUpdates)
 {
 }

@@ -59,8 +59,9 @@ public sealed partial class DiagnosticJournal
             {
                 Directory.CreateDirectory(directory);
                 Write(Path.Combine(directory, JournalFile), events);
+                writeFailed = false;
             }
-            catch (Exception failure) when (failure is IOException or UnauthorizedAccessException) { }
+            catch (Exception failure) when (failure is IOException or UnauthorizedAccessException) { writeFailed = true; }
         }
     }
 

@@ -1,11 +1,6 @@
-using System.Diagnostics;
-using System.Globalization;
-using System.Net;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace Dalneto.Core;
 
+/// <summary>The user's consent to automatic reports, given to one endpoint at one time.</summary>
 public sealed record ReportConsent(string Endpoint, DateTimeOffset GrantedAt)
 {
 }

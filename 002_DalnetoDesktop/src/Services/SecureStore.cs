@@ -51,13 +51,13 @@ public sealed class SecureStore
         if (!Enum.IsDefined(state.Theme) || !Enum.IsDefined(state.Palette) || !Enum.IsDefined(state.Mode) ||
             state.SchemaVersion != 1 || state.Servers is null || state.Servers.Count > 1000)
             throw new ProfileException(L10n.Text("Неподдерживаемый или повреждённый профиль."));
-        if (state.ControlEndpoint is not null)
+        if (state.ControlEndpoint is { Length: > 0 })
         {
             ControlClient.ValidateEndpoint(state.ControlEndpoint);
             if (!ControlClient.IsToken(state.ControlToken) || !Guid.TryParseExact(state.ControlDeviceId, "N", out _))
                 throw new ProfileException(L10n.Text("Некорректные настройки поддержки."));
         }
-        else if (state.ControlToken is not null || state.ControlDeviceId is not null)
+        else if (state.ControlToken is { Length: > 0 } || state.ControlDeviceId is { Length: > 0 })
             throw new ProfileException(L10n.Text("Некорректные настройки поддержки."));
         if (state.FavoriteIds is null || state.FavoriteIds.Count > 1000)
             throw new ProfileException(L10n.Text("Некорректное избранное."));
