@@ -1,7 +1,7 @@
 using System.IO.Compression;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Runtime.InteropServices;
 
 namespace Dalneto.Core;
 
@@ -15,7 +15,7 @@ public sealed partial class DiagnosticJournal
         Converters = { new JsonStringEnumConverter() },
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     };
-    // Set by the last write of journal.jsonl (Record, Clear): false once one has failed.
+    // Whether the last write to the folder (Record, Clear) failed.
     private bool writeFailed;
 
     /// <summary>
