@@ -42,8 +42,8 @@ public partial class App
         internal static object Build_26(IServiceProvider sp) => Solid(0xFFA9BFD0); // DalnetoHeroMuted, light
         internal static object Build_27(IServiceProvider sp) => Solid(0xFF2A5277); // DalnetoHeroRing, light
         internal static object Build_28(IServiceProvider sp) => Solid(0xFF3A6A91); // DalnetoHeroRingInner, light
-        internal static object Build_29(IServiceProvider sp) => Solid(0xFF183A5A); // DalnetoPower, light
-        internal static object Build_30(IServiceProvider sp) => Solid(0xFF3C6C92); // DalnetoPowerBorder, light
+        internal static object Build_29(IServiceProvider sp) => Solid(0xFFF4F8FA); // DalnetoPower, light
+        internal static object Build_30(IServiceProvider sp) => Solid(0xFF9FB9CC); // DalnetoPowerBorder, light
         internal static object Build_31(IServiceProvider sp) => Solid(0xFF2FD8E4); // DalnetoPowerConnected, light
         internal static object Build_32(IServiceProvider sp) => Solid(0xFF8CF2F8); // DalnetoPowerConnectedBorder, light
         internal static object Build_33(IServiceProvider sp) => Solid(0xFFD3E0E5); // DalnetoProgressTrack, light

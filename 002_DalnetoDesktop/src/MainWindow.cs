@@ -565,7 +565,7 @@ public partial class MainWindow : Window
     public MainWindow() : this(new SecureStore()) { }
 
     public MainWindow(SecureStore storage) : this(storage, new VpnEngine(), () => new VpnEngine(),
-        () => VpnEngine.CanUseTun, VpnEngine.FindActiveTunnel,
+        () => VpnEngine.IsAdministrator || VpnEngine.CanUseTun, VpnEngine.FindActiveTunnel,
         () => new SubscriptionClient())
     {
         // These initialisers run after the chained constructor, so the fields it sets are already

@@ -1,18 +1,21 @@
-using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
 
 namespace Dalneto.Desktop;
 
-/// <summary>The built-in brand icon; a blank placeholder (a rounded square in the accent colour) until the art is supplied.</summary>
+/// <summary>The built-in brand icon; a blank placeholder (a rounded square in the Fill brush, the accent in the window) until the art is supplied.</summary>
 public class BrandMark : Control
 {
+    public static readonly StyledProperty<IBrush?> FillProperty = AvaloniaProperty.Register<BrandMark, IBrush?>(nameof(Fill));
+
+    static BrandMark() => AffectsRender<BrandMark>(FillProperty);
+
+    public IBrush? Fill { get => GetValue(FillProperty); set => SetValue(FillProperty, value); }
+
     public override void Render(DrawingContext context)
     {
-        var brush = this.TryFindResource("DalnetoAccent", ActualThemeVariant, out var value) && value is IBrush accent ? accent : Brushes.SteelBlue;
         var side = Math.Min(Bounds.Width, Bounds.Height);
-        context.DrawRectangle(brush, null, new Rect(0, 0, side, side), side / 4, side / 4);
+        context.DrawRectangle(Fill ?? Brushes.SteelBlue, null, new Rect(0, 0, side, side), side / 4, side / 4);
     }
 }
