@@ -1,13 +1,9 @@
-using System.Diagnostics;
-using System.Globalization;
-using System.Net;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace Dalneto.Core;
 
+/// <summary>The captive-portal check's finding and, for a portal, its sign-in page when one is known.</summary>
 public record PortalResult
 {
     public PortalStatus Status { get; init; }
+    /// <summary>An http(s) address of the portal's sign-in page, or null.</summary>
     public Uri? SignIn { get; init; }
 }
