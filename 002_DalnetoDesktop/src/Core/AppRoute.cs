@@ -1,11 +1,4 @@
-using System.Diagnostics;
-using System.Globalization;
-using System.Net;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace Dalneto.Core;
 
-public sealed record AppRoute(string Path, RouteAction Action)
-{
-}
+/// <summary>A rule for one application, by the full path of its executable (TUN mode only).</summary>
+public sealed record AppRoute(string Path, RouteAction Action);

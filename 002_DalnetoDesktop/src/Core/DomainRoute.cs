@@ -1,11 +1,4 @@
-using System.Diagnostics;
-using System.Globalization;
-using System.Net;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace Dalneto.Core;
 
-public sealed record DomainRoute(string Domain, RouteAction Action)
-{
-}
+/// <summary>A rule for a domain and its subdomains; Domain is normalised by NetworkPolicy.NormalizeDomain.</summary>
+public sealed record DomainRoute(string Domain, RouteAction Action);

@@ -1,13 +1,12 @@
-using System.Diagnostics;
-using System.Globalization;
-using System.Net;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace Dalneto.Core;
 
+/// <summary>
+/// What a domain or application rule does with matching traffic. The order is the order of the
+/// Routes page's action selectors (index 0 is the default: through the VPN).
+/// </summary>
 public enum RouteAction
 {
-    Block,
+    Proxy,
     Direct,
+    Block,
 }
