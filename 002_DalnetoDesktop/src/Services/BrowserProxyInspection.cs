@@ -91,7 +91,7 @@ public static partial class BrowserProxyInspection
         }
         foreach (var (browser, roots, name) in new[] { ("Firefox", firefox, "prefs.js"), ("Chromium", chromium, "Preferences") })
             foreach (var root in roots.Where(Directory.Exists))
-                foreach (var profile in Directory.EnumerateDirectories(root))
+                foreach (var profile in Directory.EnumerateDirectories(root).Order(StringComparer.Ordinal))
                     if (File.Exists(Path.Combine(profile, name)))
                         yield return (browser == "Chromium" ? BrowserName(root) : browser, Path.Combine(profile, name));
     }

@@ -69,6 +69,31 @@ public sealed class ProxyConnectionTests(ProviderFixture provider)
     }
 
     [Fact]
+    public async Task SwitchingServerProbesBesideTheLiveConnectionAndRecoversTheOldRoute()
+    {
+        var before = ProviderFixture.Gsettings(Mode);
+        await using var engine = Engine();
+        await engine.ConnectAsync(provider.Profiles["vless"], false, false, systemProxy: true);
+        // The probe runs on its own engine while the live connection and its lease stay up.
+        await using (var probe = Engine())
+        {
+            await probe.ConnectAsync(provider.Profiles["trojan"], false, false, systemProxy: false);
+            Assert.Equal(ConnectionState.Connected, probe.State);
+        }
+        Assert.Equal(ConnectionState.Connected, engine.State);
+        Assert.Equal(engine.HttpProxyPort.ToString(), ProviderFixture.Gsettings("org.gnome.system.proxy.http port"));
+
+        await engine.DisconnectAsync();
+        var broken = provider.Profiles["trojan"] with { Credential = "wrong" };
+        await Assert.ThrowsAsync<ProfileException>(() => engine.ConnectAsync(broken, false, false, systemProxy: true));
+        Assert.Equal(ConnectionState.Error, engine.State);
+        Assert.Equal(before, ProviderFixture.Gsettings(Mode));
+        await engine.ConnectAsync(provider.Profiles["vless"], false, false, systemProxy: true);
+        Assert.Equal(ConnectionState.Connected, engine.State);
+        Assert.Equal(engine.HttpProxyPort.ToString(), ProviderFixture.Gsettings("org.gnome.system.proxy.http port"));
+    }
+
+    [Fact]
     public async Task AStoppedEngineEndsTheSessionWithError()
     {
         await using var engine = Engine(interval: TimeSpan.FromMilliseconds(200));
