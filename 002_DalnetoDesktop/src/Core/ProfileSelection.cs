@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Globalization;
-using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -8,5 +5,15 @@ namespace Dalneto.Core;
 
 public static class ProfileSelection
 {
-    public static bool IsNativeAutomatic(ServerProfile profile) => throw new NotImplementedException();
+    /// <summary>
+    /// True for a provider Xray document that balances between its servers by itself: measuring
+    /// it tells nothing about one server, so automatic selection prefers the other candidates.
+    /// </summary>
+    public static bool IsNativeAutomatic(ServerProfile profile)
+    {
+        if (!profile.IsXrayJson || string.IsNullOrEmpty(profile.XrayJson)) return false;
+        try { return JsonNode.Parse(profile.XrayJson)?["routing"]?["balancers"] is JsonArray { Count: > 0 }; }
+        catch (JsonException) { return false; }
+        catch (InvalidOperationException) { return false; }
+    }
 }

@@ -13,13 +13,16 @@ public sealed record ServerProfile
     public string Name { get; init; } = "";
     /// <summary>The name as shown in lists: the name, or host:port when the link has none.</summary>
     public string DisplayName { get; init; } = "";
-    /// <summary>The title of the group (the provider's list) the row is shown under.</summary>
+    /// <summary>The name as shown in short lists such as the tray menu: the name with its flag.</summary>
     public string ListTitle { get; init; } = "";
     /// <summary>Two-letter country code, upper case, or empty when unknown.</summary>
     public string CountryCode { get; init; } = "";
     public string Description { get; init; } = "";
+    /// <summary>Set only on the copies the server list shows; the favourites live in SavedState.</summary>
+    [JsonIgnore]
     public bool IsFavorite { get; init; }
     /// <summary>The last measured round trip in milliseconds, -1 for no answer, null before a check.</summary>
+    [JsonIgnore]
     public int? MeasuredLatency { get; init; }
 
     /// <summary>vless, vmess, trojan or shadowsocks; "xray" for a provider JSON document.</summary>

@@ -1,17 +1,12 @@
-using System.Diagnostics;
-using System.Globalization;
-using System.Net;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace Dalneto.Core;
 
+/// <summary>A subscription's text without its metadata lines, and the metadata (see SubscriptionMetadata.Read).</summary>
 public record SubscriptionEnvelope
 {
     public DateTimeOffset? ExpiresAt { get; init; }
     public long? TotalBytes { get; init; }
     public long? UsedBytes { get; init; }
-    public string Content { get; init; }
+    public string Content { get; init; } = "";
     public string? ChannelUrl { get; init; }
     public string? LogoUrl { get; init; }
     public string? ProviderMessage { get; init; }

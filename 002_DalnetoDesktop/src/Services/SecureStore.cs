@@ -43,7 +43,7 @@ public sealed class SecureStore
     private static SavedState Validate(SavedState state)
     {
         state = ValidateExtensions(state);
-        if (state.SuppressedUpdateVersion is { } suppressed &&
+        if (state.SuppressedUpdateVersion is { Length: > 0 } suppressed &&
             (suppressed.Length > 32 || !Version.TryParse(suppressed, out _)))
             throw new ProfileException(L10n.Text("Неподдерживаемый или повреждённый профиль."));
         if (state.AutomaticReportConsent is { } consent)
@@ -51,13 +51,13 @@ public sealed class SecureStore
         if (!Enum.IsDefined(state.Theme) || !Enum.IsDefined(state.Palette) || !Enum.IsDefined(state.Mode) ||
             state.SchemaVersion != 1 || state.Servers is null || state.Servers.Count > 1000)
             throw new ProfileException(L10n.Text("Неподдерживаемый или повреждённый профиль."));
-        if (state.ControlEndpoint is not null)
+        if (!string.IsNullOrEmpty(state.ControlEndpoint))
         {
             ControlClient.ValidateEndpoint(state.ControlEndpoint);
             if (!ControlClient.IsToken(state.ControlToken) || !Guid.TryParseExact(state.ControlDeviceId, "N", out _))
                 throw new ProfileException(L10n.Text("Некорректные настройки поддержки."));
         }
-        else if (state.ControlToken is not null || state.ControlDeviceId is not null)
+        else if (!string.IsNullOrEmpty(state.ControlToken) || !string.IsNullOrEmpty(state.ControlDeviceId))
             throw new ProfileException(L10n.Text("Некорректные настройки поддержки."));
         if (state.FavoriteIds is null || state.FavoriteIds.Count > 1000)
             throw new ProfileException(L10n.Text("Некорректное избранное."));

@@ -1,10 +1,9 @@
-using System.Diagnostics;
-using Avalonia.Controls;
 using Dalneto.Core;
 
 namespace Dalneto.Desktop.Services;
 
-public class SubscriptionRequestException : Exception
+/// <summary>The provider refused the request; RetryAt is the time its Retry-After header named, if any.</summary>
+public class SubscriptionRequestException(string message, DateTimeOffset? retryAt = null) : ProfileException(message)
 {
-    public DateTimeOffset? RetryAt => throw new NotImplementedException();
+    public DateTimeOffset? RetryAt { get; } = retryAt;
 }
