@@ -48,3 +48,22 @@ public class FoundationTests
         Assert.Equal((ProductIdentity.BuiltInAppId, "Welvifen"), (ProductIdentity.Current.AppId, ProductIdentity.Current.Name));
     }
 }
+
+public class StartupEntryTests
+{
+    [Fact]
+    public void StartAtLoginWritesAndRemovesTheAutostartEntry()
+    {
+        var config = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        try
+        {
+            var entry = Path.Combine(config, "autostart", "welvifen.desktop");
+            StartupRegistration.Set(true);
+            Assert.Contains($"Exec=\"{Environment.ProcessPath}\" --startup", File.ReadAllText(entry));
+            StartupRegistration.Set(false);
+            Assert.False(File.Exists(entry));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null); Directory.Delete(config, true); }
+    }
+}
