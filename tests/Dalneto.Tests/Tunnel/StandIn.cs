@@ -20,18 +20,7 @@ internal sealed class StandIn : IDisposable
         Port = int.Parse(line.Split(' ')[1]);
     }
 
-    public static string Stubs => Environment.GetEnvironmentVariable("WELVIFEN_STUBS") is { Length: > 0 } stubs ? stubs
-        : Path.Combine(Root, "stubs");
-
-    public static string Root
-    {
-        get
-        {
-            var directory = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(directory.FullName, "Dalneto.sln"))) directory = directory.Parent!;
-            return directory.FullName;
-        }
-    }
+    private static string Stubs => Path.Combine(Engine.ProviderFixture.Repository, "stubs");
 
     public void Dispose()
     {

@@ -92,7 +92,7 @@ public sealed class TunnelConnectTests
     private static bool InOwnNamespace([System.Runtime.CompilerServices.CallerMemberName] string test = "")
     {
         if (Environment.GetEnvironmentVariable(Inside) is { Length: > 0 }) return false;
-        var name = $"welvifen-test-{Environment.ProcessId}-{test.Length}";
+        var name = "welvifen-test-" + Guid.NewGuid().ToString("N")[..8];
         Ip("netns", "add", name);
         try
         {
