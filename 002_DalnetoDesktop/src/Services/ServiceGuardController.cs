@@ -1,13 +1,57 @@
-using System.Diagnostics;
-using Avalonia.Controls;
+using System.ComponentModel;
 using Dalneto.Core;
 
 namespace Dalneto.Desktop.Services;
 
-public class ServiceGuardController : IGuardController
+/// <summary>
+/// The kill switch as the desktop program sees it: on Windows the network service, which runs as
+/// SYSTEM, changes the WFP filters of WindowsGuard. Other systems have no such guard; it reads Off.
+/// </summary>
+public sealed class ServiceGuardController : IGuardController
 {
-    public GuardState ReadState() => throw new NotImplementedException();
-    public void Disable() => throw new NotImplementedException();
-    public void Enable() => throw new NotImplementedException();
-    public void RefreshTunnel() => throw new NotImplementedException();
+    private static readonly TimeSpan CallTimeout = TimeSpan.FromSeconds(20);
+
+    public GuardState ReadState()
+    {
+        if (!OperatingSystem.IsWindows()) return GuardState.Off;
+        try
+        {
+            // Without the service the filters are read directly, which Windows allows an elevated
+            // program; otherwise the state is unknown.
+            return State(NetworkServiceClient.Available ? Call(ServiceRequest.GuardState).Guard : new WindowsGuard(null!, null!).ReadState());
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or TimeoutException
+            or OperationCanceledException or ProfileException or Win32Exception)
+        {
+            return GuardState.Unavailable;
+        }
+    }
+
+    public void Enable() => Call(ServiceRequest.GuardEnable);
+
+    public void Disable()
+    {
+        // Without the service an elevated program removes the filters itself, as --disable-guard does.
+        if (OperatingSystem.IsWindows() && !NetworkServiceClient.Available) new WindowsGuard(null!, null!).Disable();
+        else Call(ServiceRequest.GuardDisable);
+    }
+
+    public void RefreshTunnel() => Call(ServiceRequest.GuardRefresh);
+
+    internal static GuardState State(TunnelPhase? phase) => phase switch
+    {
+        TunnelPhase.Idle => GuardState.Off,
+        TunnelPhase.Armed => GuardState.Armed,
+        TunnelPhase.Attached => GuardState.Attached,
+        TunnelPhase.Partial => GuardState.Partial,
+        _ => GuardState.Unavailable,
+    };
+
+    private static ServiceResponse Call(string command)
+    {
+        if (!NetworkServiceClient.Available)
+            throw new ProfileException(L10n.Text("Kill Switch работает через сетевую службу Welvifen. Установите её в настройках доступа к TUN."));
+        using var timeout = new CancellationTokenSource(CallTimeout);
+        return NetworkServiceClient.CallAsync(new ServiceRequest(command), timeout.Token).GetAwaiter().GetResult();
+    }
 }
