@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using Dalneto.Core;
+using Microsoft.Win32;
 
 namespace Dalneto.Desktop.Services;
 
@@ -16,9 +17,12 @@ public sealed class ServiceGuardController : IGuardController
         if (!OperatingSystem.IsWindows()) return GuardState.Off;
         try
         {
+            if (NetworkServiceClient.Available) return State(Call(ServiceRequest.GuardState).Guard);
             // Without the service the filters are read directly, which Windows allows an elevated
-            // program; otherwise the state is unknown.
-            return State(NetworkServiceClient.Available ? Call(ServiceRequest.GuardState).Guard : new WindowsGuard(null!, null!).ReadState());
+            // program. Only the service turns the guard on, and removing it turns it off, so with
+            // no service installed the guard is off.
+            try { return State(new WindowsGuard(null!, null!).ReadState()); }
+            catch (Win32Exception) when (!ServiceInstalled) { return GuardState.Off; }
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or TimeoutException
             or OperationCanceledException or ProfileException or Win32Exception)
@@ -37,6 +41,15 @@ public sealed class ServiceGuardController : IGuardController
     }
 
     public void RefreshTunnel() => Call(ServiceRequest.GuardRefresh);
+
+    private static bool ServiceInstalled
+    {
+        get
+        {
+            using var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\WelvifenNetworkService");
+            return key is not null;
+        }
+    }
 
     internal static GuardState State(TunnelPhase? phase) => phase switch
     {

@@ -116,7 +116,7 @@ internal sealed partial class ServiceHost
                     guard.Disable();
                     var owner = Path.Combine(ServiceTrust.StateRoot, "guard.json");
                     ServiceTrust.NoLinks(owner);
-                    File.Delete(owner);
+                    if (File.Exists(owner)) File.Delete(owner);
                     return new ServiceResponse { Guard = guard.ReadState() };
                 case ServiceRequest.GuardRefresh:
                     if (guard.ReadState() != TunnelPhase.Idle) guard.RefreshTunnel();
