@@ -9,7 +9,8 @@ public class WindowsTests
     private static readonly string Secret = new('a', 48);
 
     private static TunnelStartRequest Tunnel(int socks = 20000, string? password = null, IReadOnlyList<string>? servers = null)
-        => new(socks, password ?? Secret, 20001, Secret, servers ?? ["203.0.113.7"], false, false, true, null!);
+        => new(socks, password ?? Secret, 20001, Secret, servers ?? ["203.0.113.7"], false, false, true,
+            new NetworkPolicy { Domains = [new DomainRoute("example.org", RouteAction.Direct)] });
 
     [Fact]
     public async Task TunnelStartCrossesThePipeAsTheServiceReadsIt()
@@ -24,6 +25,7 @@ public class WindowsTests
         var tunnel = request.Tunnel!;
         Assert.Equal((20000, 20001, Secret, true, false), (tunnel.SocksPort, tunnel.ApiPort, tunnel.ProxyPassword, tunnel.BypassLan, tunnel.ProviderJson));
         Assert.Equal(["203.0.113.7"], tunnel.ServerAddresses);
+        Assert.Equal(new DomainRoute("example.org", RouteAction.Direct), Assert.Single(tunnel.Policy.Domains));
         Assert.Equal(TunnelPhase.Attached, response!.Guard);
         // The other end closing between messages ends the conversation quietly.
         Assert.Null(await ServicePipe.ReadAsync<ServiceResponse>(stream, default));
