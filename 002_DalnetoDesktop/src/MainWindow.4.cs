@@ -24,7 +24,7 @@ public partial class MainWindow
     {
         GuardStatus.Text = guardState switch
         {
-            GuardState.On => L10n.Text("Защита включена. Без VPN интернет заблокирован, даже после закрытия Dalneto."),
+            GuardState.Armed or GuardState.Attached => L10n.Text("Защита включена. Без VPN интернет заблокирован, даже после закрытия Dalneto."),
             GuardState.Partial => L10n.Text("Набор правил неполный. Восстановите защиту или отключите её."),
             GuardState.Unavailable => L10n.Text("Windows не предоставила доступ к состоянию защиты."),
             _ => L10n.Text("Kill Switch выключен.")
@@ -67,7 +67,7 @@ public partial class MainWindow
             guardState = await Task.Run(GuardController.ReadState);
             // Enable may return without throwing yet leave only part of the rules in place;
             // anything other than On is treated as a failure.
-            if (guardState != GuardState.On)
+            if (guardState is not (GuardState.Armed or GuardState.Attached))
             {
                 throw new ProfileException(L10n.Text("Windows не подтвердила все правила защиты."));
             }

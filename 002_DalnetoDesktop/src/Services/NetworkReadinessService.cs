@@ -26,8 +26,10 @@ public enum GuardState
     On,
     Partial,
     Unavailable,
+    /// <summary>The rules hold the network with no tunnel attached, as between two tunnels.</summary>
     Armed,
+    /// <summary>The rules hold the network and let the tunnel through.</summary>
     Attached,
-    EngineActive,
-    Reconnecting,
+    EngineActive = Attached,
+    Reconnecting = Armed,
 }
