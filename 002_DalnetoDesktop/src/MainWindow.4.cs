@@ -66,7 +66,7 @@ public partial class MainWindow
             await Task.Run(GuardController.Enable);
             guardState = await Task.Run(GuardController.ReadState);
             // Enable may return without throwing yet leave only part of the rules in place;
-            // anything other than On is treated as a failure.
+            // anything other than Armed or Attached is treated as a failure.
             if (guardState is not (GuardState.Armed or GuardState.Attached))
             {
                 throw new ProfileException(L10n.Text("Windows не подтвердила все правила защиты."));
