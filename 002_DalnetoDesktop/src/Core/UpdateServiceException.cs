@@ -1,12 +1,6 @@
-using System.Diagnostics;
-using System.Globalization;
-using System.Net;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace Dalneto.Core;
 
+/// <summary>The update host answered, but not with the asset asked for.</summary>
 public class UpdateServiceException(string message) : Exception(message)
 {
-
 }

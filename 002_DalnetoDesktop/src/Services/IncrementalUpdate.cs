@@ -119,6 +119,8 @@ public static class IncrementalUpdate
                             // counted, so progress still reaches 100%.
                             if (!completed.ContainsKey(chunk.Sha256)) total += chunk.DownloadBytes;
                         }
+                        // A block fetched above is already in the cache; only a local block that changed is fetched here.
+                        if (!File.Exists(Path.Combine(cache, chunk.DownloadSha256.ToLowerInvariant() + ".br")))
                         await transfer.DownloadAsync(UpdateChunks.BlobUri(archiveUrl, chunk), Path.Combine(cache, chunk.DownloadSha256.ToLowerInvariant() + ".br"), chunk.DownloadBytes, chunk.DownloadSha256, ct, (n, r) => Report(chunk, n, r));
                         data = await UpdateChunks.DecodeAsync(Path.Combine(cache, chunk.DownloadSha256.ToLowerInvariant() + ".br"), chunk, ct);
                     }

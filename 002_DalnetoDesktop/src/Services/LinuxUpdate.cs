@@ -9,7 +9,7 @@ namespace Dalneto.Desktop.Services;
 
 public static class LinuxUpdate
 {
-    public static string Bucket => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+    public static string Bucket => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
         ProductIdentity.StorageName, "updates-linux");
 
     public static bool Installed => Path.GetFullPath(AppContext.BaseDirectory).TrimEnd('/') == "/opt/welvifen"

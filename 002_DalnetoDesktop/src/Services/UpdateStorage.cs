@@ -360,6 +360,8 @@ public sealed class UpdateTransfer(HttpClient client, TimeSpan? idleTimeout = nu
                         throw new InvalidDataException("Invalid update asset digest");
                 }
                 File.Move(temp, destination, true);
+                // The final count, so a caller summing per-asset progress reaches its total.
+                progress?.Invoke(total, attempt);
                 return;
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
