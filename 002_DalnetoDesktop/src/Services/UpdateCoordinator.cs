@@ -238,6 +238,7 @@ public static class UpdateCoordinator
                 File.Delete(target);
             }
             UpdateStorage.State(workspace, "recovered");
+            File.Delete(Path.Combine(workspace, "completed"));
             File.Delete(recovery);
         }
         Start(state.Root, state.Root);
