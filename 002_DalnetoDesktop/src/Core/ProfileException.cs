@@ -1,12 +1,4 @@
-using System.Diagnostics;
-using System.Globalization;
-using System.Net;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace Dalneto.Core;
 
-public class ProfileException(string message) : Exception(message)
-{
-
-}
+/// <summary>A failure the user is shown: its message is already the localised text.</summary>
+public class ProfileException(string message) : Exception(message);

@@ -1,7 +1,3 @@
-using System.Diagnostics;
-using Avalonia.Controls;
-using Dalneto.Core;
-
 namespace Dalneto.Desktop.Services;
 
 public sealed record ConnectionUpdate(ConnectionState State, string Message)

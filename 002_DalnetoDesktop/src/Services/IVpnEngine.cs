@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using Avalonia.Controls;
 using Dalneto.Core;
 
 namespace Dalneto.Desktop.Services;

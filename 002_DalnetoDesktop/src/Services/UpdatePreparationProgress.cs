@@ -1,7 +1,3 @@
-using System.Diagnostics;
-using Avalonia.Controls;
-using Dalneto.Core;
-
 namespace Dalneto.Desktop.Services;
 
 public sealed record UpdatePreparationProgress(UpdatePreparationStage Stage, long Done, long Total, double BytesPerSecond, int? SecondsLeft = null)
