@@ -43,7 +43,7 @@ public sealed class SecureStore
     private static SavedState Validate(SavedState state)
     {
         state = ValidateExtensions(state);
-        if (state.SuppressedUpdateVersion is { } suppressed &&
+        if (state.SuppressedUpdateVersion is { Length: > 0 } suppressed &&
             (suppressed.Length > 32 || !Version.TryParse(suppressed, out _)))
             throw new ProfileException(L10n.Text("Неподдерживаемый или повреждённый профиль."));
         if (state.AutomaticReportConsent is { } consent)
