@@ -123,7 +123,7 @@ public partial class MainWindow : Window
             star.Bind(DalnetoIcon.FilledProperty, new ReflectionBinding("IsFavorite"));
             // The star's stroke follows the enclosing button's foreground, so style changes on the
             // button also recolour the icon.
-            star.Bind(DalnetoIcon.StrokeProperty, new ReflectionBinding("$parent[Button].Foreground"));
+            star.Bind(DalnetoIcon.StrokeProperty, new ReflectionBinding("Foreground") { Source = favorite });
             favorite.Content = star;
             grid.Children.Add(favorite);
 
