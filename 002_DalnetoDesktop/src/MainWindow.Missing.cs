@@ -1,6 +1,4 @@
 using System.Globalization;
-using System.Security.Cryptography;
-using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
@@ -56,16 +54,14 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The hash of the current saved copy of a profile (found by Id, automatic groups included), so a
-    /// measurement taken before the provider changed the server's settings no longer counts as fresh.
-    /// A profile that is gone hashes to "".
+    /// The hash (ServerMeasurement.Hash) of the current saved copy of a profile, found by Id with
+    /// automatic groups included, so a measurement taken before the provider changed the server no
+    /// longer counts as fresh. A profile that is gone hashes to "".
     /// </summary>
     private string profileHash(ServerProfile profile)
     {
         var current = saved.Servers.SelectMany(p => p.IsAutomatic ? p.Members.Prepend(p) : [p]).FirstOrDefault(p => p.Id == profile.Id);
-        if (current is null) return "";
-        var json = JsonSerializer.SerializeToUtf8Bytes(current with { IsFavorite = false, MeasuredLatency = null });
-        return Convert.ToHexString(SHA256.HashData(json));
+        return current is null ? "" : ServerMeasurement.Hash(current);
     }
 
     /// <summary>Saves the state and adopts it; a failed save keeps the previous state and says so.</summary>
@@ -200,12 +196,11 @@ public partial class MainWindow
         UpdateRoutingUi();
     }
 
-    private static string DnsName(DnsProfile profile) => profile.ToString() switch
+    private static string DnsName(DnsProfile profile) => profile switch
     {
-        "Provider" => L10n.Text("Как у провайдера"),
-        "System" => L10n.Text("Системный DNS"),
-        "Custom" => L10n.Text("Свой DNS"),
-        var name => name,
+        DnsProfile.System => L10n.Text("Как у провайдера или системы"),
+        DnsProfile.Custom => L10n.Text("Свой DNS"),
+        _ => profile.ToString(),
     };
 
     private static string ResultLabels(string value) => string.IsNullOrWhiteSpace(value) ? L10n.Text("нет ответа") : value;
@@ -297,6 +292,15 @@ public partial class MainWindow
         UpdateHomeProviders();
         ProviderPopup.IsOpen = !ProviderPopup.IsOpen;
     }
+
+    /// <summary>The offered release's change list, on the publisher's site (HTTPS only).</summary>
+    private void OpenUpdateChanges(object? sender, RoutedEventArgs e)
+    {
+        if (currentUpdateOffer?.Manifest.ChangelogUrl is { } url) OpenSupport(url);
+    }
+
+    /// <summary>Stops the running update check or download; the installed version stays.</summary>
+    private void CancelApplicationUpdate(object? sender, RoutedEventArgs e) => updateCancellation?.Cancel();
 
     /// <summary>Index 0 follows the device; a change is saved and applies fully after a restart.</summary>
     private void LanguageChanged(object? sender, SelectionChangedEventArgs e)
