@@ -163,19 +163,24 @@ public partial class MainWindow
         {
             if (closing || suspended) return;
             var current = await Task.Run(PhysicalNetworkMonitor.Fingerprint);
-            if (closing) return;
-            if (current is not null && current != physicalNetwork)
-            {
-                physicalNetwork = current;
-                if (wantsConnection && engine.State is ConnectionState.Connected or ConnectionState.Error) pendingNetworkChange = true;
-            }
-            if (!pendingNetworkChange || busy || resuming || suspended || switching) return;
-            pendingNetworkChange = false;
-            if (!wantsConnection || !saved.AutoRecover || engine.State is not (ConnectionState.Connected or ConnectionState.Error)) return;
-            DiagnosticJournal.Current.Record(DiagnosticCode.RecoveryAttempt, component: DiagnosticComponent.Desktop);
-            powerOperation = ResumeAsync(DropForNetworkChangeAsync(powerOperation), L10n.Text("смены сети"));
+            if (!closing) PhysicalNetworkObserved(current);
         });
         networkTimer.Start();
+    }
+
+    /// <summary>What the monitor does with each fingerprint it reads (null: the network could not be read).</summary>
+    internal void PhysicalNetworkObserved(string? current)
+    {
+        if (current is not null && current != physicalNetwork)
+        {
+            physicalNetwork = current;
+            if (wantsConnection && engine.State is ConnectionState.Connected or ConnectionState.Error) pendingNetworkChange = true;
+        }
+        if (!pendingNetworkChange || busy || resuming || suspended || switching) return;
+        pendingNetworkChange = false;
+        if (!wantsConnection || !saved.AutoRecover || engine.State is not (ConnectionState.Connected or ConnectionState.Error)) return;
+        DiagnosticJournal.Current.Record(DiagnosticCode.RecoveryAttempt, component: DiagnosticComponent.Desktop);
+        powerOperation = ResumeAsync(DropForNetworkChangeAsync(powerOperation), L10n.Text("смены сети"));
     }
 
     /// <summary>The route of the old network is torn down before the recovery connects again.</summary>

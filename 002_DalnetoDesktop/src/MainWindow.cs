@@ -311,9 +311,16 @@ public partial class MainWindow : Window
         IReadOnlyList<ServerMeasurement> results = cached;
         if (cached.Length != requiredIds.Count)
         {
-            results = await new ServerSelection(CreateProbe).MeasureAsync(candidates, ct,
-                (done, _) => AutoSelectionSummary.Text = Format(
-                    "Проверяется {0} из {1}…", done, requiredIds.Count));
+            // Progress comes from the probe workers: it is posted to the UI thread and dropped once
+            // the measurement is over.
+            var measuring = true;
+            try
+            {
+                results = await new ServerSelection(CreateProbe).MeasureAsync(candidates, ct,
+                    (done, _) => Dispatcher.UIThread.Post(() => { if (measuring) AutoSelectionSummary.Text = Format(
+                        "Проверяется {0} из {1}…", done, requiredIds.Count); }));
+            }
+            finally { measuring = false; }
             // The check runs right after the await, before the cache is touched, so stale results
             // never enter measurements.
             VerifyAutomaticScope(subscription, snapshot);
@@ -378,9 +385,7 @@ public partial class MainWindow : Window
         {
             var candidates = AutomaticCandidates();
             var results = await new ServerSelection(CreateProbe)
-                .MeasureAsync(candidates, action.Token,
-                    (done, total) => AutoSelectionSummary.Text = Format(
-                        "Проверяется {0} из {1}…", done, total));
+                .MeasureAsync(candidates, action.Token, ReportProgress);
             action.Token.ThrowIfCancellationRequested();
             VerifyAutomaticScope(before.ActiveSubscriptionId, snapshot);
             foreach (var profile in candidates) measurements.Remove(profile.Id);

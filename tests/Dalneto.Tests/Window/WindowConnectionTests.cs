@@ -54,16 +54,7 @@ public sealed class WindowConnectionTests(WindowSession app, WindowStandIns prov
 
     public void Dispose() => Directory.Delete(profile, true);
 
-    /// <summary>Pastes the stand-in's link on the Providers page and presses Add, as a user does.</summary>
-    private async Task<Desktop.MainWindow> OpenWithSubscription()
-    {
-        var window = Open(profile);
-        Click(window.SubscriptionNav!);
-        window.SubscriptionInput!.Text = provider.SubscriptionUrl;
-        Click(window.ImportButton!);
-        await Until(() => window.ServersList!.ItemCount > 0);
-        return window;
-    }
+    private Task<Desktop.MainWindow> OpenWithSubscription() => WindowSession.OpenWithSubscription(profile, provider.SubscriptionUrl);
 
     [Fact]
     public Task SubscriptionFromTheProviderFillsTheServerList() => app.Run(async () =>
