@@ -30,6 +30,16 @@ public sealed class WindowStandIns : IDisposable
         LinkCount = File.ReadAllLines(links).Count(l => l.Contains("://"));
     }
 
+    /// <summary>Pastes the stand-in's link on the Providers page and presses Add, as a user does.</summary>
+    public async Task<Desktop.MainWindow> Subscribe(Desktop.MainWindow window)
+    {
+        Click(window.SubscriptionNav!);
+        window.SubscriptionInput!.Text = SubscriptionUrl;
+        Click(window.ImportButton!);
+        await Until(() => window.ServersList!.ItemCount > 0);
+        return window;
+    }
+
     private int Start(params string[] arguments)
     {
         var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
@@ -54,16 +64,7 @@ public sealed class WindowConnectionTests(WindowSession app, WindowStandIns prov
 
     public void Dispose() => Directory.Delete(profile, true);
 
-    /// <summary>Pastes the stand-in's link on the Providers page and presses Add, as a user does.</summary>
-    private async Task<Desktop.MainWindow> OpenWithSubscription()
-    {
-        var window = Open(profile);
-        Click(window.SubscriptionNav!);
-        window.SubscriptionInput!.Text = provider.SubscriptionUrl;
-        Click(window.ImportButton!);
-        await Until(() => window.ServersList!.ItemCount > 0);
-        return window;
-    }
+    private Task<Desktop.MainWindow> OpenWithSubscription() => provider.Subscribe(Open(profile));
 
     [Fact]
     public Task SubscriptionFromTheProviderFillsTheServerList() => app.Run(async () =>
