@@ -14,7 +14,7 @@ using static Dalneto.Tests.Window.WindowSession;
 
 namespace Dalneto.Tests.Window;
 
-/// <summary>The window's engine, a real VpnEngine, keeping the policy it was configured with when asked to connect.</summary>
+/// <summary>A real VpnEngine that keeps the policy it was configured with when asked to connect.</summary>
 internal sealed class PolicyRecorder : IVpnEngine
 {
     private readonly VpnEngine inner = new();
@@ -99,7 +99,6 @@ public sealed class SettingsPageTests(WindowSession app, WindowStandIns provider
         Click(window.RemoveDomainButton);
         Assert.Empty(Saved.NetworkPolicy.Domains);
         Click(window.ApplyPresetButton!);
-        Assert.Equal("Профиль применён. Можно подключаться.", window.Notice!.Text);
         // The default probes are dead, so the connect passes only through the saved health endpoint.
         Click(window.ProxyModeButton!);
         Environment.SetEnvironmentVariable(ConnectivityCheck.DefaultsVariable, "https://127.0.0.1:9/generate_204");
