@@ -53,7 +53,7 @@ public class BrowserImportTests
         Assert.Throws<ProfileException>(() => QrImport.Decode([1, 2, 3]));
     }
 
-    static byte[] Png(string text)
+    internal static byte[] Png(string text)
     {
         var matrix = new QRCodeWriter().encode(text, BarcodeFormat.QR_CODE, 240, 240);
         using var bitmap = new SKBitmap(matrix.Width, matrix.Height);

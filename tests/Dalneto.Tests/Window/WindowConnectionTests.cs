@@ -14,6 +14,8 @@ public sealed class WindowStandIns : IDisposable
 {
     public readonly string SubscriptionUrl;
     public readonly int LinkCount;
+    /// <summary>The share links proxy.py wrote; subscription.py reads them again on every request.</summary>
+    public readonly string Links;
     private readonly string folder = Directory.CreateTempSubdirectory("welvifen-window-provider-").FullName;
     private readonly List<Process> processes = [];
 
@@ -22,7 +24,7 @@ public sealed class WindowStandIns : IDisposable
         var stubs = Path.Combine(ProviderFixture.Repository, "stubs");
         Environment.SetEnvironmentVariable("GSETTINGS_BACKEND", "keyfile");
         ProviderFixture.Run("bash", Path.Combine(stubs, "engines.sh"), Path.Combine(AppContext.BaseDirectory, "engines"));
-        var links = Path.Combine(folder, "links.txt");
+        var links = Links = Path.Combine(folder, "links.txt");
         var proxy = Start(Path.Combine(stubs, "provider", "proxy.py"), "--links", links);
         Environment.SetEnvironmentVariable(ConnectivityCheck.DefaultsVariable, $"https://127.0.0.1:{proxy}/generate_204");
         var subscription = Start(Path.Combine(stubs, "provider", "subscription.py"), "--links", links, "--token", "window");
@@ -30,7 +32,8 @@ public sealed class WindowStandIns : IDisposable
         LinkCount = File.ReadAllLines(links).Count(l => l.Contains("://"));
     }
 
-    private int Start(params string[] arguments)
+    /// <summary>Starts a stand-in that prints its port first; it ends with the fixture.</summary>
+    public int Start(params string[] arguments)
     {
         var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
         foreach (var argument in arguments) start.ArgumentList.Add(argument);
@@ -54,16 +57,7 @@ public sealed class WindowConnectionTests(WindowSession app, WindowStandIns prov
 
     public void Dispose() => Directory.Delete(profile, true);
 
-    /// <summary>Pastes the stand-in's link on the Providers page and presses Add, as a user does.</summary>
-    private async Task<Desktop.MainWindow> OpenWithSubscription()
-    {
-        var window = Open(profile);
-        Click(window.SubscriptionNav!);
-        window.SubscriptionInput!.Text = provider.SubscriptionUrl;
-        Click(window.ImportButton!);
-        await Until(() => window.ServersList!.ItemCount > 0);
-        return window;
-    }
+    private Task<Desktop.MainWindow> OpenWithSubscription() => WindowSession.OpenWithSubscription(profile, provider.SubscriptionUrl);
 
     [Fact]
     public Task SubscriptionFromTheProviderFillsTheServerList() => app.Run(async () =>

@@ -30,6 +30,17 @@ public sealed class WindowSession : IDisposable
         return window;
     }
 
+    /// <summary>Opens the window, pastes a subscription link on the Providers page and presses Add, as a user does.</summary>
+    public static async Task<MainWindow> OpenWithSubscription(string profile, string url)
+    {
+        var window = Open(profile);
+        Click(window.SubscriptionNav!);
+        window.SubscriptionInput!.Text = url;
+        Click(window.ImportButton!);
+        await Until(() => window.ServersList!.ItemCount > 0);
+        return window;
+    }
+
     public static void Click(Button button)
     {
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
