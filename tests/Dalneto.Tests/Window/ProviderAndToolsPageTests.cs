@@ -77,7 +77,7 @@ public sealed class ProviderAndToolsPageTests(WindowSession app, WindowStandIns 
         Click(window.ImportButton!);
         await Task.Delay(300);
         Click(window.CancelImportButton!);
-        await Until(() => !window.CancelImportButton.IsVisible, 10);
+        await Until(() => !window.CancelImportButton.IsVisible, 3);
         Assert.Equal("Загрузка отменена или истёк срок ожидания. Текущая подписка сохранена.", window.Notice!.Text);
         Assert.Equal(4, Library(window).Length);
         await Close(window);
@@ -156,22 +156,26 @@ public sealed class ProviderAndToolsPageTests(WindowSession app, WindowStandIns 
     {
         var port = provider.Start(Path.Combine(ProviderFixture.Repository, "stubs", "provider", "subscription.py"),
             "--links", provider.Links, "--token", "near", "--expire-days", "1.5", "--used-gb", "95");
-        // notify-send as the desktop has it, first on PATH: it writes down what it was asked to show.
+        // notify-send first on PATH: it writes down what it was asked to show, or, while "off" exists, marks it and fails.
         var bin = Directory.CreateDirectory(Path.Combine(profile, "bin")).FullName;
-        var sent = Path.Combine(bin, "sent");
-        File.WriteAllText(Path.Combine(bin, "notify-send"), $"#!/bin/sh\nprintf '%s|' \"$@\" >> '{sent}'\necho >> '{sent}'\n");
+        var (sent, off) = (Path.Combine(bin, "sent"), Path.Combine(bin, "off"));
+        File.WriteAllText(off, "");
+        File.WriteAllText(Path.Combine(bin, "notify-send"), $"#!/bin/sh\n[ -e '{off}' ] && echo >> '{off}' && exit 1\nprintf '%s|' \"$@\" >> '{sent}'\necho >> '{sent}'\n");
         File.SetUnixFileMode(Path.Combine(bin, "notify-send"), (UnixFileMode)0b111_101_101);
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
         try
         {
             var window = await OpenWithSubscription(profile, $"https://127.0.0.1:{port}/sub/near");
-            await Until(() => File.Exists(sent) && File.ReadAllLines(sent).Length == 2);
+            // A notice the desktop did not take is not counted as shown: the next check tries again.
+            Assert.True(new FileInfo(off).Length > 0 && !File.Exists(sent));
+            File.Delete(off);
+            Click(window.SettingsNav!);
+            Click(window.SaveNotificationsButton!);
             Assert.Equal([
                 "--app-name=Welvifen|Dalneto · Подписка|Подписка заканчивается через 2 дн.|",
                 "--app-name=Welvifen|Dalneto · Подписка|Остаток трафика подписки — меньше 10%.|"], File.ReadAllLines(sent));
             // Later checks (saving the preferences, the next start) stay quiet.
-            Click(window.SettingsNav!);
             Click(window.SaveNotificationsButton!);
             await Close(window);
             window = Open(profile);
