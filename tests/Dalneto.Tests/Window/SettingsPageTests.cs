@@ -69,7 +69,7 @@ public sealed class SettingsPageTests(WindowSession app, WindowStandIns provider
     {
         var health = Environment.GetEnvironmentVariable(ConnectivityCheck.DefaultsVariable)!;
         var engine = new PolicyRecorder();
-        var window = await provider.Subscribe(OpenWith(engine, true));
+        var window = await Subscribe(OpenWith(engine, true), provider.SubscriptionUrl);
         Click(window.RoutingNav!);
         foreach (var (domain, action) in new[] { ("LocalHost.", RouteAction.Block), ("example.org", RouteAction.Direct) })
         {
@@ -216,7 +216,7 @@ public sealed class SettingsPageTests(WindowSession app, WindowStandIns provider
     public Task AutoConnectOnLaunchAndTheTrayMenuDriveTheWindow() => app.Run(async () =>
     {
         var before = ProviderFixture.Gsettings("org.gnome.system.proxy mode");
-        var window = await provider.Subscribe(Open(profile));
+        var window = await OpenWithSubscription(profile, provider.SubscriptionUrl);
         Click(window.ProxyModeButton!);
         Click(window.SettingsNav!);
         window.AutoConnectOnLaunch!.IsChecked = true;
@@ -292,7 +292,7 @@ public sealed class SettingsPageTests(WindowSession app, WindowStandIns provider
         Assert.Equal(!LinuxPlatform.CanUseTun, window.AdminButton!.IsVisible);
         await CloseAsync(window);
 
-        window = await provider.Subscribe(OpenWith(new VpnEngine(), tunAccess: false));
+        window = await Subscribe(OpenWith(new VpnEngine(), tunAccess: false), provider.SubscriptionUrl);
         Assert.Equal((true, "Настроить доступ к TUN"), (window.AdminButton!.IsVisible, window.AdminButton.Content));
         Click(window.TunModeButton!);
         Click(window.PowerButton!);

@@ -30,6 +30,19 @@ public sealed class WindowSession : IDisposable
         return window;
     }
 
+    /// <summary>Opens the window, pastes a subscription link on the Providers page and presses Add, as a user does.</summary>
+    public static Task<MainWindow> OpenWithSubscription(string profile, string url) => Subscribe(Open(profile), url);
+
+    /// <summary>Pastes a subscription link on the Providers page of an open window and presses Add.</summary>
+    public static async Task<MainWindow> Subscribe(MainWindow window, string url)
+    {
+        Click(window.SubscriptionNav!);
+        window.SubscriptionInput!.Text = url;
+        Click(window.ImportButton!);
+        await Until(() => window.ServersList!.ItemCount > 0);
+        return window;
+    }
+
     public static void Click(Button button)
     {
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
