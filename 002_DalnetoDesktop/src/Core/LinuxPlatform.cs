@@ -20,20 +20,37 @@ public static class LinuxPlatform
     /// <summary>The file name of a bundled engine on this system.</summary>
     public static string Executable(string name) => OperatingSystem.IsWindows() ? name + ".exe" : name;
 
-    /// <summary>TUN needs CAP_NET_ADMIN: true when this process holds it in its effective set (root does).</summary>
+    /// <summary>
+    /// TUN needs /dev/net/tun and CAP_NET_ADMIN: held by this process (root), or granted to the
+    /// bundled sing-box file (setcap cap_net_admin+ep, see LINUX.md), which then opens the device.
+    /// </summary>
     public static bool CanUseTun
     {
         get
         {
-            if (!OperatingSystem.IsLinux()) return false;
+            if (!OperatingSystem.IsLinux() || !File.Exists("/dev/net/tun")) return false;
             try
             {
                 var line = File.ReadLines("/proc/self/status").FirstOrDefault(l => l.StartsWith("CapEff:", StringComparison.Ordinal));
-                return line is not null && (Convert.ToUInt64(line[7..].Trim(), 16) & (1UL << 12)) != 0;
+                if (line is not null && (Convert.ToUInt64(line[7..].Trim(), 16) & NetAdmin) != 0) return true;
             }
-            catch (IOException) { return false; }
+            catch (IOException) { }
+            return FileGrantsNetAdmin(Path.Combine(AppContext.BaseDirectory, "engines", "sing-box", Executable("sing-box")));
         }
     }
+
+    private const ulong NetAdmin = 1UL << 12;
+
+    /// <summary>Reads the file's capability attribute (vfs_cap_data: magic, then the low 32 bits of the permitted set).</summary>
+    internal static bool FileGrantsNetAdmin(string path)
+    {
+        var data = new byte[24];
+        var length = getxattr(path, "security.capability", data, data.Length);
+        return length >= 8 && (BitConverter.ToUInt32(data, 4) & NetAdmin) != 0;
+    }
+
+    [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
+    private static extern nint getxattr(string path, string name, byte[] value, nint size);
 
     /// <summary>
     /// Writes or removes the xdg desktop entry: with startup, the autostart entry that launches the

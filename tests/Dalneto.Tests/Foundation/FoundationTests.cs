@@ -67,3 +67,21 @@ public class StartupEntryTests
         finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null); Directory.Delete(config, true); }
     }
 }
+
+public class TunAccessTests
+{
+    [Fact]
+    public void TheCapabilityGrantedToTheEngineFileIsRead()
+    {
+        var engine = Path.GetTempFileName();
+        try
+        {
+            Assert.False(LinuxPlatform.FileGrantsNetAdmin(engine));
+            LinuxPlatform.Run("setcap", ["cap_net_admin+ep", engine]);
+            Assert.True(LinuxPlatform.FileGrantsNetAdmin(engine));
+            LinuxPlatform.Run("setcap", ["cap_net_raw+ep", engine]);
+            Assert.False(LinuxPlatform.FileGrantsNetAdmin(engine));
+        }
+        finally { File.Delete(engine); }
+    }
+}
