@@ -31,9 +31,11 @@ public sealed class WindowSession : IDisposable
     }
 
     /// <summary>Opens the window, pastes a subscription link on the Providers page and presses Add, as a user does.</summary>
-    public static async Task<MainWindow> OpenWithSubscription(string profile, string url)
+    public static Task<MainWindow> OpenWithSubscription(string profile, string url) => Subscribe(Open(profile), url);
+
+    /// <summary>Pastes a subscription link on the Providers page of an open window and presses Add.</summary>
+    public static async Task<MainWindow> Subscribe(MainWindow window, string url)
     {
-        var window = Open(profile);
         Click(window.SubscriptionNav!);
         window.SubscriptionInput!.Text = url;
         Click(window.ImportButton!);
