@@ -1,6 +1,4 @@
-using Avalonia.Controls;
 using Dalneto.Core;
-using Dalneto.Desktop.Services;
 
 namespace Dalneto.Desktop;
 

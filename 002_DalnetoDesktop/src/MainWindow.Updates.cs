@@ -1,4 +1,3 @@
-using Avalonia.Controls;
 using Dalneto.Core;
 using Dalneto.Desktop.Services;
 
