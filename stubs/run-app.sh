@@ -16,19 +16,19 @@ dotnet build 002_DalnetoDesktop -v q -nologo >/dev/null
 bash stubs/engines.sh "$out/engines"
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
-start() {  # start NAME COMMAND...: runs a stand-in and waits for its 'PORT <n>' line
+start() {  # start NAME COMMAND...: runs a stand-in in this shell, waits for its 'PORT <n>' line and sets $NAME to n
   local name="$1"; shift
   "$@" > "$state/$name.out" 2> "$state/$name.log" & pids+=($!)
   for _ in $(seq 100); do grep -q '^PORT ' "$state/$name.out" 2>/dev/null && break; sleep 0.1; done
-  awk '/^PORT /{print $2; exit}' "$state/$name.out"
+  printf -v "$name" '%s' "$(awk '/^PORT /{print $2; exit}' "$state/$name.out")"
 }
-proxy=$(start proxy python3 stubs/provider/proxy.py --links "$state/links.txt")
-subscription=$(start subscription python3 stubs/provider/subscription.py --links "$state/links.txt" --token demo)
-report=$(start report python3 stubs/report/server.py "$state/reports")
+start proxy python3 stubs/provider/proxy.py --links "$state/links.txt"
+start subscription python3 stubs/provider/subscription.py --links "$state/links.txt" --token demo
+start report python3 stubs/report/server.py "$state/reports"
 key=$(bash stubs/update-feed/keygen.sh)
 mkdir -p "$state/feed"
-feed=$(start feed /usr/bin/python3 stubs/update-feed/serve.py "$state/feed")
-network=$(start network python3 stubs/network/inspection.py)
+start feed /usr/bin/python3 stubs/update-feed/serve.py "$state/feed"
+start network python3 stubs/network/inspection.py
 cat > "$state/brand.json" <<JSON
 {"name": "Welvifen", "appId": "example.client.app", "reportUrl": "https://127.0.0.1:$report/reports",
  "updateUrl": "https://127.0.0.1:$feed/release.json", "publicKey": "$key"}

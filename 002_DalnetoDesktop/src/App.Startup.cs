@@ -65,7 +65,8 @@ public partial class App
         var quit = new NativeMenuItem(L10n.Text("Выход"));
         quit.Click += (_, _) => window.QuitFromTray();
         var menu = new NativeMenu { Items = { serversItem, toggle, show, new NativeMenuItemSeparator(), quit } };
-        // The server list is rebuilt whenever the menu is about to show, so it follows the window.
+        // The server list is rebuilt whenever the window's servers, selection or favourites change,
+        // and when the menu is about to show (the Linux tray exporter raises neither event).
         void Fill()
         {
             servers.Items.Clear();
@@ -79,6 +80,7 @@ public partial class App
         }
         menu.Opening += (_, _) => Fill();
         menu.NeedsUpdate += (_, _) => Fill();
+        window.TrayServersChanged += Fill;
         Fill();
         var tray = new TrayIcon { Icon = icon, ToolTipText = ProductIdentity.Current.Name, Menu = menu, IsVisible = true };
         tray.Clicked += (_, _) => window.ShowFromTray();

@@ -286,11 +286,9 @@ public partial class MainWindow : Window
                 await using var probe = CreateProbe();
                 using var deadline = CancellationTokenSource.CreateLinkedTokenSource(action.Token);
                 deadline.CancelAfter(TimeSpan.FromSeconds(3));
-                // A probe that times out or rejects the profile does not abort the switch by
-                // itself. Only a cancellation of the user's action token is rethrown; the
-                // deadline's own cancellation falls through and the switch goes ahead.
-                try { await probe.ConnectAsync(target, false, false, deadline.Token, systemProxy: false); }
-                catch (Exception exception) when (exception is ProfileException or OperationCanceledException) { action.Token.ThrowIfCancellationRequested(); }
+                // A probe that times out or rejects the profile ends the switch here, before the
+                // disconnect, as the user's own cancel does: the working connection stays up.
+                await probe.ConnectAsync(target, false, false, deadline.Token, systemProxy: false);
             }
             action.Token.ThrowIfCancellationRequested();
             Notice.Text = L10n.Text("Переключаем соединение…");

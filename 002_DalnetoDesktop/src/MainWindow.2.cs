@@ -378,6 +378,9 @@ public partial class MainWindow
         // opens.
         Opened += (_, _) =>
         {
+            // Opened is raised again each time the window comes back from the tray: one
+            // integration holds the hotkeys and the tray icon.
+            if (windowsIntegration != null) return;
             try
             {
                 windowsIntegration = new Services.WindowsIntegration(

@@ -315,6 +315,9 @@ public partial class MainWindow : Window
         saved.Servers.OrderByDescending(s => saved.FavoriteIds.Contains(s.Id)).Take(50)
             .Select(s => (s.Id, s.ListTitle, s.Id == saved.SelectedId)).ToArray();
 
+    /// <summary>Raised when the server list, the selection or the favourites change (UpdateFavorite).</summary>
+    internal event Action? TrayServersChanged;
+
     internal void SelectFromTray(string id)
     {
         if (!CanUseTrayServers) return;

@@ -7,7 +7,7 @@ public partial class MainWindow
     /// <summary>
     /// Shows where a support report goes: the support agent this device is paired with
     /// (SavedState.Control*, checked by SecureStore on load), or, unpaired, the file the user saves.
-    /// The pairing inputs show only while unpaired, the unlink button only while paired.
+    /// The pairing inputs and buttons stay hidden: no code pairs a device with support.
     /// </summary>
     private void UpdateDeliveryUi()
     {
@@ -17,9 +17,5 @@ public partial class MainWindow
             : L10n.Text("Устройство не привязано к службе поддержки. Сохраните отчёт в файл и приложите его к обращению.");
         ReportEndpoint.Text = linked ? L10n.Format("Служба поддержки: {0}", new Uri(saved.ControlEndpoint).Authority) : "";
         ReportEndpoint.IsVisible = linked;
-        ReportEndpointInput.IsVisible = !linked;
-        ReportCode.IsVisible = !linked;
-        LinkSupportButton.IsVisible = !linked;
-        UnlinkSupportButton.IsVisible = linked;
     }
 }

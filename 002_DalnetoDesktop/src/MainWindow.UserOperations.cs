@@ -49,7 +49,8 @@ public partial class MainWindow
         AutoSelectButton.Classes.Set("selected", saved.AutomaticSelection);
         Opened += (_, _) => {
             // Power events can arrive on another thread, so they are posted to the UI thread.
-            powerNotifications = new PowerNotifications(resume =>
+            // Opened comes again after each return from the tray; the registration is made once.
+            powerNotifications ??= new PowerNotifications(resume =>
                 Dispatcher.UIThread.Post(() => HandlePower(resume)));
             string? otherTunnel = activeTunnel();
             if (otherTunnel != null) ShowMessage(L10n.Text("Обнаружен другой VPN"), L10n.Format("Активен адаптер «{0}». Перед подключением TUN отключите другой VPN. Режим прокси может работать поверх него.", otherTunnel));
@@ -218,6 +219,7 @@ public partial class MainWindow
         // the accessible name keeps it.
         FavoriteButton.Content=new StackPanel{Orientation=Orientation.Horizontal,Spacing=7,Children={new DalnetoIcon{Kind="star",Width=16,Height=16,Stroke=Avalonia.Media.Brush.Parse("#F5BD32"),Opacity=favorite?1:.75},new TextBlock{Text=L10n.Text(favorite?"★  В избранном":"☆  В избранное").TrimStart('★','☆',' '),VerticalAlignment=VerticalAlignment.Center}}};
         AutomationProperties.SetName(FavoriteButton,L10n.Text(favorite?"★  В избранном":"☆  В избранное"));
+        TrayServersChanged?.Invoke();
     }
     private async void CheckAllServers(object? s, Avalonia.Interactivity.RoutedEventArgs e) {
         // A second press while probing cancels the check, so one button both starts and stops it.
@@ -238,7 +240,7 @@ public partial class MainWindow
             foreach (var item in results) measurements[item.Profile.Id] = item;
             Notice.Text = L10n.Format(
                 "Ответили {0} из {1}. Быстрые серверы подняты выше.",
-                results.Count(result => result.RemoteReachable),
+                results.Where(result => result.RemoteReachable).SelectMany(result => result.Profile.PhysicalServers).DistinctBy(server => server.Endpoint).Count(),
                 saved.Servers.SelectMany(server => server.PhysicalServers).DistinctBy(server => server.Endpoint).Count());
             FilterServers();
         } catch (OperationCanceledException) { Notice.Text = L10n.Text("Проверка остановлена."); }

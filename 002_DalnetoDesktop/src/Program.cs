@@ -138,9 +138,7 @@ internal static class Program
             try { BrowserImport.Parse(args[1]); pendingImport = args[1]; }
             catch { return; }
         }
-        // The Local\ prefix scopes the mutex to the current session, and the user name makes it
-        // per user, so one instance runs per user session.
-        using var appMutex = new Mutex(false, "Local\\" + ProductIdentity.StorageName + "-" + Environment.UserName);
+        using var appMutex = InstanceMutex();
         bool owns;
         // An elevated relaunch waits up to 15 seconds for the running instance to release the
         // mutex. Every other launch gives up at once.
@@ -202,6 +200,15 @@ internal static class Program
             appMutex.ReleaseMutex();
         }
     }
+
+    /// <summary>
+    /// One instance per user. On Windows the Local\ prefix scopes the mutex to the current session
+    /// and the user name makes it per user. On Linux .NET would scope a plain name to the Unix
+    /// session (a terminal, setsid, autostart), so the name is made per user across sessions.
+    /// </summary>
+    internal static Mutex InstanceMutex() => OperatingSystem.IsWindows()
+        ? new Mutex(false, "Local\\" + ProductIdentity.StorageName + "-" + Environment.UserName)
+        : new Mutex(false, ProductIdentity.StorageName + "-" + Environment.UserName, new NamedWaitHandleOptions { CurrentUserOnly = true, CurrentSessionOnly = false });
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
         .UsePlatformDetect()

@@ -63,7 +63,8 @@ public static class LinuxPlatform
         var path = startup
             ? Path.Combine(config, "autostart", ProductIdentity.StorageName.ToLowerInvariant() + ".desktop")
             : Path.Combine(data, "applications", ProductIdentity.StorageName.ToLowerInvariant() + "-import.desktop");
-        if (!enabled) { File.Delete(path); return; }
+        // Removing an entry that is not there (nor its folder) is success.
+        if (!enabled) { if (File.Exists(path)) File.Delete(path); return; }
         if (executable.Contains('"') || executable.Contains('\n')) throw new ArgumentException("Unsupported executable path.", nameof(executable));
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var name = ProductIdentity.Current.Name;

@@ -17,7 +17,7 @@ public static class WindowsInstallation
     {
         if (!OperatingSystem.IsWindows()) return 1;
         // The running program holds this per-user mutex (Program.Main); its files cannot go while it runs.
-        using (var instance = new Mutex(false, "Local\\" + ProductIdentity.StorageName + "-" + Environment.UserName))
+        using (var instance = Program.InstanceMutex())
         {
             bool free;
             try { free = instance.WaitOne(0); }

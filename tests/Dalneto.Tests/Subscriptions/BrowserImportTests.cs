@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Dalneto.Core;
 using Dalneto.Desktop;
 using Dalneto.Desktop.Services;
@@ -40,6 +41,46 @@ public class BrowserImportTests
             Assert.Equal(link, await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
             stop.Cancel();
             await listener.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+    }
+
+    /// <summary>
+    /// Runs the built program (the Welvifen beside the tests) from another Unix session, as another
+    /// terminal or autostart does, with its xdg folders under home and no display.
+    /// </summary>
+    internal static Process Launch(string home, params string[] arguments)
+    {
+        var start = new ProcessStartInfo("setsid") { ArgumentList = { "--wait", Path.Combine(AppContext.BaseDirectory, "Welvifen") } };
+        foreach (var argument in arguments) start.ArgumentList.Add(argument);
+        start.Environment["XDG_CONFIG_HOME"] = Path.Combine(home, "config");
+        start.Environment["XDG_DATA_HOME"] = Path.Combine(home, "data");
+        start.Environment.Remove("DISPLAY");
+        return Process.Start(start)!;
+    }
+
+    [Fact]
+    public void ALaunchFromAnotherSessionHandsItsLinkToTheInstanceRunningForThisUser()
+    {
+        var home = Directory.CreateTempSubdirectory("welvifen-launch-").FullName;
+        using var instance = Program.InstanceMutex();
+        Assert.True(instance.WaitOne(0));
+        try
+        {
+            using var stop = new CancellationTokenSource();
+            var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var listener = BrowserImport.ListenAsync(link => received.TrySetResult(link), stop.Token);
+            var link = "welvifen://import/" + Uri.EscapeDataString(Target + "/other-session");
+            using var launch = Launch(home, "--import", link);
+            Assert.True(launch.WaitForExit(30000));
+            Assert.Equal(0, launch.ExitCode);
+            Assert.Equal(link, received.Task.WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult());
+            stop.Cancel();
+            listener.Wait(TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            instance.ReleaseMutex();
+            Directory.Delete(home, true);
         }
     }
 

@@ -107,6 +107,52 @@ public sealed class ConnectionPageTests(WindowSession app, WindowStandIns provid
         await Close(window);
     });
 
+    /// <summary>A loopback port with no listener.</summary>
+    private static int DeadPort()
+    {
+        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    [Fact]
+    public Task SwitchingToADeadServerKeepsTheWorkingConnection() => app.Run(async () =>
+    {
+        var vless = File.ReadLines(provider.Links).First(l => l.StartsWith("vless://"));
+        var dead = System.Text.RegularExpressions.Regex.Replace(vless, @"@127\.0\.0\.1:\d+", $"@127.0.0.1:{DeadPort()}").Replace("#", "#Dead%20");
+        var window = await Subscribe(Open(profile), vless + "\n" + dead);
+        Click(window.ProxyModeButton!);
+        Click(window.PowerButton!);
+        await Until(() => window.TopState!.Text == "Подключено", 60);
+        var port = ProviderFixture.Gsettings("org.gnome.system.proxy.http port");
+
+        // The probe fails before the live route is touched: no disconnect, no reconnect.
+        window.ServersList!.SelectedItem = Rows(window).Single(r => r.Name.StartsWith("Dead"));
+        await Until(() => window.Notice!.Text == "Переключение отменено или новый сервер не ответил. Текущее соединение сохранено.", 30);
+        Assert.Equal(("Подключено", "'manual'", port), (window.TopState!.Text, ProviderFixture.Gsettings("org.gnome.system.proxy mode"),
+            ProviderFixture.Gsettings("org.gnome.system.proxy.http port")));
+        Assert.Equal(Rows(window).Single(r => !r.Name.StartsWith("Dead")).Id, new SecureStore(profile).Load().SelectedId);
+        Click(window.PowerButton!);
+        await Until(() => window.TopState!.Text == "Не подключено", 30);
+        await Close(window);
+    });
+
+    [Fact]
+    public Task ThePingCheckCountsTheServersOfABalancerOnce() => app.Run(async () =>
+    {
+        // Provider JSON whose balancer picks between two outbounds to the one live server: two members, one endpoint.
+        var vmess = System.Text.Json.JsonDocument.Parse(Convert.FromBase64String(File.ReadLines(provider.Links).First(l => l.StartsWith("vmess://"))[8..])).RootElement;
+        string Outbound(string tag) =>
+            $$$"""{"tag": "{{{tag}}}", "protocol": "vmess", "settings": {"vnext": [{"address": "127.0.0.1", "port": {{{vmess.GetProperty("port")}}}, "users": [{"id": "{{{vmess.GetProperty("id")}}}", "alterId": 0}]}]}}""";
+        var json = $$"""{"remarks": "Авто", "outbounds": [{{Outbound("proxy-a")}}, {{Outbound("proxy-b")}}], "routing": """ +
+            """{"balancers": [{"tag": "auto", "selector": ["proxy"]}], "rules": [{"network": "tcp,udp", "balancerTag": "auto"}]}}""";
+        var window = await Subscribe(Open(profile), json);
+        Click(window.CheckAllButton!);
+        await Until(() => window.Notice!.Text!.StartsWith("Ответили"), 120);
+        Assert.Equal("Ответили 1 из 1. Быстрые серверы подняты выше.", window.Notice!.Text);
+        await Close(window);
+    });
+
     [Fact]
     public Task ConnectionRecoversAfterADropASleepAndANetworkChange() => app.Run(async () =>
     {

@@ -143,6 +143,9 @@ public sealed class SettingsPageTests(WindowSession app, WindowStandIns provider
             var window = Open(profile);
             Click(window.ApplicationSupportButton!);
             Assert.Contains("ConnectionFailed", window.DiagnosticsPreview!.Text);
+            // No code pairs a device with support: only where a report goes shows.
+            Assert.False(window.ReportEndpointInput!.IsVisible || window.ReportCode!.IsVisible || window.LinkSupportButton!.IsVisible || window.UnlinkSupportButton!.IsVisible);
+            Assert.True(window.ReportDestination!.IsVisible);
             // The window's ReportSaver stands in for the platform's save dialog, as its contract says.
             var file = Path.Combine(profile, "report.zip");
             window.ReportSaver = async (name, bytes) => { await File.WriteAllBytesAsync(file, bytes); return name.EndsWith(".zip"); };
@@ -238,8 +241,12 @@ public sealed class SettingsPageTests(WindowSession app, WindowStandIns provider
         window.ToggleFromTray();
         await Until(() => window.TopState!.Text == "Не подключено", 30);
         var other = servers.First(s => !s.Selected);
+        // App refills the tray's server menu on this event, so its radio mark follows the selection.
+        var refills = 0;
+        window.TrayServersChanged += () => refills++;
         window.SelectFromTray(other.ID);
         Assert.Equal(other.ID, Saved.SelectedId);
+        Assert.True(refills > 0);
         window.ToggleFromTray();
         await Until(() => window.TopState!.Text == "Подключено", 60);
         Assert.Equal(other.Name, window.TrayServers().Single(s => s.Selected).Name);
@@ -258,6 +265,12 @@ public sealed class SettingsPageTests(WindowSession app, WindowStandIns provider
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
         try
         {
+            // --remove-startup with no autostart folder yet: nothing to remove is success.
+            using (var remove = Subscriptions.BrowserImportTests.Launch(profile, "--remove-startup"))
+            {
+                remove.WaitForExit();
+                Assert.Equal(0, remove.ExitCode);
+            }
             var window = Open(profile);
             Click(window.SettingsNav!);
             window.BrowserImportToggle!.IsChecked = true;
