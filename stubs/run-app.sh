@@ -4,7 +4,8 @@
 # It builds the program, lays out engines/ (stubs/engines.sh), starts the provider (proxy.py and
 # subscription.py), the report endpoint, the update feed and the network-check services on
 # 127.0.0.1, writes a brand file that points the program at them, starts Xvfb when there is no
-# display, and runs the program. The stand-ins stop when the program ends.
+# display, and runs the program. The stand-ins stop when the program ends, or after an update's
+# restart, when the version it started ends.
 set -euo pipefail
 root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 cd "$root"
@@ -44,3 +45,6 @@ fi
 echo "Subscription link for the Providers page: https://127.0.0.1:$subscription/sub/demo"
 echo "Publish an update: /usr/bin/python3 stubs/update-feed/publish.py <folder> <version> $state/feed --app-id example.client.app"
 "$out/Welvifen" "$@"
+# An update's restart ends the program and starts the new version in $out through a helper run from
+# the per-user update folder; the stand-ins stay while any of these still runs.
+while pgrep -f "^($out|${XDG_DATA_HOME:-$HOME/.local/share}/Welvifen)/.*Welvifen" >/dev/null; do sleep 1; done

@@ -28,7 +28,7 @@ public partial class MainWindow
         StateDot.Classes.Set("connecting", recovering || engine.State == ConnectionState.Connecting);
         // The state text above is computed from engine and recovery flags, not from value, so it
         // is correct even before busy is updated.
-        busy = value;
+        if (busy != value) { busy = value; TrayServersChanged?.Invoke(); }
         ManualSelectionButton.Content = L10n.Text("Вручную");
         ManualSelectionButton.IsVisible = saved.AutomaticSelection;
         ManualSelectionButton.IsEnabled = !value;

@@ -315,7 +315,8 @@ public partial class MainWindow : Window
         saved.Servers.OrderByDescending(s => saved.FavoriteIds.Contains(s.Id)).Take(50)
             .Select(s => (s.Id, s.ListTitle, s.Id == saved.SelectedId)).ToArray();
 
-    /// <summary>Raised when the server list, the selection or the favourites change (UpdateFavorite).</summary>
+    /// <summary>Raised when the server list, the selection or the favourites change (UpdateFavorite), and
+    /// when the busy state or the modal overlay changes what CanUseTrayServers answers.</summary>
     internal event Action? TrayServersChanged;
 
     internal void SelectFromTray(string id)
@@ -393,8 +394,12 @@ public partial class MainWindow : Window
 
     void InitializeLaunchBehavior()
     {
+        var launched = false;
         Opened += (_, _) =>
         {
+            // Opened comes again after each return from the tray; auto-connect belongs to the launch only.
+            if (launched) return;
+            launched = true;
             // Posted at background priority so auto-connect runs after the window has finished
             // opening and its first layout.
             Dispatcher.UIThread.Post(() =>

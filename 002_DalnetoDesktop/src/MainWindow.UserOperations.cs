@@ -49,10 +49,12 @@ public partial class MainWindow
         AutoSelectButton.Classes.Set("selected", saved.AutomaticSelection);
         Opened += (_, _) => {
             // Power events can arrive on another thread, so they are posted to the UI thread.
-            // Opened comes again after each return from the tray; the registration is made once.
+            // Opened comes again after each return from the tray; the registration and the other-VPN
+            // check (which would then find this program's own tunnel) are made once.
+            bool firstOpen = powerNotifications == null;
             powerNotifications ??= new PowerNotifications(resume =>
                 Dispatcher.UIThread.Post(() => HandlePower(resume)));
-            string? otherTunnel = activeTunnel();
+            string? otherTunnel = firstOpen ? activeTunnel() : null;
             if (otherTunnel != null) ShowMessage(L10n.Text("Обнаружен другой VPN"), L10n.Format("Активен адаптер «{0}». Перед подключением TUN отключите другой VPN. Режим прокси может работать поверх него.", otherTunnel));
             // Without sleep events on Windows, resume-triggered recovery cannot work, so the user
             // is told.
@@ -270,6 +272,7 @@ public partial class MainWindow
         ModalStatus.Text = "";
         ModalInput.Text = "";
         ModalOverlay.IsVisible = true;
+        TrayServersChanged?.Invoke();
         // Blocks the page behind the modal from input until CloseModal.
         MainContent.IsHitTestVisible = false;
         MainContent.IsEnabled = false;
@@ -287,6 +290,7 @@ public partial class MainWindow
     }
     private void CloseModal() {
         ModalOverlay.IsVisible = false;
+        TrayServersChanged?.Invoke();
         MainContent.IsHitTestVisible = true;
         MainContent.IsEnabled = true;
         ModalInput.Text = "";

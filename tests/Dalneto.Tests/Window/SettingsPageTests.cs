@@ -47,10 +47,10 @@ public sealed class SettingsPageTests(WindowSession app, WindowStandIns provider
     private SavedState Saved => new SecureStore(profile).Load();
 
     /// <summary>The window through the constructor App's one chains to, with the engine and the TUN access answer given.</summary>
-    private MainWindow OpenWith(IVpnEngine engine, bool tunAccess)
+    private MainWindow OpenWith(IVpnEngine engine, bool tunAccess, Func<string?>? activeTunnel = null)
     {
         var window = new MainWindow(new SecureStore(profile), engine, () => new VpnEngine(), () => tunAccess,
-            VpnEngine.FindActiveTunnel, () => new SubscriptionClient());
+            activeTunnel ?? VpnEngine.FindActiveTunnel, () => new SubscriptionClient());
         window.Show();
         Dispatcher.UIThread.RunJobs();
         return window;
@@ -236,23 +236,50 @@ public sealed class SettingsPageTests(WindowSession app, WindowStandIns provider
         Assert.Equal(Saved.SelectedId, servers.Single(s => s.Selected).ID);
         await CloseAsync(window);
         Assert.Equal("Подключено", window.TopState!.Text);
+        // App refills the tray's server menu on this event, each item enabled as CanUseTrayServers then says.
+        var enabled = new List<bool>();
+        window.TrayServersChanged += () => enabled.Add(window.CanUseTrayServers);
         window.ShowFromTray();
         Assert.True(window.IsVisible);
+        // Showing the window again is no new launch: auto-connect does not press the power button again.
+        await Task.Delay(500);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Подключено", window.TopState!.Text);
         window.ToggleFromTray();
-        await Until(() => window.TopState!.Text == "Не подключено", 30);
+        await Until(() => window.TopState!.Text == "Не подключено" && window.CanUseTrayServers, 30);
+        Assert.True(enabled.Last());
+        window.OpenAddForTest();
+        Assert.False(enabled.Last());
+        Click(window.ModalCancel!);
+        Assert.True(enabled.Last());
         var other = servers.First(s => !s.Selected);
-        // App refills the tray's server menu on this event, so its radio mark follows the selection.
-        var refills = 0;
-        window.TrayServersChanged += () => refills++;
+        enabled.Clear();
         window.SelectFromTray(other.ID);
         Assert.Equal(other.ID, Saved.SelectedId);
-        Assert.True(refills > 0);
+        Assert.NotEmpty(enabled);
         window.ToggleFromTray();
         await Until(() => window.TopState!.Text == "Подключено", 60);
         Assert.Equal(other.Name, window.TrayServers().Single(s => s.Selected).Name);
         window.QuitFromTray();
         await Until(() => !window.IsVisible);
         await Until(() => ProviderFixture.Gsettings("org.gnome.system.proxy mode") == before);
+    });
+
+    [Fact]
+    public Task AnotherVpnIsReportedWhenTheWindowFirstOpensNotOnItsReturnFromTheTray() => app.Run(async () =>
+    {
+        // In TUN mode the adapter found is the program's own once it has connected.
+        var window = OpenWith(new VpnEngine(), true, () => ProductIdentity.TunnelName);
+        Assert.Equal("Обнаружен другой VPN", window.ModalTitle!.Text);
+        Click(window.ModalAcknowledge!);
+        window.EnableTray();
+        window.CloseToTray!.IsChecked = true;
+        await CloseAsync(window);
+        window.ShowFromTray();
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(window.ModalOverlay!.IsVisible);
+        window.QuitFromTray();
+        await Until(() => !window.IsVisible);
     });
 
     [Fact]
