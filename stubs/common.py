@@ -4,7 +4,10 @@ import http.server, os, ssl, sys
 
 
 def serve(handler, port=0, tls=True):
-    server = http.server.ThreadingHTTPServer(("127.0.0.1", port), handler)
+    try:
+        server = http.server.ThreadingHTTPServer(("127.0.0.1", port), handler)
+    except OSError:  # the port asked for is taken: a free one, as with 0
+        server = http.server.ThreadingHTTPServer(("127.0.0.1", 0), handler)
     if tls:
         state = os.environ.get("WELVIFEN_STUB_STATE") or os.path.join(os.path.dirname(__file__), ".run")
         context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)

@@ -2,9 +2,9 @@
 # Starts the desktop program with the stand-ins of this folder (the README's run command):
 #   bash stubs/run-app.sh [program arguments]
 # It builds the program, lays out engines/ (stubs/engines.sh), starts the provider (proxy.py and
-# subscription.py), the report endpoint, the update feed and the network-check services on
-# 127.0.0.1, writes a brand file that points the program at them, starts Xvfb when there is no
-# display, and runs the program. The stand-ins stop when the program ends, or after an update's
+# subscription.py, with the same servers and subscription address as the last run), the report
+# endpoint, the update feed and the network-check services on 127.0.0.1, writes a brand file that
+# points the program at them, starts Xvfb when there is no display, and runs the program. The stand-ins stop when the program ends, or after an update's
 # restart, when the version it started ends.
 set -euo pipefail
 root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
@@ -23,8 +23,10 @@ start() {  # start NAME COMMAND...: runs a stand-in in this shell, waits for its
   for _ in $(seq 100); do grep -q '^PORT ' "$state/$name.out" 2>/dev/null && break; sleep 0.1; done
   printf -v "$name" '%s' "$(awk '/^PORT /{print $2; exit}' "$state/$name.out")"
 }
-start proxy python3 stubs/provider/proxy.py --links "$state/links.txt"
-start subscription python3 stubs/provider/subscription.py --links "$state/links.txt" --token demo
+# The provider keeps its servers and subscription address from one run to the next.
+last=$(awk '/^PORT /{print $2; exit}' "$state/subscription.out" 2>/dev/null || true)
+start proxy python3 stubs/provider/proxy.py --links "$state/links.txt" --keep "$state/servers.json"
+start subscription python3 stubs/provider/subscription.py --links "$state/links.txt" --token demo --port "${last:-0}"
 start report python3 stubs/report/server.py "$state/reports"
 key=$(bash stubs/update-feed/keygen.sh)
 mkdir -p "$state/feed"

@@ -4,10 +4,12 @@ share-link kind the subscription parser reads - VLESS over WebSocket, VMess over
 TLS (the certificate stubs/env.sh made) and Shadowsocks (chacha20-ietf-poly1305) - and an HTTPS
 health endpoint that answers 204 at /generate_204 (any path answers 204).
 
-    python3 stubs/provider/proxy.py --links FILE
+    python3 stubs/provider/proxy.py --links FILE [--keep FILE]
 
 writes the four share links, one per line, to FILE (stubs/provider/subscription.py serves that
-file), then prints 'PORT <health port>' and serves until stopped; v2ray stops with it.
+file), then prints 'PORT <health port>' and serves until stopped; v2ray stops with it. Each start
+makes new ids, passwords and ports; with --keep (the run command's) they are kept in that file and
+served again on later starts, so the share links stay the same (a kept port that is taken is replaced).
 """
 import argparse, base64, ctypes, json, os, secrets, shutil, signal, socket, subprocess, sys, time, uuid
 from urllib.parse import quote
@@ -16,9 +18,13 @@ sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), ".."
 import common  # noqa: E402
 
 
-def free_port():
+def free_port(port=0):
     with socket.socket() as s:
-        s.bind(("127.0.0.1", 0))
+        s.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
+        try:
+            s.bind(("127.0.0.1", port))
+        except OSError:
+            s.bind(("127.0.0.1", 0))
         return s.getsockname()[1]
 
 
@@ -32,11 +38,19 @@ class Health(common.Handler):
 def main():
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
     parser.add_argument("--links", required=True, help="file the share links are written to")
+    parser.add_argument("--keep", help="file the ids, passwords and ports are kept in between starts")
     args = parser.parse_args()
     state = os.environ.get("WELVIFEN_STUB_STATE") or os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", ".run")
-    vless_id, vmess_id = str(uuid.uuid4()), str(uuid.uuid4())
-    trojan_password, ss_password = secrets.token_hex(16), secrets.token_hex(16)
-    ports = {kind: free_port() for kind in ("vless", "vmess", "trojan", "shadowsocks")}
+    kept = {}
+    if args.keep and os.path.exists(args.keep):
+        with open(args.keep, encoding="utf-8") as f:
+            kept = json.load(f)
+    vless_id, vmess_id, trojan_password, ss_password = kept.get("secrets") or (
+        str(uuid.uuid4()), str(uuid.uuid4()), secrets.token_hex(16), secrets.token_hex(16))
+    ports = {kind: free_port(kept.get("ports", {}).get(kind, 0)) for kind in ("vless", "vmess", "trojan", "shadowsocks")}
+    if args.keep:
+        with open(args.keep, "w", encoding="utf-8") as f:
+            json.dump({"secrets": [vless_id, vmess_id, trojan_password, ss_password], "ports": ports}, f)
     config = {
         "log": {"loglevel": "warning"},
         "inbounds": [
