@@ -4,8 +4,8 @@
 # It builds the program, lays out engines/ (stubs/engines.sh), starts the provider (proxy.py and
 # subscription.py, with the same servers and subscription address as the last run), the report
 # endpoint, the update feed and the network-check services on 127.0.0.1, writes a brand file that
-# points the program at them, starts Xvfb when there is no display, and runs the program. The stand-ins stop when the program ends, or after an update's
-# restart, when the version it started ends.
+# points the program at them, starts Xvfb when there is no display, and runs the program. The
+# stand-ins stop when the program ends, or after an update's restart, when the version it started ends.
 set -euo pipefail
 root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 cd "$root"
@@ -21,10 +21,11 @@ start() {  # start NAME COMMAND...: runs a stand-in in this shell, waits for its
   local name="$1"; shift
   "$@" > "$state/$name.out" 2> "$state/$name.log" & pids+=($!)
   for _ in $(seq 100); do grep -q '^PORT ' "$state/$name.out" 2>/dev/null && break; sleep 0.1; done
-  printf -v "$name" '%s' "$(awk '/^PORT /{print $2; exit}' "$state/$name.out")"
+  printf -v "$name" '%s' "$(port_of "$name")"
 }
+port_of() { awk '/^PORT /{print $2; exit}' "$state/$1.out" 2>/dev/null; }  # port_of NAME: the port NAME printed at its last start
 # The provider keeps its servers and subscription address from one run to the next.
-last=$(awk '/^PORT /{print $2; exit}' "$state/subscription.out" 2>/dev/null || true)
+last=$(port_of subscription || true)
 start proxy python3 stubs/provider/proxy.py --links "$state/links.txt" --keep "$state/servers.json"
 start subscription python3 stubs/provider/subscription.py --links "$state/links.txt" --token demo --port "${last:-0}"
 start report python3 stubs/report/server.py "$state/reports"
