@@ -164,7 +164,7 @@ public partial class MainWindow
             if (!wantsConnection || action.IsCancellationRequested) await engine.DisconnectAsync();
         }
         catch (ProfileException ex) { DiagnosticJournal.Current.Record(DiagnosticCode.UserFailure, ex, component: DiagnosticComponent.Desktop); Notice.Text = ex.Message; }
-        catch (Exception ex) { DiagnosticJournal.Current.Record(ex is OperationCanceledException ? DiagnosticCode.UserCancel : DiagnosticCode.UserFailure, ex, component: DiagnosticComponent.Desktop); Notice.Text = L10n.Text("Не удалось завершить операцию. Попробуйте другой сервер."); }
+        catch (Exception ex) { DiagnosticJournal.Current.Record(ex is OperationCanceledException ? DiagnosticCode.UserCancel : DiagnosticCode.UserFailure, ex, component: DiagnosticComponent.Desktop); Notice.Text = ex is OperationCanceledException ? L10n.Text("Подключение отменено.") : L10n.Text("Не удалось завершить операцию. Попробуйте другой сервер."); }
         finally { action.Dispose(); action = null; connectingRequest = false; SetBusy(false); }
     }
 

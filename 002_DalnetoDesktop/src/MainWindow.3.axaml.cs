@@ -364,7 +364,7 @@ public partial class MainWindow : Window
                 // the checkbox matches the system. loading stops the checkbox change from running
                 // StartWithWindowsChanged again.
                 var registered = StartupRegistration.Ensure();
-                DiagnosticJournal.Current.Record(registered ? DiagnosticCode.StartupRegistrationChanged : DiagnosticCode.CloseToTrayChanged, null, null, DiagnosticComponent.Desktop);
+                DiagnosticJournal.Current.Record(registered ? DiagnosticCode.StartupRegistrationChanged : DiagnosticCode.StartupRegistrationFailed, null, null, DiagnosticComponent.Desktop);
                 if (!registered)
                 {
                     var disabled = saved with { StartWithWindows = false };
@@ -430,7 +430,7 @@ public partial class MainWindow : Window
                 RegisterStartup(!enabled);
                 throw;
             }
-            DiagnosticJournal.Current.Record(enabled ? DiagnosticCode.StartupRegistrationChanged : DiagnosticCode.CloseToTrayChanged, null, null, DiagnosticComponent.Desktop);
+            DiagnosticJournal.Current.Record(DiagnosticCode.StartupRegistrationChanged, null, null, DiagnosticComponent.Desktop);
             StartupRegistrationStatus.IsVisible = false;
         }
         catch (Exception ex)

@@ -183,9 +183,9 @@ public partial class MainWindow
 
     private void UpdateProviderUi()
     {
-        // Without a provider name, the subscription host is shown; IdnHost gives the Unicode form
+        // Without a provider name, the subscription host is shown; Host keeps the Unicode form
         // of an internationalized domain.
-        var name = saved.ProviderName ?? (saved.SubscriptionUrl is { } url ? new Uri(url).IdnHost : null);
+        var name = saved.ProviderName ?? (saved.SubscriptionUrl is { } url ? new Uri(url).Host : null);
         ProviderNameLabel.Text = name ?? L10n.Text("Текущая подписка");
         ProviderConnectionName.Text = name;
         ProviderConnectionName.IsVisible = false;

@@ -189,9 +189,11 @@ public partial class MainWindow
             // Cleared only if no newer resume has replaced it, so this run does not drop another
             // run's handle.
             if (ReferenceEquals(resumeCancellation, cancellation)) resumeCancellation = null;
+            // Busy is cleared only when this run set it, so another operation stays marked busy.
+            var marked = resuming;
             resuming = false;
             if (!closing) {
-                SetBusy(false);
+                if (marked) SetBusy(false);
                 // Subscription updates may have been held back during recovery; they are
                 // re-scheduled here.
                 ProcessSubscriptionSchedule();
@@ -285,7 +287,7 @@ public partial class MainWindow
         if (installingApplicationUpdate) return;
         if (ModalUpdateArea.IsVisible && updateCancellation != null) { updateCancellation.Cancel(); return; }
         if (elevating) return;
-        if (busy || clipboardReading) { action?.Cancel(); return; }
+        if (busy || clipboardReading) { action?.Cancel(); resumeCancellation?.Cancel(); return; }
         CloseModal();
     }
     private void CloseModal() {

@@ -110,7 +110,7 @@ internal static class Program
         }
         if (args.Length == 2 && args[0] == "--apply-update")
         {
-            try { UpdateCoordinator.ApplyFromHelperAsync(args[1]).GetAwaiter().GetResult(); } catch { }
+            try { UpdateCoordinator.ApplyFromHelperAsync(args[1]).GetAwaiter().GetResult(); } catch { Environment.ExitCode = 1; }
             return;
         }
         if (args.Length == 1 && args[0] == "--disable-guard")

@@ -58,7 +58,7 @@ public static class IncrementalUpdate
             {
                 // Only growth over the last report for this chunk counts toward speed, so a retry
                 // that restarts from a lower count adds nothing.
-                if (completed.TryGetValue(chunk.Sha256, out var previous)) transferred += Math.Max(0, bytes - previous);
+                transferred += Math.Max(0, bytes - completed.GetValueOrDefault(chunk.Sha256));
                 completed[chunk.Sha256] = bytes;
                 var readyDownloadBytes = completed.Values.Sum();
                 var elapsed = timer.Elapsed.TotalSeconds;

@@ -36,9 +36,10 @@ public sealed class ServerStability
         // successful row throws.
         var best = rows.Where(r => r.Success).OrderBy(Score).ThenBy(r => r.Profile.Id, StringComparer.Ordinal).FirstOrDefault() ?? throw new ProfileException(L10n.Text("Серверы не ответили. Выберите другой маршрут или повторите позже."));
         var current = rows.FirstOrDefault(r => r.Profile.Id == currentId);
-        // Keep the current server for the first two minutes after connecting, or when the best one
-        // scores less than max(50, 20% of current) lower; at current 400 the margin is 80.
-        if (current is not null && best.Profile.Id != current.Profile.Id && ((now ?? DateTimeOffset.UtcNow) - (connectedAt ?? DateTimeOffset.MinValue) < TimeSpan.FromMinutes(2) || Score(current) - Score(best) < Math.Max(50, Score(current) * .2))) return current.Profile;
+        // Keep the current server, while its latest check succeeded, for the first two minutes
+        // after connecting, or when the best one scores less than max(50, 20% of current) lower;
+        // at current 400 the margin is 80.
+        if (current is { Success: true } && best.Profile.Id != current.Profile.Id && ((now ?? DateTimeOffset.UtcNow) - (connectedAt ?? DateTimeOffset.MinValue) < TimeSpan.FromMinutes(2) || Score(current) - Score(best) < Math.Max(50, Score(current) * .2))) return current.Profile;
         return best.Profile;
     }
 }

@@ -27,7 +27,7 @@ internal static partial class StartupTask
     {
         // The path is written into the task XML and run at logon, so it must be fully qualified,
         // name Welvifen.exe, and contain no quotes or control characters.
-        if (!Path.IsPathFullyQualified(executable) || Path.GetFileName(executable) != "Welvifen.exe" || executable.Any(char.IsControl) || executable.Contains('"')) throw new InvalidOperationException();
+        if (!Path.IsPathFullyQualified(executable) || !Path.GetFileName(executable).Equals("Welvifen.exe", StringComparison.OrdinalIgnoreCase) || executable.Any(char.IsControl) || executable.Contains('"')) throw new InvalidOperationException();
         return E("Task", new XAttribute("version", "1.2"),
             E("RegistrationInfo", E("Description", "Welvifen per-user startup"), E("Source", ProductIdentity.Current.AppId)),
             E("Triggers", E("LogonTrigger", E("Enabled", true), E("UserId", sid), E("Delay", "PT3S"))),
@@ -51,7 +51,8 @@ internal static partial class StartupTask
     internal static bool Set(bool enabled, string executable, bool preserveDisabled = false, string? testName = null)
     {
         if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
-        var sid = WindowsIdentity.GetCurrent().User!.Value;
+        using var identity = WindowsIdentity.GetCurrent();
+        var sid = identity.User!.Value;
         var taskName = testName ?? Name;
         object service = null!;
         object root = null!;

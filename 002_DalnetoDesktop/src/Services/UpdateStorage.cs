@@ -290,8 +290,8 @@ public sealed class UpdateTransfer(HttpClient client, TimeSpan? idleTimeout = nu
                 using var request = new HttpRequestMessage(HttpMethod.Get, uri);
                 if (offset > 0) request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(offset, null);
                 using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                // The span starts at the beginning of the attempt and covers both the headers and
-                // the body.
+                // The idle span covers the headers, then starts again with each read of the body,
+                // so only a stalled transfer times out.
                 linked.CancelAfter(idle);
                 using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, linked.Token);
                 if (response.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)
@@ -300,9 +300,10 @@ public sealed class UpdateTransfer(HttpClient client, TimeSpan? idleTimeout = nu
                     && response.StatusCode != System.Net.HttpStatusCode.PartialContent)
                     throw new UpdateServiceException("Failed to download update asset");
                 var headers = response.Headers.TransferEncoding.Select(e => e.Value)
+                    .Where(e => !e.Equals("chunked", StringComparison.OrdinalIgnoreCase))
                     .Concat(response.Content.Headers.ContentEncoding);
-                // Only identity encoding is allowed, so the bytes on disk are exactly the bytes
-                // that get hashed.
+                // Only identity encoding is allowed (chunked framing is removed by HttpClient), so
+                // the bytes on disk are exactly the bytes that get hashed.
                 if (headers.Any(e => !e.Equals("identity", StringComparison.OrdinalIgnoreCase)))
                     throw new UpdateServiceException("Gzip WebException");
                 long expected = size - offset;
@@ -342,6 +343,7 @@ public sealed class UpdateTransfer(HttpClient client, TimeSpan? idleTimeout = nu
                     linked.Token.ThrowIfCancellationRequested();
                     int n = await input.ReadAsync(buffer, linked.Token);
                     if (n == 0) break;
+                    linked.CancelAfter(idle);
                     total += n;
                     // Stops as soon as the stream exceeds size, rather than after it ends.
                     if (total > size)
@@ -369,10 +371,10 @@ public sealed class UpdateTransfer(HttpClient client, TimeSpan? idleTimeout = nu
                 // Caller cancellation propagates immediately and is never retried.
                 throw;
             }
-            catch (Exception ex) when (ex is IOException or TimeoutException or InvalidOperationException or HttpRequestException)
+            catch (Exception ex) when (ex is IOException or TimeoutException or InvalidOperationException or HttpRequestException or OperationCanceledException)
             {
-                // Earlier attempts loop again and keep the temp file so the next request can
-                // resume.
+                // A stall past the idle span is retried too. Earlier attempts loop again and keep
+                // the temp file so the next request can resume.
                 if (attempt == tries - 1) throw;
             }
         }

@@ -335,7 +335,9 @@ public sealed class VpnEngine : IVpnEngine
                 var canceled = ct.IsCancellationRequested || session.Stop.IsCancellationRequested;
                 DiagnosticJournal.Current.Record(canceled ? DiagnosticCode.ConnectionCancelled
                     : DiagnosticCode.ConnectionFailed, failure);
-                await StopSessionAsync(session).ConfigureAwait(false);
+                // A teardown failure is recorded; the caller still gets the connect failure below.
+                try { await StopSessionAsync(session).ConfigureAwait(false); }
+                catch (Exception teardown) { DiagnosticJournal.Current.Record(DiagnosticCode.ConnectionFailed, teardown); }
                 var message = failure is OperationCanceledException && canceled ? L10n.Text("Подключение отменено.")
                     : failure is OperationCanceledException or TimeoutException ? L10n.Text("Истекло время ожидания подключения. Попробуйте другой сервер.")
                     : failure is ProfileException ? failure.Message
@@ -369,7 +371,10 @@ public sealed class VpnEngine : IVpnEngine
             if (current is { } session)
             {
                 Set(ConnectionState.Disconnecting, L10n.Text("Отключаем VPN…"));
-                await StopSessionAsync(session).ConfigureAwait(false);
+                try { await StopSessionAsync(session).ConfigureAwait(false); }
+                // A teardown step that failed after the session was cleared still ends as
+                // Disconnected; the failure reaches the caller.
+                catch { Set(ConnectionState.Disconnected, L10n.Text("Соединение отключено")); throw; }
             }
             // Disconnected is reported even when no session existed.
             Set(ConnectionState.Disconnected, L10n.Text("Соединение отключено"));
@@ -429,7 +434,8 @@ public sealed class VpnEngine : IVpnEngine
             try
             {
                 if (ct.IsCancellationRequested || !ReferenceEquals(current, session)) return;
-                await StopSessionAsync(session).ConfigureAwait(false);
+                try { await StopSessionAsync(session).ConfigureAwait(false); }
+                catch (Exception teardown) { DiagnosticJournal.Current.Record(DiagnosticCode.ConnectionFailed, teardown); }
                 Set(ConnectionState.Error, L10n.Text("Связь потеряна. VPN остановлен. Состояние Kill Switch показано в настройках."));
             }
             finally { gate.Release(); }

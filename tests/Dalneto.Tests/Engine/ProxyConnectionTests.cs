@@ -10,9 +10,9 @@ public sealed class ProxyConnectionTests(ProviderFixture provider)
 {
     private const string Mode = "org.gnome.system.proxy mode";
 
-    private VpnEngine Engine(string? engines = null, TimeSpan? interval = null, NetworkPolicy? policy = null)
+    private VpnEngine Engine(string? engines = null, TimeSpan? interval = null, NetworkPolicy? policy = null, Func<int, bool, IDisposable>? lease = null)
     {
-        var engine = new VpnEngine(engines ?? provider.Engines, VpnEngine.CheckInternetAsync, interval ?? TimeSpan.FromSeconds(15));
+        var engine = new VpnEngine(engines ?? provider.Engines, VpnEngine.CheckInternetAsync, interval ?? TimeSpan.FromSeconds(15), lease);
         engine.Configure(policy ?? new NetworkPolicy { HealthCheckUrls = [provider.HealthUrl] });
         return engine;
     }
@@ -93,11 +93,13 @@ public sealed class ProxyConnectionTests(ProviderFixture provider)
         Assert.Equal(engine.HttpProxyPort.ToString(), ProviderFixture.Gsettings("org.gnome.system.proxy.http port"));
     }
 
-    [Fact]
-    public async Task AStoppedEngineEndsTheSessionWithError()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task AStoppedEngineEndsTheSessionWithError(bool failingTeardown)
     {
-        await using var engine = Engine(interval: TimeSpan.FromMilliseconds(200));
-        await engine.ConnectAsync(provider.Profiles["vmess"], false, false);
+        await using var engine = Engine(interval: TimeSpan.FromMilliseconds(200), lease: (_, _) => new FailingLease());
+        await engine.ConnectAsync(provider.Profiles["vmess"], false, false, systemProxy: failingTeardown);
         var failed = new TaskCompletionSource<ConnectionUpdate>(TaskCreationOptions.RunContinuationsAsynchronously);
         engine.Changed += update => { if (update.State == ConnectionState.Error) failed.TrySetResult(update); };
         // The engine under welvifen-engine-guard dies; the guard exits with it.
@@ -106,6 +108,33 @@ public sealed class ProxyConnectionTests(ProviderFixture provider)
             ProviderFixture.Run("kill", "-KILL", child);
         await failed.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(ConnectionState.Error, engine.State);
+        Assert.Empty(engine.OwnedProcessIds);
+    }
+
+    /// <summary>A system proxy that cannot be put back: a teardown step that fails.</summary>
+    private sealed class FailingLease : IDisposable
+    {
+        public void Dispose() => throw new IOException("the proxy settings could not be restored");
+    }
+
+    [Fact]
+    public async Task AFailedTeardownStillEndsACancelledConnectAndADisconnect()
+    {
+        CancellationTokenSource? cancelAtLease = null;
+        await using var engine = Engine(lease: (_, _) => { cancelAtLease?.Cancel(); return new FailingLease(); });
+        // Cancelled at the connect's last step, the teardown that follows fails.
+        cancelAtLease = new();
+        var cancelled = await Assert.ThrowsAsync<ProfileException>(() =>
+            engine.ConnectAsync(provider.Profiles["vless"], false, false, cancelAtLease.Token, systemProxy: true));
+        Assert.Equal("Подключение отменено.", cancelled.Message);
+        Assert.Equal(ConnectionState.Disconnected, engine.State);
+        Assert.Empty(engine.OwnedProcessIds);
+
+        cancelAtLease = null;
+        await engine.ConnectAsync(provider.Profiles["vless"], false, false, systemProxy: true);
+        // The failure reaches the caller, and the session still ends as Disconnected.
+        await Assert.ThrowsAsync<IOException>(engine.DisconnectAsync);
+        Assert.Equal(ConnectionState.Disconnected, engine.State);
         Assert.Empty(engine.OwnedProcessIds);
     }
 

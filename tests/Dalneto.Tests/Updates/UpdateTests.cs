@@ -213,6 +213,39 @@ public class UpdateTests(UpdateFeed feed) : IClassFixture<UpdateFeed>
     }
 
     [Fact]
+    public async Task AChunkedDownloadThatOutlastsTheIdleSpanCompletesWhileBytesKeepArriving()
+    {
+        var asset = new byte[20 * 1024];
+        new Random(7).NextBytes(asset);
+        using var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        port.Start();
+        var address = $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/";
+        port.Stop();
+        using var listener = new System.Net.HttpListener { Prefixes = { address } };
+        listener.Start();
+        var serving = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            context.Response.SendChunked = true;
+            context.Response.ContentType = "application/octet-stream";
+            // Twenty pieces 150 ms apart: the whole transfer outlasts the 1 s idle span, no gap does.
+            foreach (var piece in asset.Chunk(1024))
+            {
+                await context.Response.OutputStream.WriteAsync(piece);
+                await context.Response.OutputStream.FlushAsync();
+                await Task.Delay(150);
+            }
+            context.Response.Close();
+        });
+        var destination = Path.Combine(root, "asset.bin");
+        using var client = new HttpClient();
+        await new UpdateTransfer(client, TimeSpan.FromSeconds(1), attempts: 1).DownloadAsync(new Uri(address + "asset"),
+            destination, asset.Length, Convert.ToHexStringLower(SHA256.HashData(asset)), default);
+        Assert.Equal(asset, File.ReadAllBytes(destination));
+        await serving;
+    }
+
+    [Fact]
     public async Task TheLinuxUpdaterHandsTheUpdateToTheHelperWhichInstallsIt()
     {
         File.Copy(feed.Updater, Path.Combine(root, "welvifen-update"));

@@ -107,6 +107,16 @@ public sealed class ConnectionPageTests(WindowSession app, WindowStandIns provid
         await Close(window);
     });
 
+    [Fact]
+    public void TheRecheckLeavesTheCurrentServerWhenItsLatestCheckFailed()
+    {
+        ServerProfile current = new() { Id = "current" }, other = new() { Id = "other" };
+        var now = DateTimeOffset.UtcNow;
+        // Within the first two minutes after connecting the current server is kept, unless its check failed.
+        Assert.Equal("current", new ServerStability().Choose([new(current, 120, now), new(other, 40, now)], "current", now, now).Id);
+        Assert.Equal("other", new ServerStability().Choose([new(current, null, now), new(other, 40, now)], "current", now, now).Id);
+    }
+
     /// <summary>A loopback port with no listener.</summary>
     private static int DeadPort()
     {

@@ -131,7 +131,7 @@ internal sealed partial class ServiceHost
                 if (!process.HasExited) process.Kill(entireProcessTree: true);
                 await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(5));
             }
-            catch (InvalidOperationException) { }
+            catch (Exception ex) when (ex is InvalidOperationException or System.TimeoutException) { }
             finally { process.Dispose(); }
         }
         if (guard is not null && guard.ReadState() != TunnelPhase.Idle)
