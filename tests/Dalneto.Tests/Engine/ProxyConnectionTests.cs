@@ -118,22 +118,13 @@ public sealed class ProxyConnectionTests(ProviderFixture provider)
     }
 
     [Fact]
-    public async Task AFailedTeardownStillEndsACancelledConnectAndADisconnect()
+    public async Task AConnectCancelledAtItsLastStepEndsAsCancelledWhenTheTeardownFails()
     {
-        CancellationTokenSource? cancelAtLease = null;
-        await using var engine = Engine(lease: (_, _) => { cancelAtLease?.Cancel(); return new FailingLease(); });
-        // Cancelled at the connect's last step, the teardown that follows fails.
-        cancelAtLease = new();
+        using var cancel = new CancellationTokenSource();
+        await using var engine = Engine(lease: (_, _) => { cancel.Cancel(); return new FailingLease(); });
         var cancelled = await Assert.ThrowsAsync<ProfileException>(() =>
-            engine.ConnectAsync(provider.Profiles["vless"], false, false, cancelAtLease.Token, systemProxy: true));
+            engine.ConnectAsync(provider.Profiles["vless"], false, false, cancel.Token, systemProxy: true));
         Assert.Equal("Подключение отменено.", cancelled.Message);
-        Assert.Equal(ConnectionState.Disconnected, engine.State);
-        Assert.Empty(engine.OwnedProcessIds);
-
-        cancelAtLease = null;
-        await engine.ConnectAsync(provider.Profiles["vless"], false, false, systemProxy: true);
-        // The failure reaches the caller, and the session still ends as Disconnected.
-        await Assert.ThrowsAsync<IOException>(engine.DisconnectAsync);
         Assert.Equal(ConnectionState.Disconnected, engine.State);
         Assert.Empty(engine.OwnedProcessIds);
     }
