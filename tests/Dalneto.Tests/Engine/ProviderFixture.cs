@@ -52,6 +52,14 @@ public sealed class ProviderFixture : IDisposable
         if (process.ExitCode != 0) throw new InvalidOperationException(file + " failed: " + process.ExitCode);
     }
 
+    /// <summary>A loopback port with no listener.</summary>
+    public static int DeadPort()
+    {
+        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
     public void Dispose()
     {
         provider.Kill(entireProcessTree: true);

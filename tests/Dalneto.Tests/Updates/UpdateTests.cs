@@ -217,10 +217,7 @@ public class UpdateTests(UpdateFeed feed) : IClassFixture<UpdateFeed>
     {
         var asset = new byte[20 * 1024];
         new Random(7).NextBytes(asset);
-        using var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        port.Start();
-        var address = $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/";
-        port.Stop();
+        var address = $"http://127.0.0.1:{Engine.ProviderFixture.DeadPort()}/";
         using var listener = new System.Net.HttpListener { Prefixes = { address } };
         listener.Start();
         var serving = Task.Run(async () =>

@@ -117,19 +117,11 @@ public sealed class ConnectionPageTests(WindowSession app, WindowStandIns provid
         Assert.Equal("other", new ServerStability().Choose([new(current, null, now), new(other, 40, now)], "current", now, now).Id);
     }
 
-    /// <summary>A loopback port with no listener.</summary>
-    private static int DeadPort()
-    {
-        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-    }
-
     [Fact]
     public Task SwitchingToADeadServerKeepsTheWorkingConnection() => app.Run(async () =>
     {
         var vless = File.ReadLines(provider.Links).First(l => l.StartsWith("vless://"));
-        var dead = System.Text.RegularExpressions.Regex.Replace(vless, @"@127\.0\.0\.1:\d+", $"@127.0.0.1:{DeadPort()}").Replace("#", "#Dead%20");
+        var dead = System.Text.RegularExpressions.Regex.Replace(vless, @"@127\.0\.0\.1:\d+", $"@127.0.0.1:{ProviderFixture.DeadPort()}").Replace("#", "#Dead%20");
         var window = await Subscribe(Open(profile), vless + "\n" + dead);
         Click(window.ProxyModeButton!);
         Click(window.PowerButton!);
