@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Security.Principal;
-using Dalneto.Desktop.Services;
 using Windows.Win32;
 
 namespace Dalneto.NetworkService;

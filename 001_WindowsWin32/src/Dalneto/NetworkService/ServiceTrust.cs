@@ -3,9 +3,8 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Dalneto.NetworkService;
 
-namespace Dalneto.Desktop.Services;
+namespace Dalneto.NetworkService;
 
 /// <summary>
 /// Where the network service lives and what it trusts. It runs as SYSTEM, so it installs and runs
