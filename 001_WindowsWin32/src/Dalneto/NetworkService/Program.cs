@@ -103,7 +103,7 @@ internal sealed partial class ServiceHost
                 await clients.WaitAsync(ct);
                 var options = PipeOptions.Asynchronous | (first ? PipeOptions.FirstPipeInstance : 0);
                 first = false;
-                var pipe = NamedPipeServerStreamAcl.Create("Welvifen.NetworkService.v1", PipeDirection.InOut, 16, PipeTransmissionMode.Byte, options, 65536, 65536, Security());
+                var pipe = NamedPipeServerStreamAcl.Create(ServicePipe.Name, PipeDirection.InOut, 16, PipeTransmissionMode.Byte, options, ServicePipe.MaximumMessage, ServicePipe.MaximumMessage, Security());
                 try { await pipe.WaitForConnectionAsync(ct); }
                 catch { pipe.Dispose(); clients.Release(); throw; }
                 workers.RemoveAll(t => t.IsCompleted); workers.Add(ServeAsync(pipe, ct));
