@@ -103,7 +103,7 @@ public static class SubscriptionParser
         var shortId = Field(profile.ShortId, 16).ToLowerInvariant();
         if (security == "reality" && (protocol is not ("vless" or "trojan") || publicKey.Length == 0 || !shortId.All(char.IsAsciiHexDigit)))
             throw new ProfileException(L10n.Text("неполные параметры Reality"));
-        var checkedProfile = profile with
+        var p = profile with
         {
             Name = name, Protocol = protocol, Host = host, Credential = credential, Method = method, Flow = flow,
             Network = network, Security = security, Path = Field(profile.Path, 1024), HostHeader = Field(profile.HostHeader, 255),
@@ -112,7 +112,6 @@ public static class SubscriptionParser
             PublicKey = publicKey, ShortId = shortId, SpiderX = Field(profile.SpiderX, 1024),
             IsXrayJson = false, XrayJson = "", IsAutomatic = false, Members = []
         };
-        var p = checkedProfile;
         var identity = string.Join('\n', p.Protocol, p.Host.ToLowerInvariant(), p.Port, p.Credential, p.Method, p.Flow, p.Network,
             p.Path, p.HostHeader, p.ServiceName, p.Security, p.ServerName, p.Fingerprint, p.Alpn, p.PublicKey, p.ShortId, p.SpiderX, p.AllowInsecure);
         var label = protocol switch { "vless" => "VLESS", "vmess" => "VMess", "trojan" => "Trojan", _ => "Shadowsocks" };
