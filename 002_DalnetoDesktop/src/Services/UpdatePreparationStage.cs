@@ -21,13 +21,3 @@ public enum UpdatePreparationStage
     Retrying,
     FullPackage,
 }
-
-/// <summary>
-/// Says what triggered a subscription refresh: the timer, a new connection or the user.
-/// </summary>
-public enum SubscriptionRefreshReason
-{
-    Scheduled,
-    Connected,
-    Manual,
-}

@@ -1,0 +1,7 @@
+namespace Dalneto.Desktop.Services;
+
+public enum ConnectionMode
+{
+    Tun,
+    Proxy,
+}
