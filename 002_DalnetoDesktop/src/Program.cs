@@ -66,7 +66,7 @@ internal static class Program
                 // The failure message is shown only when recovery.json exists one directory above
                 // the install folder.
                 if (File.Exists(Path.Combine(AppContext.BaseDirectory, "..", "recovery.json")))
-                    Branding.ShowGuardResult(L10n.Text("Не удалось восстановить приложение. Повторно установите Welvifen с сайта издателя."), true);
+                    Branding.ShowHelperResult(L10n.Text("Не удалось восстановить приложение. Повторно установите Welvifen с сайта издателя."), true);
             }
             return;
         }
@@ -83,7 +83,7 @@ internal static class Program
             {
                 DiagnosticJournal.RecordLaunch(DiagnosticsDirectory, LaunchKind(args), DiagnosticCode.UnhandledFailure, error);
                 Environment.ExitCode = 1;
-                Branding.ShowGuardResult(L10n.Text("Не удалось восстановить приложение. Повторно установите Welvifen с сайта издателя."), true);
+                Branding.ShowHelperResult(L10n.Text("Не удалось восстановить приложение. Повторно установите Welvifen с сайта издателя."), true);
                 return;
             }
         }
@@ -120,12 +120,12 @@ internal static class Program
                 // Only Disable is called, so no dependencies are supplied.
                 var guard = new WindowsGuard(null!, null!);
                 guard.Disable();
-                Branding.ShowGuardResult(L10n.Text("Kill Switch выключен."), false);
+                Branding.ShowHelperResult(L10n.Text("Kill Switch выключен."), false);
             }
             catch
             {
                 Environment.ExitCode = 1;
-                Branding.ShowGuardResult(L10n.Text("Не удалось отключить защиту. Нужны права администратора."), true);
+                Branding.ShowHelperResult(L10n.Text("Не удалось отключить защиту. Нужны права администратора."), true);
             }
             return;
         }

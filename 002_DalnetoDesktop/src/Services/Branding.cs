@@ -69,11 +69,11 @@ public static partial class Branding
     public static void ShowInvalidBrand()
     {
         Environment.ExitCode = 1;
-        ShowGuardResult(L10n.Text("Файл оформления повреждён. Повторно установите приложение с сайта издателя."), true);
+        ShowHelperResult(L10n.Text("Файл оформления повреждён. Повторно установите приложение с сайта издателя."), true);
     }
 
     /// <summary>Shows the outcome of a helper mode that runs without the window: a message box on Windows, a desktop notification and stderr elsewhere.</summary>
-    public static void ShowGuardResult(string message, bool error)
+    public static void ShowHelperResult(string message, bool error)
     {
         var title = ProductIdentity.Current.Name;
         if (OperatingSystem.IsWindows())
