@@ -101,10 +101,10 @@ public static class IncrementalUpdate
                         try
                         {
                             UpdateChunks.EnsureRegularPath(source.File);
-                            await using var file2 = File.OpenRead(source.File);
-                            file2.Position = source.Offset;
+                            await using var input = File.OpenRead(source.File);
+                            input.Position = source.Offset;
                             var raw = new byte[source.Bytes];
-                            await file2.ReadExactlyAsync(raw, ct);
+                            await input.ReadExactlyAsync(raw, ct);
                             // The installed file may have changed since scanning, so the block is
                             // hashed again and downloaded if it no longer matches.
                             if (Convert.ToHexString(SHA256.HashData(raw)).Equals(chunk.Sha256, StringComparison.OrdinalIgnoreCase)) data = raw;

@@ -70,7 +70,7 @@ public sealed class SecureStore
         {
             // The previous subscription goes through the same checks as the current one, so a
             // damaged backup makes the whole profile fail to load.
-            var checked_ = Validate(new SavedState
+            var validated = Validate(new SavedState
             {
                 SubscriptionUrl = previous.SubscriptionUrl,
                 Servers = previous.Servers,
@@ -87,7 +87,7 @@ public sealed class SecureStore
                 UsedBytes = previous.UsedBytes,
                 TotalBytes = previous.TotalBytes
             });
-            state = state with { PreviousSubscription = SubscriptionUpdates.Snapshot(checked_) };
+            state = state with { PreviousSubscription = SubscriptionUpdates.Snapshot(validated) };
         }
         // The selected index is looked up before normalization and the Id is read back from the
         // normalized list, since normalization may change the Id. If nothing matches, the first

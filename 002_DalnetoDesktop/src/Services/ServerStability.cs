@@ -22,12 +22,12 @@ public sealed class ServerStability
         if (!history.TryGetValue(latest.Profile.Id, out var values)) return current;
         // Only measurements from the 30 minutes before the latest check count.
         var recent = values.Where(r => r.CheckedAt >= latest.CheckedAt.AddMinutes(-30)).ToArray();
-        var data = recent.Where(r => r.Success).Select(r => r.Milliseconds!.Value).ToArray();
-        if (data.Length == 0) return double.PositiveInfinity;
-        var average = data.Average(); var deviation = Math.Sqrt(data.Average(v => (v - average) * (v - average)));
+        var latencies = recent.Where(r => r.Success).Select(r => r.Milliseconds!.Value).ToArray();
+        if (latencies.Length == 0) return double.PositiveInfinity;
+        var average = latencies.Average(); var deviation = Math.Sqrt(latencies.Average(v => (v - average) * (v - average)));
         // Score is average plus half the deviation plus a failure penalty: 6 of 8 recent checks
         // succeeding at average 100, deviation 20 gives 100 + 10 + 250 = 360.
-        return average + deviation * 0.5 + (1 - (double)data.Length / recent.Length) * 1000;
+        return average + deviation * 0.5 + (1 - (double)latencies.Length / recent.Length) * 1000;
     }
     public ServerProfile Choose(IReadOnlyList<ServerMeasurement> rows, string? currentId = null, DateTimeOffset? connectedAt = null, DateTimeOffset? now = null)
     {

@@ -21,18 +21,18 @@ internal static class StartupRegistration
         // Registration requires the packaged executable and a path without quotes so the quoted
         // command stays well formed.
         if (!Path.GetFileName(path).Equals("Welvifen.exe", StringComparison.OrdinalIgnoreCase) || path.Contains('"')) throw new InvalidOperationException("Use the packaged application.");
-        var command = "\"" + Path.GetFullPath(path) + "\" --startup"; var previousName = ProductIdentity.StorageName.Replace("LumaVPN", "Dalneto", StringComparison.Ordinal);
+        var command = "\"" + Path.GetFullPath(path) + "\" --startup"; var valueName = ProductIdentity.StorageName.Replace("LumaVPN", "Dalneto", StringComparison.Ordinal);
         using var key = Registry.CurrentUser.CreateSubKey(Run, true)!;
-        var previous = key.GetValue(previousName) as string;
+        var previous = key.GetValue(valueName) as string;
         // An existing Run value that is neither this command nor a recognised own command is left
         // alone and the call fails.
         if (previous is not null && previous != command && !IsOwnedCommand(previous)) throw new InvalidOperationException("Another application owns the startup entry.");
-        if (enabled) key.SetValue(previousName, command, RegistryValueKind.String);
+        if (enabled) key.SetValue(valueName, command, RegistryValueKind.String);
         // If the startup task fails while enabling, the Run value is restored to its earlier
         // content or removed, then the error is rethrown.
-        bool effective; try { effective = StartupTask.Set(enabled, Path.GetFullPath(path), preserveDisabled); } catch { if (enabled) { if (previous is null) key.DeleteValue(previousName, false); else key.SetValue(previousName, previous, RegistryValueKind.String); } throw; }
+        bool effective; try { effective = StartupTask.Set(enabled, Path.GetFullPath(path), preserveDisabled); } catch { if (enabled) { if (previous is null) key.DeleteValue(valueName, false); else key.SetValue(valueName, previous, RegistryValueKind.String); } throw; }
         // The Run value is removed only when it was absent before or is one of ours.
-        if (!effective && (previous is null || IsOwnedCommand(previous))) key.DeleteValue(previousName, false);
+        if (!effective && (previous is null || IsOwnedCommand(previous))) key.DeleteValue(valueName, false);
         // Clears an entry left under the current storage name by the older executable.
         if (IsOwnedCommand(key.GetValue(Name) as string, true)) key.DeleteValue(Name, false);
         return effective;

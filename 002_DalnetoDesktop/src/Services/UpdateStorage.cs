@@ -50,8 +50,8 @@ public static class UpdateStorage
         int pid = Environment.ProcessId;
         // The process start time is stored rather than the current clock, so Alive can later match
         // it against the live process.
-        var now = Process.GetCurrentProcess().StartTime;
-        AtomicWrite(owner, JsonSerializer.Serialize(new Owner(pid, now.ToUniversalTime().Ticks, state)));
+        var started = Process.GetCurrentProcess().StartTime;
+        AtomicWrite(owner, JsonSerializer.Serialize(new Owner(pid, started.ToUniversalTime().Ticks, state)));
     }
 
     /// <summary>Flushed temporary write followed by a replacing move onto the target path.</summary>
@@ -88,7 +88,7 @@ public static class UpdateStorage
         while (!target.Exists) target = target.Parent ?? throw new IOException("Update volume unavailable");
         // Among ready drives whose root prefixes the path, the longest name is the innermost
         // mount. First throws if no drive matches.
-        var root = available is null
+        var free = available is null
             ? System.IO.DriveInfo.GetDrives()
                 .Where(d => d.IsReady
                     && (target.FullName == d.Name.TrimEnd(Path.DirectorySeparatorChar)
@@ -101,7 +101,7 @@ public static class UpdateStorage
         // checked makes an overflowing budget throw instead of wrapping. Example: a 10485760-byte
         // budget requires 10485760 + 67108864 = 77594624 free bytes.
         long required = checked(bytes + ReserveBytes);
-        if (root < required) throw new UpdateDiskSpaceException();
+        if (free < required) throw new UpdateDiskSpaceException();
     }
 
     /// <summary>Allocation-bounded regular-file size of a complete retained tree.</summary>
