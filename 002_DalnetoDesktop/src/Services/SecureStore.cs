@@ -164,8 +164,8 @@ public sealed class SecureStore
         // The active subscription plus up to 9 others, so at most 10 in total; the other lists
         // have fixed upper bounds, and a missing list counts as damage.
         if (state.ActiveSubscriptionId is null || !Regex.IsMatch(state.ActiveSubscriptionId, "^[a-zA-Z0-9_-]{1,64}$") ||
-            state.OtherSubscriptions is null || state.OtherSubscriptions.Count >= 10 ||
-            state.SubscriptionHistory is null || state.SubscriptionHistory.Count > 5 ||
+            state.OtherSubscriptions is null || state.OtherSubscriptions.Count >= SubscriptionLibrary.MaxSubscriptions ||
+            state.SubscriptionHistory is null || state.SubscriptionHistory.Count > SubscriptionLibrary.MaxHistory ||
             state.FallbackUrls is null || state.FallbackUrls.Count > 2 ||
             state.Presets is null || state.Presets.Count > 12 ||
             state.NetworkPolicy is null || !L10n.IsSupported(state.Language) ||
@@ -181,7 +181,7 @@ public sealed class SecureStore
         {
             if (entry is null || entry.Id is null ||
                 !Regex.IsMatch(entry.Id, "^[a-zA-Z0-9_-]{1,64}$") || !ids.Add(entry.Id) ||
-                entry.History is null || entry.History.Count > 5 ||
+                entry.History is null || entry.History.Count > SubscriptionLibrary.MaxHistory ||
                 entry.FallbackUrls is null || entry.FallbackUrls.Count > 2 ||
                 !SubscriptionUpdates.Intervals.Contains(entry.UpdateHours))
                 throw new ProfileException(L10n.Text("Повреждена библиотека подписок."));

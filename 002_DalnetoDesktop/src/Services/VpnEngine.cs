@@ -194,7 +194,7 @@ public sealed class VpnEngine : IVpnEngine
                         .FirstOrDefault() ?? throw new ProfileException(L10n.Text("Не удалось определить адрес сервера."));
                 }
                 var socksPort = FreePort();
-                var proxyUser = "dalneto";
+                var proxyUser = TunnelStartRequest.ProxyUser;
                 // 24 random bytes give a 48-character hex password for the local SOCKS inbound.
                 var proxyPassword = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
                 // The HTTP inbound exists only in system proxy mode. The loop draws again on a
@@ -495,7 +495,7 @@ public sealed class VpnEngine : IVpnEngine
                 var ready = session.Service is null
                     ? (OperatingSystem.IsWindows() ? WindowsTunnelAddress.EnsureReady()
                         : FindActiveTunnel() != null)
-                    : (await session.Service.Send(new("ready"), ct).ConfigureAwait(false)).Ready;
+                    : (await session.Service.Send(new(ServiceRequest.Ready), ct).ConfigureAwait(false)).Ready;
                 if (response.IsSuccessStatusCode && ready) return;
                 if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
                     throw new ProfileException(L10n.Text("Ошибка авторизации локального компонента VPN."));
