@@ -95,7 +95,7 @@ internal static partial class StartupTask
                 throw new InvalidOperationException("Startup task verification failed.");
             }
             // Returns whether the task is now enabled, so a preserved disabled task yields false.
-            return (bool)(enabled && !disabled);
+            return enabled && !disabled;
         }
         finally
         {

@@ -103,9 +103,8 @@ public static class SubscriptionLibrary {
         // PushHistory reads the state from before the restore, so the replaced version becomes
         // entry 0. For example, with five entries, restoring index 2 keeps current plus the first
         // four, and the oldest is lost.
-        var restored = SubscriptionUpdates.Restore(state with { PreviousSubscription = target }) with {
+        return SubscriptionUpdates.Restore(state with { PreviousSubscription = target }) with {
             SubscriptionHistory = PushHistory(state), PendingMigrationUrl = null };
-        return restored;
     }
 
     public static SubscriptionDiff Diff(SubscriptionSnapshot old, SubscriptionSnapshot current) {

@@ -830,7 +830,7 @@ public sealed class VpnEngine : IVpnEngine
             // are not reported.
             lock (sync) if (!ReferenceEquals(current, session) || State != ConnectionState.Connected)
                     return ConnectionVerification.Unknown;
-            return new((bool?)await reachable, await settings, (await browsers).Findings, (await browsers).Complete);
+            return new(await reachable, await settings, (await browsers).Findings, (await browsers).Complete);
         }
         catch (OperationCanceledException)
         {
