@@ -15,7 +15,3 @@ public interface IGuardController
     /// </summary>
     public void DetachTunnel() { }
 }
-
-// Session byte totals at a point in time.
-public sealed record TrafficSnapshot(Guid Session, long Uploaded, long Downloaded,
-    DateTimeOffset At);
