@@ -40,7 +40,7 @@ public partial class MainWindow
         var root = new RootProvider(window);
         return name switch
         {
-            "ServerRow" => new FuncDataTemplate<ServerProfile>((_, _) => (Control)XamlClosure_3.Build_4(root), supportsRecycling: true),
+            "ServerRow" => new FuncDataTemplate<ServerProfile>((_, _) => (Control)ServerRowTemplate.Build(root), supportsRecycling: true),
             "PaletteOption" => new FuncDataTemplate<PaletteChoice>((_, _) => window.BuildQuickPaletteOption()),
             _ => throw new ArgumentException("Unknown template " + name, nameof(name)),
         };

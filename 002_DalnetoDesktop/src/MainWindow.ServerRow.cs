@@ -13,13 +13,13 @@ namespace Dalneto.Desktop;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_3
+    private partial class ServerRowTemplate
     {
         /// <summary>
         /// Builds one location row; the row's data context supplies every ReflectionBinding path
         /// (Description, CountryCode, DisplayName, LatencyLabel, HighLatency, IsFavorite, Id).
         /// </summary>
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             var rootProvider = (IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!;
             // The root window is needed to resolve the flag converter and to route star clicks to
