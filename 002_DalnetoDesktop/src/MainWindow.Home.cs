@@ -58,7 +58,7 @@ public partial class MainWindow
     /// automatic groups included, so a measurement taken before the provider changed the server no
     /// longer counts as fresh. A profile that is gone hashes to "".
     /// </summary>
-    private string profileHash(ServerProfile profile)
+    private string CurrentProfileHash(ServerProfile profile)
     {
         var current = saved.Servers.SelectMany(p => p.IsAutomatic ? p.Members.Prepend(p) : [p]).FirstOrDefault(p => p.Id == profile.Id);
         return current is null ? "" : ServerMeasurement.Hash(current);

@@ -305,7 +305,7 @@ public partial class MainWindow : Window
         // Cached results are reused only if every required Id has a fresh measurement for the
         // current profile hash. One missing result triggers a full re-measure.
         var cached = measurements.Values.Where(measurement =>
-                measurement.FreshFor(profileHash(measurement.Profile))
+                measurement.FreshFor(CurrentProfileHash(measurement.Profile))
                 && requiredIds.Contains(measurement.Profile.Id))
             .ToArray();
         IReadOnlyList<ServerMeasurement> results = cached;
