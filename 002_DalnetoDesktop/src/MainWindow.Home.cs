@@ -31,7 +31,7 @@ public partial class MainWindow
         public bool TryElevate() => launch();
     }
 
-    private IElevator elevator => new LauncherElevator(() => ElevationLauncher(saved.Mode == ConnectionMode.Tun));
+    private IElevator Elevator => new LauncherElevator(() => ElevationLauncher(saved.Mode == ConnectionMode.Tun));
 
     /// <summary>The item templates built in code (see WindowTemplateExtension), rooted at the window that loads the XAML.</summary>
     internal static IDataTemplate ItemTemplate(string name, IServiceProvider serviceProvider)

@@ -35,7 +35,7 @@ public partial class MainWindow : Window {
         {
             // Runs on a worker thread so the window stays responsive while the elevation prompt is
             // open.
-            var restarted = await Task.Run(() => elevator.TryElevate());
+            var restarted = await Task.Run(() => Elevator.TryElevate());
             // A refused or failed restart goes through the same rollback path as an exception.
             if(!restarted) throw new InvalidOperationException();
             CloseModal();
