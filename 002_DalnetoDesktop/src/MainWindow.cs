@@ -281,13 +281,13 @@ public partial class MainWindow : Window
         EnsureMeasurementScope();
         // Automatic groups are flattened into their members. The same server reached through
         // several groups is measured once, by Id.
-        var fastest = saved.Servers.SelectMany(profile => profile.IsAutomatic
+        var candidates = saved.Servers.SelectMany(profile => profile.IsAutomatic
                 ? profile.Members : new[] { profile })
             .DistinctBy(profile => profile.Id).ToArray();
-        var native = fastest.Where(profile => !ProfileSelection.IsNativeAutomatic(profile)).ToArray();
+        var nonNative = candidates.Where(profile => !ProfileSelection.IsNativeAutomatic(profile)).ToArray();
         // Native automatic profiles are excluded when any other candidate exists. If all are
         // native, they are kept so the list is never empty.
-        return native.Length == 0 ? fastest : native;
+        return nonNative.Length == 0 ? candidates : nonNative;
     }
 
     private async Task<ServerProfile> ResolveAsync(ServerProfile selected, CancellationToken ct)
