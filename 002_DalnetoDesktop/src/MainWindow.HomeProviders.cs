@@ -304,7 +304,7 @@ public partial class MainWindow
     private async Task RefreshOtherProviderAsync(string id)
     {
         LibrarySubscription? target = saved.OtherSubscriptions.FirstOrDefault(s => s.Id == id);
-        if (target?.Snapshot.SubscriptionUrl is not { } subscription) return;
+        if (target?.Snapshot.SubscriptionUrl is not { } url) return;
         using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(40));
         subscriptionCancellation = cancel;
         refreshingSubscription = true;
@@ -316,7 +316,7 @@ public partial class MainWindow
             using var downloader = CreateSubscriptionDownloader();
             // The download goes through the subscription's fallback URLs and is bounded by the
             // 40-second token.
-            SubscriptionDownload download = await Task.Run(() => downloader.DownloadWithFallbackAsync(subscription, target.FallbackUrls, cancel.Token), cancel.Token);
+            SubscriptionDownload download = await Task.Run(() => downloader.DownloadWithFallbackAsync(url, target.FallbackUrls, cancel.Token), cancel.Token);
             cancel.Token.ThrowIfCancellationRequested();
             if (closing || suspended) return;
             // The downloaded list is applied with the target selected, then the originally active
