@@ -323,8 +323,7 @@ public partial class MainWindow
             // subscription is selected again, so refreshing another provider never switches the
             // active one.
             string activeId = saved.ActiveSubscriptionId;
-            SavedState currentState = SubscriptionLibrary.Select(saved, id);
-            SavedState updated = SubscriptionUpdates.Apply(currentState, download);
+            SavedState updated = SubscriptionUpdates.Apply(SubscriptionLibrary.Select(saved, id), download);
             if (CommitPreferences(SubscriptionLibrary.Select(updated, activeId)))
             {
                 RefreshUi();

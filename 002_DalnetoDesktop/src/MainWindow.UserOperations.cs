@@ -104,9 +104,8 @@ public partial class MainWindow
         if (!suspended) return;
         DiagnosticJournal.Current.Record(DiagnosticCode.PowerResume);
         suspended = false;
-        var previous = powerOperation;
         // Resume waits for the suspend chain to finish before reconnecting.
-        powerOperation = ResumeAsync(previous);
+        powerOperation = ResumeAsync(powerOperation);
     }
     private async Task SuspendAsync(Task? pending, Task? previous) {
         try {
@@ -238,8 +237,7 @@ public partial class MainWindow
         action = new CancellationTokenSource();
         SetBusy(true);
         try {
-            var selection = new ServerSelection(CreateProbe);
-            var results = await selection.MeasureAsync(saved.Servers, action.Token, (done, _) => HandleProbeProgress(done));
+            var results = await new ServerSelection(CreateProbe).MeasureAsync(saved.Servers, action.Token, (done, _) => HandleProbeProgress(done));
             stability.Record(results);
             foreach (var item in results) measurements[item.Profile.Id] = item;
             Notice.Text = L10n.Format(
