@@ -446,7 +446,7 @@ public partial class MainWindow
                 // oversized image is never fully buffered.
                 while ((read = await input.ReadAsync(buffer)) > 0)
                 {
-                    if (output.Length + read > 8 * 1024 * 1024) throw new ProfileException(L10n.Text("Изображение должно быть меньше 8 МБ."));
+                    if (output.Length + read > QrImport.MaxBytes) throw new ProfileException(L10n.Text("Изображение должно быть меньше 8 МБ."));
                     output.Write(buffer, 0, read);
                 }
                 bytes = output.ToArray();
