@@ -13,7 +13,7 @@ using Dalneto.Desktop;
 
 namespace CompiledAvaloniaXaml
 {
-    public partial class jb
+    public partial class StyleSheets
     {
         private partial class XamlClosure_5
         {

@@ -11,7 +11,7 @@ using Avalonia.Styling;
 
 namespace CompiledAvaloniaXaml
 {
-    public partial class jb
+    public partial class StyleSheets
     {
         /// <summary>The navigation styles (provider buttons and cards, disclosures, slim scroll bars).</summary>
         public static object bpc(IServiceProvider sp)

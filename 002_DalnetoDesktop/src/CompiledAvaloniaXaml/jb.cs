@@ -17,7 +17,7 @@ using Avalonia.Styling;
 namespace CompiledAvaloniaXaml;
 
     [EditorBrowsable(EditorBrowsableState.Never)]
-    public partial class jb
+    public partial class StyleSheets
     {
         public static void PopulateReferenceStyles(IServiceProvider serviceProvider, Styles styles)
         {
