@@ -14,7 +14,7 @@ namespace CompiledAvaloniaXaml
     public partial class StyleSheets
     {
         /// <summary>The navigation styles (provider buttons and cards, disclosures, slim scroll bars).</summary>
-        public static object bpc(IServiceProvider sp)
+        public static object BuildNavigationStyles(IServiceProvider sp)
         {
             var styles = new Styles();
             Welvifen.NavigationStyles.Populate(styles);
@@ -22,7 +22,7 @@ namespace CompiledAvaloniaXaml
         }
 
         /// <summary>The window's own text and panel classes: headings, hints, form sections and the hero stage.</summary>
-        public static object bpe(IServiceProvider sp)
+        public static object BuildWindowStyles(IServiceProvider sp)
         {
             var styles = new Styles();
             void Add(Func<Selector?, Selector> selector, params Setter[] setters)
@@ -51,7 +51,7 @@ namespace CompiledAvaloniaXaml
         }
 
         /// <summary>The reference look: the Button and location-item themes, nav template and every state style.</summary>
-        public static object bpg(IServiceProvider sp)
+        public static object BuildReferenceStyles(IServiceProvider sp)
         {
             var styles = new Styles();
             PopulateReferenceStyles(sp, styles);
