@@ -15,9 +15,9 @@ namespace CompiledAvaloniaXaml
 {
     public partial class StyleSheets
     {
-        private partial class XamlClosure_5
+        private partial class TemplateBuilders
         {
-            public static object Build_5(global::System.IServiceProvider sp)
+            public static object BuildLocationActionTemplate(global::System.IServiceProvider sp)
             {
                 var context = CreateContext(sp);
 
@@ -57,7 +57,7 @@ namespace CompiledAvaloniaXaml
                 return surface;
             }
 
-            public static object Build_6(global::System.IServiceProvider sp)
+            public static object BuildFavoritesSwitchTemplate(global::System.IServiceProvider sp)
             {
                 var context = CreateContext(sp);
 
@@ -117,7 +117,7 @@ namespace CompiledAvaloniaXaml
                 return surface;
             }
 
-            public static object Build_7(global::System.IServiceProvider sp)
+            public static object BuildLocationItemTemplate(global::System.IServiceProvider sp)
             {
                 var context = CreateContext(sp);
 

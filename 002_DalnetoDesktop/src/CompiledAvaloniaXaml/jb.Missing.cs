@@ -72,10 +72,10 @@ namespace CompiledAvaloniaXaml
             return built is Control control ? new TemplateResult<Control>(control, scope ?? new NameScope()) : built;
         }
 
-        private partial class XamlClosure_5
+        private partial class TemplateBuilders
         {
             /// <summary>WelvifenButtonTheme: a plain presenter that the Button styles colour per state.</summary>
-            public static object Build_1(IServiceProvider sp) => new ControlTheme(typeof(Button))
+            public static object BuildButtonTheme(IServiceProvider sp) => new ControlTheme(typeof(Button))
             {
                 Setters =
                 {
@@ -86,19 +86,19 @@ namespace CompiledAvaloniaXaml
                 },
             };
 
-            /// <summary>WelvifenLocationItemTheme: the location row surface of Build_7.</summary>
-            public static object Build_3(IServiceProvider sp) => new ControlTheme(typeof(ListBoxItem))
+            /// <summary>WelvifenLocationItemTheme: the location row surface of BuildLocationItemTemplate.</summary>
+            public static object BuildLocationItemTheme(IServiceProvider sp) => new ControlTheme(typeof(ListBoxItem))
             {
                 Setters =
                 {
                     new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
                     new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch),
-                    new Setter(TemplatedControl.TemplateProperty, new ControlTemplate { Content = Deferred(Build_7, sp) }),
+                    new Setter(TemplatedControl.TemplateProperty, new ControlTemplate { Content = Deferred(BuildLocationItemTemplate, sp) }),
                 },
             };
 
             /// <summary>The nav button: a "NavSurface" with the accent "NavRail" at its left edge and the content.</summary>
-            public static object Build_4(IServiceProvider sp)
+            public static object BuildNavTemplate(IServiceProvider sp)
             {
                 var context = CreateContext(sp);
                 var surface = new Border { Name = "NavSurface" };

@@ -27,8 +27,8 @@ namespace CompiledAvaloniaXaml;
             // Both themes are registered as deferred entries, so they are only built on first
             // lookup. They must be added before the StaticResource lookups for the Button and
             // location item themes below, or those lookups find nothing and set the theme to null.
-            resources.AddDeferred("WelvifenButtonTheme", Deferred(XamlClosure_5.Build_1, serviceProvider));
-            resources.AddDeferred("WelvifenLocationItemTheme", Deferred(XamlClosure_5.Build_3, serviceProvider));
+            resources.AddDeferred("WelvifenButtonTheme", Deferred(TemplateBuilders.BuildButtonTheme, serviceProvider));
+            resources.AddDeferred("WelvifenLocationItemTheme", Deferred(TemplateBuilders.BuildLocationItemTheme, serviceProvider));
 
             // The theme key is resolved once, when this style is built, and is not tracked
             // afterwards. Replacing "WelvifenButtonTheme" in the dictionary later does not reach
@@ -113,7 +113,7 @@ namespace CompiledAvaloniaXaml;
                     new Setter(Layoutable.MinHeightProperty, 49d),
                     new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(6)),
                     new Setter(TemplatedControl.PaddingProperty, new Thickness(16, 14, 16, 14)),
-                    new Setter(TemplatedControl.TemplateProperty, new ControlTemplate { Content = Deferred(XamlClosure_5.Build_4, serviceProvider) })
+                    new Setter(TemplatedControl.TemplateProperty, new ControlTemplate { Content = Deferred(TemplateBuilders.BuildNavTemplate, serviceProvider) })
                 }
             });
 
@@ -227,7 +227,7 @@ namespace CompiledAvaloniaXaml;
                     new Setter(TemplatedControl.BorderBrushProperty, Resource("DalnetoBorder")),
                     new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
                     new Setter(TemplatedControl.ForegroundProperty, Resource("DalnetoMuted")),
-                    new Setter(TemplatedControl.TemplateProperty, new ControlTemplate { Content = Deferred(XamlClosure_5.Build_5, serviceProvider) })
+                    new Setter(TemplatedControl.TemplateProperty, new ControlTemplate { Content = Deferred(TemplateBuilders.BuildLocationActionTemplate, serviceProvider) })
                 }
             });
 
@@ -264,7 +264,7 @@ namespace CompiledAvaloniaXaml;
                 Setters =
                 {
                     new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
-                    new Setter(TemplatedControl.TemplateProperty, new ControlTemplate { Content = Deferred(XamlClosure_5.Build_6, serviceProvider) })
+                    new Setter(TemplatedControl.TemplateProperty, new ControlTemplate { Content = Deferred(TemplateBuilders.BuildFavoritesSwitchTemplate, serviceProvider) })
                 }
             });
 
@@ -306,7 +306,7 @@ namespace CompiledAvaloniaXaml;
                     new Setter(TemplatedControl.PaddingProperty, new Thickness(10, 9, 10, 9)),
                     new Setter(Layoutable.MarginProperty, new Thickness(0, 0, 0, 2)),
                     new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(6)),
-                    new Setter(TemplatedControl.TemplateProperty, new ControlTemplate { Content = Deferred(XamlClosure_5.Build_7, serviceProvider) })
+                    new Setter(TemplatedControl.TemplateProperty, new ControlTemplate { Content = Deferred(TemplateBuilders.BuildLocationItemTemplate, serviceProvider) })
                 }
             });
 
