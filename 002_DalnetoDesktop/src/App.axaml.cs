@@ -648,8 +648,8 @@ public partial class App : Application
         // These precompiled XAML styles are added between the focus rules and the "quiet" rules.
         // Their place in the list decides which same-specificity setters they override and which
         // override them.
-        app.Styles.Add((IStyle)CompiledAvaloniaXaml.StyleSheets.BuildNavigationStyles(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(serviceProvider)));
-        app.Styles.Add((IStyle)CompiledAvaloniaXaml.StyleSheets.BuildWindowStyles(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(serviceProvider)));
+        app.Styles.Add((IStyle)Welvifen.StyleSheets.BuildNavigationStyles(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(serviceProvider)));
+        app.Styles.Add((IStyle)Welvifen.StyleSheets.BuildWindowStyles(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(serviceProvider)));
         app.Styles.Add(new Style(s => s.OfType<Button>().Class("quiet"))
         {
             Setters =
@@ -719,6 +719,6 @@ public partial class App : Application
         });
         // This last precompiled style is added after every rule above, so it wins any tie in
         // specificity with them.
-        app.Styles.Add((IStyle)CompiledAvaloniaXaml.StyleSheets.BuildReferenceStyles(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(serviceProvider)));
+        app.Styles.Add((IStyle)Welvifen.StyleSheets.BuildReferenceStyles(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(serviceProvider)));
     }
 }

@@ -9,7 +9,7 @@ using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Media;
 using Avalonia.Styling;
 
-namespace CompiledAvaloniaXaml
+namespace Welvifen
 {
     public partial class StyleSheets
     {

@@ -14,7 +14,7 @@ using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Styling;
-namespace CompiledAvaloniaXaml;
+namespace Welvifen;
 
     [EditorBrowsable(EditorBrowsableState.Never)]
     public partial class StyleSheets

@@ -11,7 +11,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media.Immutable;
 using Dalneto.Desktop;
 
-namespace CompiledAvaloniaXaml
+namespace Welvifen
 {
     public partial class StyleSheets
     {
