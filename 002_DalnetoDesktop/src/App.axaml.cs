@@ -645,7 +645,7 @@ public partial class App : Application
                 new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(2.0))
             }
         });
-        // These precompiled XAML styles are added between the focus rules and the "quiet" rules.
+        // These style sheets are added between the focus rules and the "quiet" rules.
         // Their place in the list decides which same-specificity setters they override and which
         // override them.
         app.Styles.Add((IStyle)Welvifen.StyleSheets.BuildNavigationStyles(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(serviceProvider)));
@@ -717,7 +717,7 @@ public partial class App : Application
                 new Setter(Visual.IsVisibleProperty, false)
             }
         });
-        // This last precompiled style is added after every rule above, so it wins any tie in
+        // This last style sheet is added after every rule above, so it wins any tie in
         // specificity with them.
         app.Styles.Add((IStyle)Welvifen.StyleSheets.BuildReferenceStyles(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(serviceProvider)));
     }
