@@ -118,8 +118,7 @@ internal static class Program
             try
             {
                 // Only Disable is called, so no dependencies are supplied.
-                var guard = new WindowsGuard(null!, null!);
-                guard.Disable();
+                new WindowsGuard(null!, null!).Disable();
                 Branding.ShowHelperResult(L10n.Text("Kill Switch выключен."), false);
             }
             catch
