@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Lays out engines/ for the desktop program with the stand-ins and a fresh manifest:
-#   bash stubs/engines.sh DEST     (e.g. 002_DalnetoDesktop/bin/Debug/net10.0/engines)
-# DEST/welvifen-engine-guard  the product's guard, built here from 002_DalnetoDesktop/engines/ with cc
+#   bash stubs/engines.sh DEST     (e.g. Dalneto.Desktop/bin/Debug/net10.0/engines)
+# DEST/welvifen-engine-guard  the product's guard, built here from Dalneto.Desktop/engines/ with cc
 # DEST/xray/xray              stubs/xray/xray (hands on to Debian's v2ray)
 # DEST/sing-box/              stubs/sing-box/ (the TUN stand-in, sing-box/sing-box); where it is missing, a
 #                             placeholder that refuses to run, so proxy mode still verifies
@@ -12,7 +12,7 @@ stubs="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 root="$(dirname "$stubs")"
 dest="$1"
 mkdir -p "$dest/xray" "$dest/sing-box"
-cc -O2 -Wall -o "$dest/welvifen-engine-guard" "$root/002_DalnetoDesktop/engines/welvifen-engine-guard.c"
+cc -O2 -Wall -o "$dest/welvifen-engine-guard" "$root/Dalneto.Desktop/engines/welvifen-engine-guard.c"
 install -m 755 "$stubs/xray/xray" "$dest/xray/xray"
 if [ -f "$stubs/sing-box/sing-box" ]; then
   cp -a "$stubs/sing-box/." "$dest/sing-box/"

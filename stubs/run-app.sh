@@ -12,8 +12,8 @@ cd "$root"
 . stubs/env.sh
 export GSETTINGS_BACKEND=keyfile
 state="$WELVIFEN_STUB_STATE"
-out="$root/002_DalnetoDesktop/bin/Debug/net10.0"
-dotnet build 002_DalnetoDesktop -v q -nologo >/dev/null
+out="$root/Dalneto.Desktop/bin/Debug/net10.0"
+dotnet build Dalneto.Desktop -v q -nologo >/dev/null
 bash stubs/engines.sh "$out/engines"
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT

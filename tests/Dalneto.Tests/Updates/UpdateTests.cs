@@ -30,7 +30,7 @@ public sealed class UpdateFeed : IDisposable
         var project = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(project, "stubs", "update-feed"))) project = Path.GetDirectoryName(project)!;
         var stubs = Path.Combine(project, "stubs", "update-feed");
-        Updater = Path.Combine(project, "002_DalnetoDesktop", "linux", "welvifen-update");
+        Updater = Path.Combine(project, "Dalneto.Desktop", "linux", "welvifen-update");
         var publicKey = Run("bash", Path.Combine(stubs, "keygen.sh")).Trim();
         var state = Environment.GetEnvironmentVariable("WELVIFEN_STUB_STATE") ?? Path.Combine(project, "stubs", ".run");
         Publisher.ImportFromPem(File.ReadAllText(Path.Combine(state, "update-feed", "publisher.key")));
