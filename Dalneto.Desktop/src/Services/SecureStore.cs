@@ -28,8 +28,7 @@ public sealed class SecureStore
             var plain = ProfileProtection.Unprotect(File.ReadAllBytes(FilePath), folder);
             try
             {
-                var state = JsonSerializer.Deserialize<SavedState>(plain) ?? throw new JsonException();
-                return Validate(state);
+                return Validate(JsonSerializer.Deserialize<SavedState>(plain) ?? throw new JsonException());
             }
             finally { CryptographicOperations.ZeroMemory(plain); }
         }
@@ -49,7 +48,7 @@ public sealed class SecureStore
         if (state.AutomaticReportConsent is { } consent)
             _ = AutomaticReports.Endpoint(consent.Endpoint);
         if (!Enum.IsDefined(state.Theme) || !Enum.IsDefined(state.Palette) || !Enum.IsDefined(state.Mode) ||
-            state.SchemaVersion != 1 || state.Servers is null || state.Servers.Count > 1000)
+            state.SchemaVersion != 1 || state.Servers is null || state.Servers.Count > SubscriptionParser.MaxServers)
             throw new ProfileException(L10n.Text("Неподдерживаемый или повреждённый профиль."));
         if (state.ControlEndpoint is { Length: > 0 })
         {

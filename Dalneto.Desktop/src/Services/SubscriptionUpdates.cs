@@ -114,10 +114,10 @@ public static class SubscriptionUpdates
         var favorites = state.Servers.Where(p => state.FavoriteIds.Contains(p.Id)).Select(p => Match(p, next)?.Id).OfType<string>().Distinct().ToList();
         // The comparison depends on order, so a reordered list also counts as a change.
         var membershipChanged = !state.Servers.Select(p => p.Id).SequenceEqual(next.Select(p => p.Id));
-        var status = state.ProviderName != download.ProviderName || state.ProviderSupportUrl != download.SupportUrl ||
+        var providerChanged = state.ProviderName != download.ProviderName || state.ProviderSupportUrl != download.SupportUrl ||
             state.ProviderChannelUrl != download.ChannelUrl || state.ProviderWebsiteUrl != download.WebsiteUrl ||
             state.ProviderMessage != download.ProviderMessage || state.ProviderLogoPng != download.LogoPng;
-        var changed = membershipChanged || status;
+        var changed = membershipChanged || providerChanged;
         // The prior generation is replaced only on change and only if the old list was non-empty.
         // A suggested URL equal to the current one clears the pending migration.
         var updated = state with {

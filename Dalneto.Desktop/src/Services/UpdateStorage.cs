@@ -62,7 +62,7 @@ public static class UpdateStorage
         string temp = path + ".tmp";
         UpdateChunks.EnsureRegularPath(temp);
         using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
-        { var bytes = System.Text.Encoding.UTF8.GetBytes(text); stream.Write(bytes); stream.Flush(true); }
+        { stream.Write(System.Text.Encoding.UTF8.GetBytes(text)); stream.Flush(true); }
         // The temp file sits beside the target, so the replacing move stays on one volume.
         File.Move(temp, path, true);
     }
@@ -182,12 +182,12 @@ public static class UpdateStorage
     {
         UpdateChunks.EnsureRegularPath(bucket);
         if (!Directory.Exists(bucket)) return;
-        var retained = Directory.GetDirectories(bucket)
+        var workspaces = Directory.GetDirectories(bucket)
             .Where(path => Guid.TryParseExact(Path.GetFileName(path), "N", out _))
             .OrderByDescending(Directory.GetLastWriteTimeUtc)
             .ToArray();
         bool retainedRollback = false;
-        foreach (string workspace in retained)
+        foreach (string workspace in workspaces)
         {
             try
             {
@@ -299,12 +299,12 @@ public sealed class UpdateTransfer(HttpClient client, TimeSpan? idleTimeout = nu
                 if (response.StatusCode != System.Net.HttpStatusCode.OK
                     && response.StatusCode != System.Net.HttpStatusCode.PartialContent)
                     throw new UpdateServiceException("Failed to download update asset");
-                var headers = response.Headers.TransferEncoding.Select(e => e.Value)
+                var encodings = response.Headers.TransferEncoding.Select(e => e.Value)
                     .Where(e => !e.Equals("chunked", StringComparison.OrdinalIgnoreCase))
                     .Concat(response.Content.Headers.ContentEncoding);
                 // Only identity encoding is allowed (chunked framing is removed by HttpClient), so
                 // the bytes on disk are exactly the bytes that get hashed.
-                if (headers.Any(e => !e.Equals("identity", StringComparison.OrdinalIgnoreCase)))
+                if (encodings.Any(e => !e.Equals("identity", StringComparison.OrdinalIgnoreCase)))
                     throw new UpdateServiceException("Gzip WebException");
                 long expected = size - offset;
                 long? advertised = response.Content.Headers.ContentLength;

@@ -89,10 +89,10 @@ public sealed class VpnEngine : IVpnEngine
     {
         // Markers match anywhere in the lowercased name and description. The product tunnel name
         // must equal the whole adapter name, ignoring case.
-        var marker = (name + " " + description).ToLowerInvariant();
-        return marker.Contains("sing-tun") || marker.Contains("wintun") ||
-            marker.Contains("wireguard") || marker.Contains("tap-windows") ||
-            marker.Contains("happ-tun") || marker.Contains("singbox_tun") ||
+        var text = (name + " " + description).ToLowerInvariant();
+        return text.Contains("sing-tun") || text.Contains("wintun") ||
+            text.Contains("wireguard") || text.Contains("tap-windows") ||
+            text.Contains("happ-tun") || text.Contains("singbox_tun") ||
             name.Equals(ProductIdentity.TunnelName, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -165,8 +165,7 @@ public sealed class VpnEngine : IVpnEngine
                 // starts. Until then Job is null, which StopSessionAsync tolerates.
                 session.Job = new();
                 Set(ConnectionState.Connecting, L10n.Text("Находим выбранный сервер…"));
-                var preparedNetworkState = networkGuard?.ReadState();
-                var managedNetworkMode = preparedNetworkState is GuardState.Armed or GuardState.Attached;
+                var managedNetworkMode = networkGuard?.ReadState() is GuardState.Armed or GuardState.Attached;
                 Func<string, CancellationToken, Task<IPAddress[]>> resolve =
                     static (host, ct) => DnsBootstrap.ResolveAsync(host, ct);
                 IPAddress? serverAddress = null;
@@ -679,7 +678,7 @@ public sealed class VpnEngine : IVpnEngine
     private async Task StopSessionAsync(Session session)
     {
         session.Stop.Cancel();
-        var identity = OperatingSystem.IsWindows() && session.Tunnel is not null
+        var adapterId = OperatingSystem.IsWindows() && session.Tunnel is not null
             ? WindowsTunnelAddress.CaptureAdapterId() : null;
         Exception? failure = null;
         try { session.SystemProxy?.Dispose(); }
@@ -725,7 +724,7 @@ public sealed class VpnEngine : IVpnEngine
         {
             // False after 2 s is recorded as a TimeoutException.
             if (OperatingSystem.IsWindows() && !await WindowsTunnelAddress.WaitForReleaseAsync(
-                    identity, TimeSpan.FromSeconds(2)).ConfigureAwait(false))
+                    adapterId, TimeSpan.FromSeconds(2)).ConfigureAwait(false))
                 failure ??= new TimeoutException();
         }
         catch (Exception ex) { failure ??= ex; }
@@ -816,7 +815,7 @@ public sealed class VpnEngine : IVpnEngine
                 try
                 {
                     // Null means no lease or an unknown lease type. Exceptions also map to null.
-                    return session.SystemProxy is not IDisposable owner ? (bool?)null
+                    return session.SystemProxy is not IDisposable owner ? null
                         : owner is SystemProxyLease windows ? windows.MatchesCurrentSettings()
                         : owner is LinuxProxyLease linux ? linux.MatchesCurrentSettings() : (bool?)null;
                 }
