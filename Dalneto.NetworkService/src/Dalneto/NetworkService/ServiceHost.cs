@@ -114,9 +114,9 @@ internal sealed partial class ServiceHost
                     return new ServiceResponse { Guard = guard.ReadState() };
                 case ServiceRequest.GuardDisable:
                     guard.Disable();
-                    var owner = Path.Combine(ServiceTrust.StateRoot, "guard.json");
-                    ServiceTrust.NoLinks(owner);
-                    if (File.Exists(owner)) File.Delete(owner);
+                    var ownerFile = Path.Combine(ServiceTrust.StateRoot, "guard.json");
+                    ServiceTrust.NoLinks(ownerFile);
+                    if (File.Exists(ownerFile)) File.Delete(ownerFile);
                     return new ServiceResponse { Guard = guard.ReadState() };
                 case ServiceRequest.GuardRefresh:
                     if (guard.ReadState() != TunnelPhase.Idle) guard.RefreshTunnel();

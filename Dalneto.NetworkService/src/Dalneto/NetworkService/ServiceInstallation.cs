@@ -14,7 +14,7 @@ static class ServiceInstallation
 {
     [DllImport("advapi32.dll", SetLastError=true)]
     static extern bool QueryServiceStatusEx(IntPtr service,int level,out ServiceStatus status,uint length,out uint needed);
-    static void Admin(){using var identity=WindowsIdentity.GetCurrent();if(!new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))throw new UnauthorizedAccessException();}
+    static void RequireAdministrator(){using var identity=WindowsIdentity.GetCurrent();if(!new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))throw new UnauthorizedAccessException();}
     static void Sc(params string[]arguments)
     {
         var start=new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,"sc.exe")){UseShellExecute=false,CreateNoWindow=true};
@@ -43,16 +43,16 @@ static class ServiceInstallation
     }
     internal static void Install()
     {
-        Admin();
+        RequireAdministrator();
         var source=Path.GetFullPath(AppContext.BaseDirectory);
         ServiceTrust.NoLinks(source);ServiceTrust.Verify(source,ServiceTrust.Pins.Engines);
-        var current=Environment.ProcessPath??throw new IOException();
+        var runningExe=Environment.ProcessPath??throw new IOException();
         var candidateVersion=typeof(Program).Assembly.GetName().Version!;
-        var currentExe=Path.Combine(ServiceTrust.Root,"Welvifen.NetworkService.exe");
+        var installedExe=Path.Combine(ServiceTrust.Root,"Welvifen.NetworkService.exe");
         // An installed file version newer than this assembly's version aborts before anything is
         // staged; a missing or unparsable version is treated as no installed service and allows
         // the install.
-        if(File.Exists(currentExe)&&Version.TryParse(FileVersionInfo.GetVersionInfo(currentExe).FileVersion,out var installedVersion)&&installedVersion>candidateVersion)throw new IOException("Service downgrade denied");
+        if(File.Exists(installedExe)&&Version.TryParse(FileVersionInfo.GetVersionInfo(installedExe).FileVersion,out var installedVersion)&&installedVersion>candidateVersion)throw new IOException("Service downgrade denied");
         var stage=ServiceTrust.Root+".stage-"+Guid.NewGuid().ToString("N");
         var backup=ServiceTrust.Root+".previous-"+Guid.NewGuid().ToString("N");
         ServiceTrust.ProtectDirectory(stage);ServiceTrust.ProtectDirectory(ServiceTrust.StateRoot);
@@ -68,7 +68,7 @@ static class ServiceInstallation
                 // The service executable comes from the running process path, while every other
                 // pinned file comes from the source directory; copy with overwrite off fails if
                 // the fresh stage somehow already holds the file.
-                File.Copy(relative=="Welvifen.NetworkService.exe"?current:Path.Combine(source,relative),target,false);
+                File.Copy(relative=="Welvifen.NetworkService.exe"?runningExe:Path.Combine(source,relative),target,false);
             }
             // The staged copies are verified again, so a file changed between the source check and
             // the copy is rejected before the running service is stopped.
@@ -77,7 +77,7 @@ static class ServiceInstallation
             ServiceTrust.NoLinks(ServiceTrust.Root);
             if(Directory.Exists(ServiceTrust.Root)){Directory.Move(ServiceTrust.Root,backup);movedCurrent=true;}
             Directory.Move(stage,ServiceTrust.Root);installedNew=true;
-            var binary="\""+currentExe+"\"";
+            var binary="\""+installedExe+"\"";
             if(existing==null)Sc("create","WelvifenNetworkService","binPath=",binary,"start=","auto","DisplayName=","Welvifen Network Service");
             else Sc("config","WelvifenNetworkService","binPath=",binary,"start=","auto");
             Sc("description","WelvifenNetworkService","Welvifen TUN and connection protection. The desktop app runs without administrator rights.");
@@ -109,7 +109,7 @@ static class ServiceInstallation
     }
     internal static void Uninstall()
     {
-        Admin();using var service=Existing();
+        RequireAdministrator();using var service=Existing();
         if(service==null)return;
         Stop(service);
         var owner=ServiceHost.LoadOwner();

@@ -52,11 +52,11 @@ public sealed unsafe class WindowsGuard
         {
             var present = OwnFilters(engine).Select(f => f.Key).ToHashSet();
             if (present.Count == 0) return TunnelPhase.Idle;
-            var tunnel = TunnelKeys.Count(present.Contains);
+            var tunnelFilters = TunnelKeys.Count(present.Contains);
             if (!BaseKeys.IsSubsetOf(present) || present.Any(k => !BaseKeys.Contains(k) && !TunnelKeys.Contains(k))
-                || tunnel != 0 && tunnel != TunnelKeys.Count)
+                || tunnelFilters != 0 && tunnelFilters != TunnelKeys.Count)
                 return TunnelPhase.Partial;
-            return tunnel == 0 ? TunnelPhase.Armed : TunnelPhase.Attached;
+            return tunnelFilters == 0 ? TunnelPhase.Armed : TunnelPhase.Attached;
         }
         finally { PInvoke.FwpmEngineClose0(engine); }
     }
