@@ -28,9 +28,9 @@ internal static class Program
     {
         // Launch diagnostics are recorded only for plain launches and these modes, never for the
         // other helper modes.
-        var track = args.Length == 0 || args.Contains("--startup") || args.Contains("--updated") ||
+        var recordLaunch = args.Length == 0 || args.Contains("--startup") || args.Contains("--updated") ||
             args.Contains("--import") || args.Contains("--elevated");
-        if (track)
+        if (recordLaunch)
             DiagnosticJournal.RecordLaunch(DiagnosticsDirectory, LaunchKind(args), DiagnosticCode.Success);
         try
         {
@@ -38,7 +38,7 @@ internal static class Program
         }
         catch (Exception error)
         {
-            if (track)
+            if (recordLaunch)
                 DiagnosticJournal.RecordLaunch(DiagnosticsDirectory, LaunchKind(args), DiagnosticCode.UnhandledFailure, error);
             // A bare throw keeps the original stack trace.
             throw;

@@ -8,7 +8,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Media.Immutable;
+using Avalonia.Media;
 using Dalneto.Desktop;
 
 namespace Welvifen
@@ -64,7 +64,7 @@ namespace Welvifen
                 var surface = new Border();
                 surface.Name = "FavoriteFilterSurface";
                 context.AvaloniaNameScope.Register("FavoriteFilterSurface", surface);
-                surface.SetValue(Border.BackgroundProperty, new ImmutableSolidColorBrush(16777215U), BindingPriority.Template);
+                surface.SetValue(Border.BackgroundProperty, Brushes.Transparent, BindingPriority.Template);
                 surface.Bind(Border.BorderBrushProperty, surface.GetResourceObservable("DalnetoBorder"), BindingPriority.Template);
                 surface.SetValue(Border.BorderThicknessProperty, new Thickness(1D, 1D, 1D, 1D), BindingPriority.Template);
                 surface.SetValue(Border.CornerRadiusProperty, new CornerRadius(8D, 8D, 8D, 8D), BindingPriority.Template);
@@ -137,7 +137,7 @@ namespace Welvifen
                 rail.Name = "LocationRail";
                 context.AvaloniaNameScope.Register("LocationRail", rail);
                 rail.SetValue(Layoutable.WidthProperty, 4D, BindingPriority.Template);
-                rail.SetValue(Border.BackgroundProperty, new ImmutableSolidColorBrush(16777215U), BindingPriority.Template);
+                rail.SetValue(Border.BackgroundProperty, Brushes.Transparent, BindingPriority.Template);
                 rail.SetValue(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Left, BindingPriority.Template);
                 rail.SetValue(Border.CornerRadiusProperty, new CornerRadius(4D, 0D, 0D, 4D), BindingPriority.Template);
 
