@@ -101,7 +101,7 @@ public partial class MainWindow
         await activeOperation;
     }
     void RefreshSubscription(object? s, Avalonia.Interactivity.RoutedEventArgs e) => RefreshCurrentSubscription(s, e);
-    void CancelImport(object? s, Avalonia.Interactivity.RoutedEventArgs e) => action?.Cancel();
+    void CancelImport(object? s, Avalonia.Interactivity.RoutedEventArgs e) => actionCancellation?.Cancel();
 
     async void ToggleConnection(object? s, Avalonia.Interactivity.RoutedEventArgs e)
     {
@@ -109,7 +109,7 @@ public partial class MainWindow
         // While an automatic check runs, the power button only cancels that check.
         if (automaticCheck)
         {
-            action?.Cancel();
+            actionCancellation?.Cancel();
             return;
         }
         // Clearing wantsConnection makes an in-flight connect disconnect instead of staying up.
@@ -117,14 +117,14 @@ public partial class MainWindow
         {
             wantsConnection = false;
             resumeCancellation?.Cancel();
-            action?.Cancel();
+            actionCancellation?.Cancel();
             return;
         }
         if (connectingRequest || switching || engine.State == ConnectionState.Connecting)
         {
             wantsConnection = false;
-            action?.Cancel();
-            recoveryAction?.Cancel();
+            actionCancellation?.Cancel();
+            recoveryCancellation?.Cancel();
             return;
         }
         // Pressing during a disconnect is ignored, and so is pressing while another operation
@@ -149,23 +149,23 @@ public partial class MainWindow
         // This flag must be set before SetBusy so the power button stays enabled as a cancel
         // control.
         connectingRequest = engine.State != ConnectionState.Connected;
-        action = new CancellationTokenSource();
+        actionCancellation = new CancellationTokenSource();
         SetBusy(true);
         if (connectingRequest) AutomationProperties.SetName(PowerButton, L10n.Text("Отменить"));
         try
         {
             if (engine.State == ConnectionState.Connected) { wantsConnection = false; await engine.DisconnectAsync(); return; }
             wantsConnection = true;
-            activeProfile = await ResolveAsync(Selected!, action.Token);
+            activeProfile = await ResolveAsync(Selected!, actionCancellation.Token);
             activeMode = saved.Mode;
-            await ConnectConfiguredAsync(activeProfile, saved.Mode == ConnectionMode.Tun, saved.BypassLan, action.Token, saved.Mode == ConnectionMode.Proxy);
+            await ConnectConfiguredAsync(activeProfile, saved.Mode == ConnectionMode.Tun, saved.BypassLan, actionCancellation.Token, saved.Mode == ConnectionMode.Proxy);
             // The user may have cancelled while the connect was completing. In that case, tear the
             // connection back down.
-            if (!wantsConnection || action.IsCancellationRequested) await engine.DisconnectAsync();
+            if (!wantsConnection || actionCancellation.IsCancellationRequested) await engine.DisconnectAsync();
         }
         catch (ProfileException ex) { DiagnosticJournal.Current.Record(DiagnosticCode.UserFailure, ex, component: DiagnosticComponent.Desktop); Notice.Text = ex.Message; }
         catch (Exception ex) { DiagnosticJournal.Current.Record(ex is OperationCanceledException ? DiagnosticCode.UserCancel : DiagnosticCode.UserFailure, ex, component: DiagnosticComponent.Desktop); Notice.Text = ex is OperationCanceledException ? L10n.Text("Подключение отменено.") : L10n.Text("Не удалось завершить операцию. Попробуйте другой сервер."); }
-        finally { action.Dispose(); action = null; connectingRequest = false; SetBusy(false); }
+        finally { actionCancellation.Dispose(); actionCancellation = null; connectingRequest = false; SetBusy(false); }
     }
 
     void UpdateConnection(ConnectionUpdate update)
@@ -218,7 +218,7 @@ public partial class MainWindow
     async void TestServer(object? s, Avalonia.Interactivity.RoutedEventArgs e)
     {
         // A second press during a probe cancels it.
-        if (probing) { action?.Cancel(); return; }
+        if (probing) { actionCancellation?.Cancel(); return; }
         if (busy || closing || Selected is null) return;
         activeOperation = TestServerAsync(Selected);
         await activeOperation;
@@ -227,7 +227,7 @@ public partial class MainWindow
     async Task TestServerAsync(ServerProfile selected)
     {
         probing = true;
-        action = new CancellationTokenSource();
+        actionCancellation = new CancellationTokenSource();
         SetBusy(true);
         Notice.Text = L10n.Text("Проверяем выбранный сервер…");
         try
@@ -235,14 +235,14 @@ public partial class MainWindow
             // The probe is separate from the main engine, so testing does not disturb the active
             // connection.
             await using var probe = CreateProbe();
-            selected = await ResolveAsync(selected, action.Token);
-            await probe.ConnectAsync(selected, false, false, action.Token, false);
+            selected = await ResolveAsync(selected, actionCancellation.Token);
+            await probe.ConnectAsync(selected, false, false, actionCancellation.Token, false);
             LatencyText.Text = L10n.Format("{0} мс", probe.LatencyMs); Notice.Text = L10n.Format("Сервер отвечает. Пинг: {0} мс.", probe.LatencyMs);
         }
         catch (ProfileException ex) { Notice.Text = ex.Message; }
         catch (OperationCanceledException) { Notice.Text = L10n.Text("Проверка отменена."); }
         catch { Notice.Text = L10n.Text("Проверить сервер не удалось."); }
-        finally { action.Dispose(); action = null; probing = false; SetBusy(false); }
+        finally { actionCancellation.Dispose(); actionCancellation = null; probing = false; SetBusy(false); }
     }
 
     void BypassChanged(object? s, Avalonia.Interactivity.RoutedEventArgs e)
@@ -293,7 +293,7 @@ public partial class MainWindow
         wantsConnection = false;
         // Cancel everything that could still be running before awaiting the operations below, so
         // those awaits can finish.
-        trafficCancellation.Cancel(); inspectionCancellation?.Cancel(); updateCancellation?.Cancel(); migrationCancellation?.Cancel(); reportCancellation?.Cancel(); resumeCancellation?.Cancel(); powerNotifications?.Dispose(); windowsIntegration?.Dispose(); action?.Cancel(); recoveryAction?.Cancel();
+        trafficCancellation.Cancel(); inspectionCancellation?.Cancel(); updateCancellation?.Cancel(); migrationCancellation?.Cancel(); reportCancellation?.Cancel(); resumeCancellation?.Cancel(); powerNotifications?.Dispose(); windowsIntegration?.Dispose(); actionCancellation?.Cancel(); recoveryCancellation?.Cancel();
         timer.Stop(); automaticTimer?.Stop(); guardTimer?.Stop(); networkTimer?.Stop(); subscriptionTimer?.Stop();
         CancelSubscriptionUpdate();
         // Failures from pending operations are ignored here. The engine is still disposed and the

@@ -274,23 +274,23 @@ public partial class MainWindow : Window
         var previousMode = activeMode;
         var selection = target;
         var stopped = false;
-        switching = true; action = new(); SetBusy(true); ModeUi(mode); Notice.Text = L10n.Text("Проверяем новый маршрут…");
+        switching = true; actionCancellation = new(); SetBusy(true); ModeUi(mode); Notice.Text = L10n.Text("Проверяем новый маршрут…");
         try
         {
             // With reselect false (a mode-only change) the target is forced back to the current
             // profile, so the probe is skipped and only the mode changes. resolveTarget false uses
             // the profile exactly as passed instead of resolving it first.
-            target = reselect ? (resolveTarget ? await ResolveAsync(target, action.Token) : target) : previous;
+            target = reselect ? (resolveTarget ? await ResolveAsync(target, actionCancellation.Token) : target) : previous;
             if (previous.Id != target.Id)
             {
                 await using var probe = CreateProbe();
-                using var deadline = CancellationTokenSource.CreateLinkedTokenSource(action.Token);
+                using var deadline = CancellationTokenSource.CreateLinkedTokenSource(actionCancellation.Token);
                 deadline.CancelAfter(TimeSpan.FromSeconds(3));
                 // A probe that times out or rejects the profile ends the switch here, before the
                 // disconnect, as the user's own cancel does: the working connection stays up.
                 await probe.ConnectAsync(target, false, false, deadline.Token, systemProxy: false);
             }
-            action.Token.ThrowIfCancellationRequested();
+            actionCancellation.Token.ThrowIfCancellationRequested();
             Notice.Text = L10n.Text("Переключаем соединение…");
             await engine.DisconnectAsync();
             // Marks the point of no return. Before this flag is set, a failure leaves the old
@@ -302,7 +302,7 @@ public partial class MainWindow : Window
             // restores both on failure.
             activeProfile = target;
             activeMode = mode;
-            await ConnectConfiguredAsync(target, mode == ConnectionMode.Tun, saved.BypassLan, action.Token, mode == ConnectionMode.Proxy);
+            await ConnectConfiguredAsync(target, mode == ConnectionMode.Tun, saved.BypassLan, actionCancellation.Token, mode == ConnectionMode.Proxy);
             // SelectedId stores the profile the user clicked (selection), not the resolved target.
             // This keeps the list highlight on the user's choice even when resolution picked a
             // different concrete server.
@@ -325,7 +325,7 @@ public partial class MainWindow : Window
                 {
                     // recoveryAction is exposed so other code can cancel the recovery. It is
                     // cleared in finally before the source is disposed.
-                    recoveryAction = recovery;
+                    recoveryCancellation = recovery;
                     Notice.Text = L10n.Text("Восстанавливаем предыдущее соединение…");
                     await ConnectConfiguredAsync(previous, previousMode == ConnectionMode.Tun, saved.BypassLan, recovery.Token, previousMode == ConnectionMode.Proxy);
                     Notice.Text = L10n.Text("Новый маршрут не подключился. Предыдущее соединение восстановлено.");
@@ -343,8 +343,8 @@ public partial class MainWindow : Window
         }
         finally
         {
-            recoveryAction = null;
-            action.Dispose(); action = null; switching = false; SetBusy(false); FilterServers(); ModeUi(saved.Mode);
+            recoveryCancellation = null;
+            actionCancellation.Dispose(); actionCancellation = null; switching = false; SetBusy(false); FilterServers(); ModeUi(saved.Mode);
             // FilterServers and ModeUi in the finally block may overwrite Notice. The outcome text
             // is captured and re-posted so it is applied after anything else already queued on the
             // UI thread.

@@ -45,7 +45,7 @@ public partial class MainWindow : Window
         }
         SetBusy(true);
         CancelImportButton.IsVisible = true;
-        action = new CancellationTokenSource();
+        actionCancellation = new CancellationTokenSource();
         Notice.Text = L10n.Text("Загружаем подписку…");
         try
         {
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
                 {
                     // The download runs on the thread pool; the same token cancels it, so the
                     // cancel button and the token's cancellation both end the wait here.
-                    var download = await Task.Run(() => downloader.DownloadAsync(input, action.Token), action.Token);
+                    var download = await Task.Run(() => downloader.DownloadAsync(input, actionCancellation.Token), actionCancellation.Token);
                     result = download.Import;
                     next = next with
                     {
@@ -96,12 +96,12 @@ public partial class MainWindow : Window
                     ProviderChannelUrl = envelope.ChannelUrl,
                     ProviderWebsiteUrl = envelope.WebsiteUrl,
                     ProviderMessage = envelope.ProviderMessage,
-                    ProviderLogoPng = await ProviderLogo.DownloadAsync(envelope.LogoUrl, action.Token, null)
+                    ProviderLogoPng = await ProviderLogo.DownloadAsync(envelope.LogoUrl, actionCancellation.Token, null)
                 };
             }
             // A cancellation that arrives after parsing still discards the result before anything
             // is saved.
-            action.Token.ThrowIfCancellationRequested();
+            actionCancellation.Token.ThrowIfCancellationRequested();
             var imported = next;
             // The snapshot is rebuilt from the current library because the download awaited and
             // the library may have changed meanwhile; only the fetched fields are carried over
@@ -180,8 +180,8 @@ public partial class MainWindow : Window
         {
             // The token source is cleared here so the cancel button cannot signal a disposed
             // source after the import ends.
-            action?.Dispose();
-            action = null;
+            actionCancellation?.Dispose();
+            actionCancellation = null;
             CancelImportButton.IsVisible = false;
             SetBusy(false);
         }

@@ -94,8 +94,8 @@ public partial class MainWindow
             // suspends.
             CancelSubscriptionUpdate();
             resumeCancellation?.Cancel();
-            action?.Cancel();
-            recoveryAction?.Cancel();
+            actionCancellation?.Cancel();
+            recoveryCancellation?.Cancel();
             // Disconnects only after the current operation and prior power operation finish, so
             // two operations never drive the engine at once.
             powerOperation = SuspendAsync(activeOperation, powerOperation);
@@ -226,7 +226,7 @@ public partial class MainWindow
     }
     private async void CheckAllServers(object? s, Avalonia.Interactivity.RoutedEventArgs e) {
         // A second press while probing cancels the check, so one button both starts and stops it.
-        if (probing) { action?.Cancel(); return; }
+        if (probing) { actionCancellation?.Cancel(); return; }
         if (busy || closing || saved.Servers.Count == 0) return;
         // Stored so suspend can wait for the check to finish before disconnecting.
         activeOperation = CheckAllAsync();
@@ -234,10 +234,10 @@ public partial class MainWindow
     }
     private async Task CheckAllAsync() {
         probing = true;
-        action = new CancellationTokenSource();
+        actionCancellation = new CancellationTokenSource();
         SetBusy(true);
         try {
-            var results = await new ServerSelection(CreateProbe).MeasureAsync(saved.Servers, action.Token, (done, _) => HandleProbeProgress(done));
+            var results = await new ServerSelection(CreateProbe).MeasureAsync(saved.Servers, actionCancellation.Token, (done, _) => HandleProbeProgress(done));
             stability.Record(results);
             foreach (var item in results) measurements[item.Profile.Id] = item;
             Notice.Text = L10n.Format(
@@ -248,8 +248,8 @@ public partial class MainWindow
         } catch (OperationCanceledException) { Notice.Text = L10n.Text("Проверка остановлена."); }
         catch { Notice.Text = L10n.Text("Не удалось завершить проверку пинга."); }
         finally {
-            action?.Dispose();
-            action = null;
+            actionCancellation?.Dispose();
+            actionCancellation = null;
             probing = false;
             SetBusy(false);
         }
@@ -285,7 +285,7 @@ public partial class MainWindow
         if (installingApplicationUpdate) return;
         if (ModalUpdateArea.IsVisible && updateCancellation != null) { updateCancellation.Cancel(); return; }
         if (elevating) return;
-        if (busy || clipboardReading) { action?.Cancel(); resumeCancellation?.Cancel(); return; }
+        if (busy || clipboardReading) { actionCancellation?.Cancel(); resumeCancellation?.Cancel(); return; }
         CloseModal();
     }
     private void CloseModal() {

@@ -57,8 +57,8 @@ public partial class MainWindow : Window
     /// </summary>
     private readonly Func<SubscriptionClient?> subscriptionFactory;
     private Task? activeOperation;
-    private CancellationTokenSource? action;
-    private CancellationTokenSource? recoveryAction;
+    private CancellationTokenSource? actionCancellation;
+    private CancellationTokenSource? recoveryCancellation;
     /// <summary>
     /// This timer is readonly and not nullable, so it must be created in the constructor. The
     /// nullable timers below can be created later or never.

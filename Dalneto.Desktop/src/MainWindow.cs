@@ -361,7 +361,7 @@ public partial class MainWindow : Window
         // A second press while a check is running acts as cancel.
         if (automaticCheck)
         {
-            action?.Cancel();
+            actionCancellation?.Cancel();
             return;
         }
         if (busy || closing || refreshingSubscription || saved.Servers.Count == 0) return;
@@ -377,7 +377,7 @@ public partial class MainWindow : Window
         var snapshot = saved.Servers.ToArray();
         automaticCheck = true;
         probing = true;
-        action = new();
+        actionCancellation = new();
         SetBusy(true);
         ServerProfile? chosen = null;
         AutoSelectionSummary.Text = Text("Проверяем доступность и пинг серверов…");
@@ -385,8 +385,8 @@ public partial class MainWindow : Window
         {
             var candidates = AutomaticCandidates();
             var results = await new ServerSelection(CreateProbe)
-                .MeasureAsync(candidates, action.Token, ReportProgress);
-            action.Token.ThrowIfCancellationRequested();
+                .MeasureAsync(candidates, actionCancellation.Token, ReportProgress);
+            actionCancellation.Token.ThrowIfCancellationRequested();
             VerifyAutomaticScope(before.ActiveSubscriptionId, snapshot);
             foreach (var profile in candidates) measurements.Remove(profile.Id);
             foreach (var measurement in results)
@@ -438,8 +438,8 @@ public partial class MainWindow : Window
         }
         finally
         {
-            action?.Dispose();
-            action = null;
+            actionCancellation?.Dispose();
+            actionCancellation = null;
             automaticCheck = false;
             probing = false;
             if (!closing) SetBusy(false);
