@@ -315,7 +315,7 @@ public partial class MainWindow
         var brand = ProductIdentity.Current;
         Title = brand.Name;
         // Only this exact identity, with no logo, keeps the built-in wordmark and colours.
-        if (brand.AppId == "example.client.app" && brand.Name == "Welvifen"
+        if (brand.AppId == ProductIdentity.BuiltInAppId && brand.Name == "Welvifen"
             && brand.LogoPng is null) return;
         BrandName.IsVisible = true;
         DefaultBrandWordmark.IsVisible = false;
@@ -337,7 +337,7 @@ public partial class MainWindow
     {
         var brand = ProductIdentity.Current;
         // A palette the user picked takes precedence over brand colours.
-        if (brand.AppId == "example.client.app" || saved.Palette != default)
+        if (brand.AppId == ProductIdentity.BuiltInAppId || saved.Palette != default)
             return;
         var accent = Avalonia.Media.Color.Parse(brand.Accent);
         Resources["DalnetoAccent"] = new Avalonia.Media.SolidColorBrush(accent);

@@ -147,7 +147,7 @@ public partial class MainWindow
         }
     }
 
-    private IBrush ParseColor(string value) => Brush(value);
+    private IBrush ParseBrush(string value) => Brush(value);
 
     /// <summary>Progress of "check all": the count so far against the servers of the list.</summary>
     private void HandleProbeProgress(int done) => ReportManualProgress(done, Math.Max(done, saved.Servers.Count));
@@ -208,7 +208,7 @@ public partial class MainWindow
         _ => profile.ToString(),
     };
 
-    private static string ResultLabels(string value) => string.IsNullOrWhiteSpace(value) ? L10n.Text("нет ответа") : value;
+    private static string ResultLabel(string value) => string.IsNullOrWhiteSpace(value) ? L10n.Text("нет ответа") : value;
 
     /// <summary>A window lower than 760 or narrower than 1180 pixels gets the smaller power stage and location column.</summary>
     private void UpdateCompactHome()

@@ -363,8 +363,8 @@ public partial class MainWindow
         }
         // Importing is refused while a connection is changing, since adding a subscription would
         // alter preferences underneath it.
-        bool connectionActive = busy || engine.State is ConnectionState.Connecting or ConnectionState.Disconnecting;
-        if (connectionActive)
+        bool connectionChanging = busy || engine.State is ConnectionState.Connecting or ConnectionState.Disconnecting;
+        if (connectionChanging)
         {
             ShowMessage(L10n.Text("Импорт подписки"), L10n.Text("Остановите соединение Dalneto и повторите открытие ссылки."));
             return;
@@ -502,7 +502,7 @@ public partial class MainWindow
                 engine.QueryPublicAddressAsync(true, timeout.Token)];
             string[] results = await Task.WhenAll(queries);
             if (closing) return;
-            NetworkCheckResult.Text = L10n.Format("Маршрут Windows · IPv4: {0}\nМаршрут Windows · IPv6: {1}\nЧерез Dalneto · IPv4: {2}\nЧерез Dalneto · IPv6: {3}", ResultLabels(results[0]), ResultLabels(results[1]), ResultLabels(results[2]), ResultLabels(results[3]));
+            NetworkCheckResult.Text = L10n.Format("Маршрут Windows · IPv4: {0}\nМаршрут Windows · IPv6: {1}\nЧерез Dalneto · IPv4: {2}\nЧерез Dalneto · IPv6: {3}", ResultLabel(results[0]), ResultLabel(results[1]), ResultLabel(results[2]), ResultLabel(results[3]));
             // DNS addresses from active, non-loopback adapters, deduplicated and capped at 12 to
             // keep the text short.
             string[] dns = await Task.Run(() => NetworkInterface.GetAllNetworkInterfaces()

@@ -141,9 +141,8 @@ public partial class MainWindow : Avalonia.Controls.Window
 
     private void UpdateDnsDraftUi()
     {
-        // Index 4 is the Custom DNS entry shown in the selector. This check reads the draft
-        // selection, not the saved profile.
-        CustomDnsPanel.IsVisible = DnsSelector.SelectedIndex == 4;
+        // This check reads the draft selection, not the saved profile.
+        CustomDnsPanel.IsVisible = DnsSelector.SelectedIndex == (int)DnsProfile.Custom;
         // When ad blocking is on, DNS choice is disabled because the status text says AdGuard DNS
         // replaces the selected server.
         DnsSelector.IsEnabled = !BlockAds.IsChecked.GetValueOrDefault();

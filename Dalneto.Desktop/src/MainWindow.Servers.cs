@@ -151,8 +151,8 @@ public partial class MainWindow : Window
                         p.CountryCode.Equals(query, StringComparison.OrdinalIgnoreCase) ||
                         p.Description.Contains(query, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(p => saved.FavoriteIds.Contains(p.Id))
-            .ThenBy(p => measurements.TryGetValue(p.Id, out var latency) ? latency.Milliseconds ?? int.MaxValue : int.MaxValue)
-            .Select(p => p with { IsFavorite = saved.FavoriteIds.Contains(p.Id), MeasuredLatency = measurements.TryGetValue(p.Id, out var latency) ? latency.Milliseconds ?? -1 : null })
+            .ThenBy(p => measurements.TryGetValue(p.Id, out var measurement) ? measurement.Milliseconds ?? int.MaxValue : int.MaxValue)
+            .Select(p => p with { IsFavorite = saved.FavoriteIds.Contains(p.Id), MeasuredLatency = measurements.TryGetValue(p.Id, out var measurement) ? measurement.Milliseconds ?? -1 : null })
             .ToList();
         // filtering suppresses ServerSelected while ItemsSource and SelectedItem are reassigned.
         // Without it, rebuilding the list would look like a user choosing a server and could start

@@ -103,10 +103,9 @@ public partial class MainWindow : Window
             return;
         try
         {
-            var next = SubscriptionLibrary.Select(saved, item.Id);
             // If saving fails the selector is redrawn, which puts it back on the subscription that
             // is still active.
-            if (!CommitPreferences(next))
+            if (!CommitPreferences(SubscriptionLibrary.Select(saved, item.Id)))
             {
                 UpdateLibraryUi();
                 return;
@@ -169,8 +168,7 @@ public partial class MainWindow : Window
         if (busy || refreshingSubscription) return;
         try
         {
-            var next = SubscriptionLibrary.Restore(saved, HistorySelector.SelectedIndex);
-            if (!CommitPreferences(next)) return;
+            if (!CommitPreferences(SubscriptionLibrary.Restore(saved, HistorySelector.SelectedIndex))) return;
             migrationCancellation?.Cancel();
             measurements.Clear();
             SyncSubscriptionControls();
@@ -468,7 +466,7 @@ public partial class MainWindow : Window
         LanguageSelector.ItemsSource = new[] { L10n.Text("Как на устройстве") }.Concat(L10n.Languages.Select(l => l.NativeName)).ToArray();
         // Index 0 is the "system" entry, so language indexes are shifted by one. An unknown code
         // gives FindIndex -1 + 1 = 0, which falls back to the system language.
-        LanguageSelector.SelectedIndex = saved.Language == "system" ? 0 : L10n.Languages.ToList().FindIndex(l => l.Code == saved.Language) + 1;
+        LanguageSelector.SelectedIndex = saved.Language == L10n.System ? 0 : L10n.Languages.ToList().FindIndex(l => l.Code == saved.Language) + 1;
     }
 
     void UpdateLanguageResources()

@@ -210,9 +210,9 @@ public partial class MainWindow : Window
             // Palettes is indexed by the enum's integer value, so its order must match AppPalette.
             var definition = Palettes[(int)palette];
             return new PaletteChoice(palette, definition.Name,
-                ParseColor(dark ? definition.Accent : definition.LightAccent),
-                ParseColor(dark ? definition.Canvas : definition.LightCanvas),
-                ParseColor(dark ? definition.Selected : definition.LightInset),
+                ParseBrush(dark ? definition.Accent : definition.LightAccent),
+                ParseBrush(dark ? definition.Canvas : definition.LightCanvas),
+                ParseBrush(dark ? definition.Selected : definition.LightInset),
                 palette == saved.Palette);
         }).ToArray();
     }
@@ -372,7 +372,7 @@ public partial class MainWindow : Window
     private async Task ChooseAutomaticAsync(bool requested)
     {
         EnsureMeasurementScope();
-        bool wasConnected = engine.State == ConnectionState.Connected;
+        bool connectedAtStart = engine.State == ConnectionState.Connected;
         var before = saved;
         var snapshot = saved.Servers.ToArray();
         automaticCheck = true;
@@ -405,7 +405,7 @@ public partial class MainWindow : Window
             var desired = saved with
             {
                 AutomaticSelection = true,
-                SelectedId = wasConnected ? saved.SelectedId : best.Id,
+                SelectedId = connectedAtStart ? saved.SelectedId : best.Id,
             };
             // A failed save clears chosen, so no reconnect follows.
             if (!CommitPreferences(desired)) { chosen = null; return; }
@@ -447,7 +447,7 @@ public partial class MainWindow : Window
         // Reconnection happens after the finally block, so the busy state and cancellation source
         // are already released. It is still skipped if the window closed or the tunnel dropped
         // during measurement.
-        if (chosen is not null && wasConnected && !closing && !suspended
+        if (chosen is not null && connectedAtStart && !closing && !suspended
             && engine.State == ConnectionState.Connected)
         {
             if (activeProfile?.Id != chosen.Id)
