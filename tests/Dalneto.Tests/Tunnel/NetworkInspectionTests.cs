@@ -45,7 +45,7 @@ public sealed class NetworkInspectionTests : IDisposable
         PointAt($"ipv6=http://127.0.0.1:{service.Port}/ ipv4=http://127.0.0.1:{service.Port}/missing");
         Assert.Equal("", await NetworkInspection.PublicAddressAsync(client, true, CancellationToken.None));
         Assert.Equal("", await NetworkInspection.PublicAddressAsync(client, false, CancellationToken.None));
-        PointAt($"ipv4=http://127.0.0.1:{ClosedPort()}/");
+        PointAt($"ipv4=http://127.0.0.1:{Engine.ProviderFixture.DeadPort()}/");
         Assert.Equal("", await NetworkInspection.PublicAddressAsync(client, false, CancellationToken.None));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
             NetworkInspection.PublicAddressAsync(client, false, new CancellationToken(true)));
@@ -81,17 +81,8 @@ public sealed class NetworkInspectionTests : IDisposable
         Assert.Equal((PortalStatus.Portal, null), (foreign.Status, foreign.SignIn));
         Assert.Equal(new Uri("http://check.invalid/login?x=1"), (await Answer(HttpStatusCode.Redirect, "", "/login?x=1")).SignIn);
         Assert.Equal(PortalStatus.Unknown, (await Answer(HttpStatusCode.BadGateway, "")).Status);
-        PointAt($"portal=http://127.0.0.1:{ClosedPort()}/generate_204");
+        PointAt($"portal=http://127.0.0.1:{Engine.ProviderFixture.DeadPort()}/generate_204");
         Assert.Equal(PortalStatus.Unknown, (await NetworkInspection.CheckPortalAsync(client, CancellationToken.None)).Status);
-    }
-
-    private static int ClosedPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private sealed class Answering(HttpStatusCode status, string body, string? location) : HttpMessageHandler
